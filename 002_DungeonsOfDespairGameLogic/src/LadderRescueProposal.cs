@@ -1,0 +1,1 @@
+namespace DungeonsOfDespair.GameLogic; public sealed record LadderRescueProposal(Guid Token,LadderPair Pair,IReadOnlyList<GridPosition>Approach);

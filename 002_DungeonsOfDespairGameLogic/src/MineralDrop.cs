@@ -1,0 +1,4 @@
+namespace DungeonsOfDespair.GameLogic;
+
+/// <summary>Common ores and rare mineral drops.</summary>
+public sealed record MineralDrop(string Id, int Weight);
