@@ -66,8 +66,8 @@ namespace DungeonsOfDespair
         public static float Opacity(double seconds) => (float)(.3 + .25 * (1 - Math.Cos(Math.PI * 2 * seconds)));
         /// <summary>
         /// Empty list gives empty text; otherwise a header line, then one line per affliction, with
-        /// an AGI or STR penalty only for Weakened or Enfeebled.
+        /// an AGI or STR penalty only for Venom or Disease.
         /// </summary>
-        public static string Format(System.Collections.Generic.IReadOnlyList<GameLogic.AfflictionState> conditions) => conditions.Count == 0 ? "" : "AFFLICTED\n" + string.Join("\n", conditions.Select(a => $"{a.Kind} · {a.Remaining} actions" + (a.Kind == GameLogic.AfflictionKind.Weakened ? $" · AGI −{a.Tier}" : a.Kind == GameLogic.AfflictionKind.Enfeebled ? $" · STR −{a.Tier}" : "")));
+        public static string Format(System.Collections.Generic.IReadOnlyList<GameLogic.AfflictionState> conditions) => conditions.Count == 0 ? "" : "AFFLICTED\n" + string.Join("\n", conditions.Select(a => $"{a.Kind} · {a.Remaining} actions" + (a.Kind == GameLogic.AfflictionKind.Venom ? $" · AGI −{a.Tier}" : a.Kind == GameLogic.AfflictionKind.Disease ? $" · STR −{a.Tier}" : "")));
     }
 }

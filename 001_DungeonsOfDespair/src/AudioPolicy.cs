@@ -8,8 +8,6 @@ namespace DungeonsOfDespair;
 /// boundary. All time is explicit and redundant cues are suppressed before a
 /// playback operation is attempted.
 /// </summary>
-public enum MusicTheme { Exploration, Combat, Sanctuary, Settlement, Royal, Menu }
-
 public static class AudioThreatPolicy
 {
     /// <summary>

@@ -29,4 +29,4 @@ public partial class CombatAudio : Node {
 /// Distinct drops repeated sounds, so one exchange plays each cue once in first-seen order. Any
 /// event kind not listed maps to Death.
 /// </summary>
-public static class CombatSoundSelection { public static IReadOnlyList<CombatSound> Select(IReadOnlyList<CombatEvent> events)=>events.Select(e=>e.Kind switch{CombatEventKind.Swing=>e.WeaponId=="fists"?CombatSound.Fist:e.WeaponId=="wooden_club"?CombatSound.Wood:CombatSound.Metal,CombatEventKind.Hit=>CombatSound.Hit,CombatEventKind.Miss=>CombatSound.Miss,CombatEventKind.Broke=>CombatSound.Break,_=>CombatSound.Death}).Distinct().ToArray(); }
+public static class CombatSoundSelection { public static IReadOnlyList<CombatSound> Select(IReadOnlyList<CombatEvent> events)=>events.Select(e=>e.Kind switch{CombatEventKind.Attack=>e.WeaponId=="fists"?CombatSound.Fist:e.WeaponId=="wooden_club"?CombatSound.Wood:CombatSound.Metal,CombatEventKind.Hit=>CombatSound.Hit,CombatEventKind.Miss=>CombatSound.Miss,CombatEventKind.WeaponBroken=>CombatSound.Break,_=>CombatSound.Death}).Distinct().ToArray(); }

@@ -101,10 +101,10 @@ public partial class CreatureRig
 		head.Position=headRest+new Vector3(0,-dying*.1f,0);head.Rotation=new Vector3(recoil*.12f-attack*.06f+dying*.2f,Mathf.Sin(time*.7f)*.025f*vitality,0);
 		// A leg with negative phase is offset by pi, so opposite legs alternate. The lower leg
 		// only bends on the backward half of the swing (Max(0,-swing)).
-		foreach(var leg in legs){float swing=Mathf.Sin(gait+(leg.phase<0?Mathf.Pi:0))*(stepping?1:0)*vitality;leg.upper.Rotation=new Vector3(swing*.24f+dying*.18f,0,0);leg.lower.Rotation=new Vector3(Mathf.Max(0,-swing)*.24f+dying*.23f,0,0);}
+		foreach(var leg in legs){float swing=Mathf.Sin(gait+(leg.side<0?Mathf.Pi:0))*(stepping?1:0)*vitality;leg.hip.Rotation=new Vector3(swing*.24f+dying*.18f,0,0);leg.knee.Rotation=new Vector3(Mathf.Max(0,-swing)*.24f+dying*.23f,0,0);}
 		// Arms use the opposite phase offset to legs, so each arm swings against the leg on its
 		// side. For the guardian the s > 0 arm sweeps back by 0.6 and the other follows by 0.15.
-		foreach(var arm in arms){float counter=Mathf.Sin(gait+(arm.phase<0?0:Mathf.Pi))*(stepping?1:0)*vitality;float strike=guardian?(arm.phase>0?-sweep*.6f:sweep*.15f):(sweep*(arm.phase>0?.95f:.25f)+cast*.9f);arm.upper.Rotation=new Vector3((guardian?.08f:.03f)+counter*.1f+strike+dying*.2f,0,-arm.phase*.025f);arm.lower.Rotation=new Vector3(.05f+attack*.06f+dying*.25f,0,0);}
+		foreach(var arm in arms){float counter=Mathf.Sin(gait+(arm.side<0?0:Mathf.Pi))*(stepping?1:0)*vitality;float strike=guardian?(arm.side>0?-sweep*.6f:sweep*.15f):(sweep*(arm.side>0?.95f:.25f)+cast*.9f);arm.hip.Rotation=new Vector3((guardian?.08f:.03f)+counter*.1f+strike+dying*.2f,0,-arm.side*.025f);arm.knee.Rotation=new Vector3(.05f+attack*.06f+dying*.25f,0,0);}
 		// Adding i to the phase keeps each trail out of step with its neighbours.
 		for(int i=0;i<shadowTrails.Count;i++)shadowTrails[i].Rotation=new Vector3(Mathf.Sin(time*1.1f+i)*.045f,0,Mathf.Sin(time*.83f+i)*.04f);
 		for(int i=0;i<archonOrnaments.Count;i++){var orb=archonOrnaments[i];orb.Rotation=new Vector3(Mathf.Sin(time*.8f+i)*.04f+dying*.25f,Mathf.Sin(time*.6f+i)*.08f,0);orb.Scale=Vector3.One*(1+Mathf.Sin(time*1.2f+i)*.015f-dying*.4f);}

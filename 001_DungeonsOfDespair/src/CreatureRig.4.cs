@@ -66,19 +66,19 @@ public partial class CreatureRig : Node3D
         {
             // Left and right legs are half a cycle apart, and stepping drops to zero once
             // MoveProgress reaches 1, so the legs settle at rest between moves.
-            float s = Mathf.Sin(phase + (leg.Side < 0 ? Mathf.Pi : 0)) * stepping * alive;
-            leg.Upper.Rotation = new Vector3(s * (fungal ? .22f : leg.Side > 0 ? .3f : .2f) + death * .2f, 0, 0);
-            leg.Lower.Rotation = new Vector3(Mathf.Max(0, -s) * .28f + death * .25f, 0, 0);
+            float s = Mathf.Sin(phase + (leg.side < 0 ? Mathf.Pi : 0)) * stepping * alive;
+            leg.hip.Rotation = new Vector3(s * (fungal ? .22f : leg.side > 0 ? .3f : .2f) + death * .2f, 0, 0);
+            leg.knee.Rotation = new Vector3(Mathf.Max(0, -s) * .28f + death * .25f, 0, 0);
         }
         foreach (var arm in arms)
         {
             // Arms use the opposite phase from the leg on the same side, so each arm swings with
             // the opposite leg.
-            float s = Mathf.Sin(phase + (arm.Side < 0 ? 0 : Mathf.Pi)) * stepping * alive;
+            float s = Mathf.Sin(phase + (arm.side < 0 ? 0 : Mathf.Pi)) * stepping * alive;
             // Only the right arm (Side > 0) makes the full attack swing; the left arm moves only
             // 0.2 per unit of attack.
-            arm.Upper.Rotation = new Vector3(s * .12f + a * (arm.Side > 0 ? (fungal ? .65f : 1.08f) : .2f) + h * .08f + death * .22f, 0, -arm.Side * .03f);
-            arm.Lower.Rotation = new Vector3(.06f + a * .12f + death * .3f, 0, 0);
+            arm.hip.Rotation = new Vector3(s * .12f + a * (arm.side > 0 ? (fungal ? .65f : 1.08f) : .2f) + h * .08f + death * .22f, 0, -arm.side * .03f);
+            arm.knee.Rotation = new Vector3(.06f + a * .12f + death * .3f, 0, 0);
         }
         for (int i = 0; i < cloakStrips.Count; i++) cloakStrips[i].Rotation = new Vector3(Mathf.Sin(t * 1.2f + i) * .05f, 0, Mathf.Sin(t * .9f + i * .7f) * .045f);
         // Even and odd caps tilt in opposite directions when hit, so the caps spread apart instead
@@ -114,7 +114,7 @@ public partial class CreatureRig : Node3D
     /// pivot at end. Positions come in body space and are turned into offsets relative to the
     /// parent pivot, so each pivot rotates everything below it.
     /// </summary>
-    private Node3D HeavyLimb(Vector3 hip, Vector3 knee, Vector3 end, float width, Mesh mesh, Material material, float side, bool arm)
+    private Node3D HeavyLimb(Vector3 hip, Vector3 knee, Vector3 end, float width, Mesh mesh, Material material, float side, bool arm = false)
     {
         var upper = Pivot(body, arm ? "Shoulder" : "Hip", hip);
         LongPiece(upper, mesh, Vector3.Zero, knee - hip, width, width * .88f, material);
@@ -248,20 +248,20 @@ public partial class CreatureRig : Node3D
         jaw.Rotation = new Vector3(knight || golem ? 0 : -a * .18f, 0, 0);
         foreach (var leg in legs)
         {
-            float s = Mathf.Sin(phase + (leg.Side < 0 ? Mathf.Pi : 0)) * step * alive;
-            leg.Upper.Rotation = new Vector3(s * (golem ? .22f : .36f) + death * .25f, 0, 0);
-            leg.Lower.Rotation = new Vector3(Mathf.Max(0, -s) * .30f + death * .32f, 0, 0);
+            float s = Mathf.Sin(phase + (leg.side < 0 ? Mathf.Pi : 0)) * step * alive;
+            leg.hip.Rotation = new Vector3(s * (golem ? .22f : .36f) + death * .25f, 0, 0);
+            leg.knee.Rotation = new Vector3(Mathf.Max(0, -s) * .30f + death * .32f, 0, 0);
         }
         foreach (var arm in arms)
         {
-            float s = Mathf.Sin(phase + (arm.Side < 0 ? 0 : Mathf.Pi)) * step * alive;
+            float s = Mathf.Sin(phase + (arm.side < 0 ? 0 : Mathf.Pi)) * step * alive;
             // The knight's sword arm keeps a 0.45 base raise and swings by -1.1 per unit of
             // attack, the opposite direction from the other heavies, so with a = 1 it ends near
             // -0.65.
-            arm.Upper.Rotation = new Vector3((knight && arm.Side > 0 ? .45f : 0) + s * .16f + a * (arm.Side > 0 ? (knight ? -1.1f : 1.1f) : .18f) + death * .28f, 0, -arm.Side * (.035f + death * .12f));
+            arm.hip.Rotation = new Vector3((knight && arm.side > 0 ? .45f : 0) + s * .16f + a * (arm.side > 0 ? (knight ? -1.1f : 1.1f) : .18f) + death * .28f, 0, -arm.side * (.035f + death * .12f));
             // The knight's sword arm keeps a bent elbow (0.55) while every other arm rests at
             // 0.06.
-            arm.Lower.Rotation = new Vector3((knight && arm.Side > 0 ? .55f : .06f) + a * .22f + death * .4f, 0, 0);
+            arm.knee.Rotation = new Vector3((knight && arm.side > 0 ? .55f : .06f) + a * .22f + death * .4f, 0, 0);
         }
     }
 

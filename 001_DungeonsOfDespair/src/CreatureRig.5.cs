@@ -78,12 +78,12 @@ public partial class CreatureRig: Node3D{
 			for(int i=0;i<3;i++)CreatureMeshLibrary.Segment(hand,new((i-1)*.06f,-.06f,-.035f),new((i-1)*.065f,-.23f,-.08f),.017f,bone);
 			// This reads the arm that the HeavyLimb call just above registered, so it must stay
 			// directly after that call.
-			CreatureMeshLibrary.Shape(arms[^1].shoulder,Flesh29,new(0,-.26f,0),new(.14f,.27f,.13f),tissue);
-			CreatureMeshLibrary.Shape(arms[^1].elbow,CreatureMeshLibrary.Box,new(0,-.2f,0),new(.23f,.075f,.22f),bindings);
+			CreatureMeshLibrary.Shape(arms[^1].hip,Flesh29,new(0,-.26f,0),new(.14f,.27f,.13f),tissue);
+			CreatureMeshLibrary.Shape(arms[^1].knee,CreatureMeshLibrary.Box,new(0,-.2f,0),new(.23f,.075f,.22f),bindings);
 			var foot=HeavyLimb(new(side*.21f,1.13f,.04f),new(side*.25f,.61f,.015f),new(side*.27f,.14f,-.07f),.135f,Flesh29,bone,side,false);
 			// This likewise depends on the leg that was just registered by the HeavyLimb call
 			// above it.
-			CreatureMeshLibrary.Shape(legs[^1].thigh,Flesh29,new(0,-.2f,0),new(.16f,.25f,.15f),tissue);
+			CreatureMeshLibrary.Shape(legs[^1].hip,Flesh29,new(0,-.2f,0),new(.16f,.25f,.15f),tissue);
 			CreatureMeshLibrary.Shape(foot,Flesh29,new(0,0,-.065f),new(.18f,.13f,.28f),bone);
 		}
 		// The i%2 term makes only the middle strip taller (.42 against .32), and the outer strips
@@ -166,10 +166,10 @@ public partial class CreatureRig: Node3D{
 			// index times pi offset does the same for the drake's front and rear pairs.
 			// Multiplying by alive fades the gait out as the death weight rises.
 			float phase=Mathf.Sin(walk+front+(leg.side<0?Mathf.Pi:0))*walking*alive;
-			leg.thigh.Rotation=new(phase*(drake?.2f:behemoth?.22f:leg.side<0?.16f:.25f)+death*.18f,0,0);
+			leg.hip.Rotation=new(phase*(drake?.2f:behemoth?.22f:leg.side<0?.16f:.25f)+death*.18f,0,0);
 			// Only the negative half of the thigh swing bends the knee, so the shin never bends
 			// backwards.
-			leg.shin.Rotation=new(Mathf.Max(0,-phase)*.22f+death*.25f,0,0);
+			leg.knee.Rotation=new(Mathf.Max(0,-phase)*.22f+death*.25f,0,0);
 		}
 		foreach(var arm in arms){
 			// Right arms lift .62 per unit of attack and left arms only .18, so one side leads the
@@ -177,8 +177,8 @@ public partial class CreatureRig: Node3D{
 			float guard=arm.side>0?.62f:.18f;
 			if(behemoth)guard=.57f;
 			float swing=Mathf.Sin(walk+(arm.side<0?0:Mathf.Pi))*walking*alive;
-			arm.shoulder.Rotation=new(swing*.12f+attack*guard+hit*.1f+death*.25f,0,-arm.side*.025f+death*arm.side*.06f);
-			arm.elbow.Rotation=new(.05f+attack*.1f+death*.32f,0,0);
+			arm.hip.Rotation=new(swing*.12f+attack*guard+hit*.1f+death*.25f,0,-arm.side*.025f+death*arm.side*.06f);
+			arm.knee.Rotation=new(.05f+attack*.1f+death*.32f,0,0);
 		}
 		if(drake){
 			tail.Rotation=new(0,(Mathf.Sin(time*1.3f)*.045f+Mathf.Sin(walk)*walking*.05f)*alive,0);

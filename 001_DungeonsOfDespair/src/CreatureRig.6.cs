@@ -29,8 +29,8 @@ public partial class CreatureRig:Node3D{
             leg.knee.Rotation=new(Mathf.Max(0,-stride)*.25f+death*.6f,0,0);
         }
         foreach(var arm in arms){
-            arm.shoulder.Rotation=new(attack*(wraith?.9f:arm.side>0?-.85f:.2f)+death*.4f,0,death*arm.side*.22f);
-            arm.elbow.Rotation=new(.08f+death*.5f,0,0);
+            arm.hip.Rotation=new(attack*(wraith?.9f:arm.side>0?-.85f:.2f)+death*.4f,0,death*arm.side*.22f);
+            arm.knee.Rotation=new(.08f+death*.5f,0,0);
         }
         for(int i=0;i<finalOrdinaryParts.Count;i++){
             var part=finalOrdinaryParts[i];

@@ -47,26 +47,26 @@ public partial class CreatureRig : Node3D {
 		foreach (var leg in legs) {
 			// Leg.Phase times π alternates front and rear pairs, and the extra π for negative
 			// sides puts left and right legs in antiphase, giving a diagonal gait.
-			float phase = ((float)leg.Phase) * Mathf.Pi + (leg.Side < 0 ? Mathf.Pi : 0f);
+			float phase = ((float)leg.index) * Mathf.Pi + (leg.side < 0 ? Mathf.Pi : 0f);
 			float swing = Mathf.Sin(walk + phase) * step;
 			if (Species == "cave_spider") {
 				// Only the front spider pair (Phase 0) rears up on attack. Death splays every leg
 				// outward by Side, so mirrored legs open symmetrically.
-				leg.Pivot.Rotation = new Vector3(swing * 0.09f + (leg.Phase == 0 ? attack * 0.33f : 0f), swing * 0.12f, leg.Side * (Mathf.Sin(idle * 1.1f + phase) * 0.012f + death * 0.55f));
+				leg.hip.Rotation = new Vector3(swing * 0.09f + (leg.index == 0 ? attack * 0.33f : 0f), swing * 0.12f, leg.side * (Mathf.Sin(idle * 1.1f + phase) * 0.012f + death * 0.55f));
 				// Max(0, swing) bends the lower leg only on the forward half of the swing.
-				leg.Lower.Rotation = new Vector3(0f, swing * 0.04f, -leg.Side * (Mathf.Max(0f, swing) * 0.11f + death * 0.85f));
+				leg.knee.Rotation = new Vector3(0f, swing * 0.04f, -leg.side * (Mathf.Max(0f, swing) * 0.11f + death * 0.85f));
 			} else {
-				leg.Pivot.Rotation = new Vector3(swing * (Species == "giant_rat" ? 0.30f : 0.45f) + (Species == "goblin" ? 0f : death * 0.18f), 0f, 0f);
+				leg.hip.Rotation = new Vector3(swing * (Species == "giant_rat" ? 0.30f : 0.45f) + (Species == "goblin" ? 0f : death * 0.18f), 0f, 0f);
 				// The knee flexes only on the backward half of the swing. Goblins take no death
 				// offset here because their whole body already pitches back.
-				leg.Lower.Rotation = new Vector3(Mathf.Max(0f, -swing) * 0.32f + (Species == "goblin" ? 0f : death * 0.25f), 0f, 0f);
+				leg.knee.Rotation = new Vector3(Mathf.Max(0f, -swing) * 0.32f + (Species == "goblin" ? 0f : death * 0.25f), 0f, 0f);
 			}
 		}
 		foreach (var arm in arms) {
 			// The Side > 0 arm is the club arm. It winds back from 0.45 rad by 1.2 times attack,
 			// while the other arm barely moves.
-			arm.Pivot.Rotation = new Vector3(arm.Side > 0 ? 0.45f - attack * 1.2f : 0.1f + attack * 0.2f, 0f, -arm.Side * (0.09f + Mathf.Sin(idle * 1.3f) * 0.025f) + death * 0.4f);
-			arm.Lower.Rotation = new Vector3(arm.Side > 0 ? 0.55f + attack * 0.3f : 0.15f, 0f, 0f);
+			arm.hip.Rotation = new Vector3(arm.side > 0 ? 0.45f - attack * 1.2f : 0.1f + attack * 0.2f, 0f, -arm.side * (0.09f + Mathf.Sin(idle * 1.3f) * 0.025f) + death * 0.4f);
+			arm.knee.Rotation = new Vector3(arm.side > 0 ? 0.55f + attack * 0.3f : 0.15f, 0f, 0f);
 		}
 		if (Species == "giant_rat") {
 			// Raising the positive sine to the 10th power keeps ears still most of the time and
@@ -105,7 +105,7 @@ public partial class CreatureRig : Node3D {
 				// legs[^1] refers to the leg that Limb just added, so the paw attaches to the
 				// correct lower segment. The paw offset is relative to the knee because the lower
 				// pivot sits at the knee.
-				var foot=legs[^1].Lower; CreatureMeshLibrary.Shape(foot, CreatureMeshLibrary.Round, paw-knee, new Vector3(.075f,.05f,.13f), skin);
+				var foot=legs[^1].knee; CreatureMeshLibrary.Shape(foot, CreatureMeshLibrary.Round, paw-knee, new Vector3(.075f,.05f,.13f), skin);
 				for (int t=0;t<3;t++) CreatureMeshLibrary.Segment(foot, paw-knee+new Vector3((t-1)*.035f,0,-.06f), paw-knee+new Vector3((t-1)*.045f,-.01f,-.16f), .012f, skin);
 			}
 		}
@@ -143,11 +143,11 @@ public partial class CreatureRig : Node3D {
 			CreatureMeshLibrary.Shape(ear, CreatureMeshLibrary.Loft("goblin-ear",[new(0,.05f,.12f,0),new(.15f,.045f,.075f,.045f),new(.36f,.002f,.003f,.11f)],6),Vector3.Zero,Vector3.One,skin);
 			CreatureMeshLibrary.Segment(jaw,new Vector3(side*.08f,.018f,-.17f),new Vector3(side*.08f,-.04f,-.19f),.014f,ivory);
 			var hip=new Vector3(side*.15f,.72f,.03f); var knee=new Vector3(side*.20f,.38f,-.07f); var ankle=new Vector3(side*.22f,.07f,-.10f); Limb(body!,hip,knee,ankle,.095f,skin,side,0);
-			var foot=legs[^1].Lower; CreatureMeshLibrary.Shape(foot,CreatureMeshLibrary.Round,ankle-knee+new Vector3(0,0,-.06f),new Vector3(.125f,.075f,.21f),leather);
+			var foot=legs[^1].knee; CreatureMeshLibrary.Shape(foot,CreatureMeshLibrary.Round,ankle-knee+new Vector3(0,0,-.06f),new Vector3(.125f,.075f,.21f),leather);
 			var shoulder=new Vector3(side*.29f,1.22f,0f); var elbow=new Vector3(side*.41f,.94f,-.045f); var wrist=new Vector3(side*.45f,.75f,-.14f); Limb(body!,shoulder,elbow,wrist,.077f,skin,side,0,true);
 			// The hand pivot sits at wrist-elbow because it is parented to the lower arm, whose
 			// origin is the elbow.
-			var hand=arms[^1].Lower; var handPivot=Pivot(hand,"Hand",wrist-elbow); CreatureMeshLibrary.Shape(handPivot,CreatureMeshLibrary.Box,Vector3.Zero,new Vector3(.12f,.15f,.075f),skin);
+			var hand=arms[^1].knee; var handPivot=Pivot(hand,"Hand",wrist-elbow); CreatureMeshLibrary.Shape(handPivot,CreatureMeshLibrary.Box,Vector3.Zero,new Vector3(.12f,.15f,.075f),skin);
 			for (int t=0;t<3;t++) CreatureMeshLibrary.Segment(handPivot,new Vector3((t-1)*.036f,-.055f,0),new Vector3((t-1)*.032f,-.13f,-.035f),.018f,skin);
 			CreatureMeshLibrary.Segment(handPivot,new Vector3(-side*.06f,.015f,0),new Vector3(-side*.10f,-.045f,-.04f),.023f,skin);
 			if (side>0) {
@@ -177,7 +177,7 @@ public partial class CreatureRig : Node3D {
 				var hip=new Vector3(side*.17f,.44f,-.42f+i*.20f); var knee=new Vector3(side*(.64f+(i%2)*.055f),.66f-i*.025f,(i-1.5f)*.30f); var foot=new Vector3(side*1.03f,.04f,(i-1.5f)*.48f);
 				// Limb receives the index i as the leg phase. Only i == 0 counts as a front leg
 				// for the attack rear-up, and the parity of i sets the gait.
-				Limb(body!,hip,knee,foot,.043f,chitin,side,i); for (int s=0;s<2;s++) CreatureMeshLibrary.Segment(legs[^1].Lower,(foot-knee)*(.2f+s*.22f),(foot-knee)*(.2f+s*.22f)+new Vector3(side*.035f,.045f,0),.0027f,hair);
+				Limb(body!,hip,knee,foot,.043f,chitin,side,i); for (int s=0;s<2;s++) CreatureMeshLibrary.Segment(legs[^1].knee,(foot-knee)*(.2f+s*.22f),(foot-knee)*(.2f+s*.22f)+new Vector3(side*.035f,.045f,0),.0027f,hair);
 			}
 		}
 		tail=Pivot(body!,"UnusedTail",Vector3.Zero);

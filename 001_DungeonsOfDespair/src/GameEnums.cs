@@ -23,7 +23,8 @@ public enum HeatherAppearance
 {
     Innocent,
     Hostile,
-    Redeemed
+    Redeemed,
+    AnalysisProbe
 }
 
 /// <summary>
@@ -47,5 +48,14 @@ public enum StoryGesture
     Rings,
     Relief,
     Reunion,
-    Unlock
+    Unlock,
+    Bow,
+    Knighting,
+    Escort,
+    Guidance,
+    Warning,
+    Celebration,
+    Officiate,
+    Teach,
+    Guide
 }

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using DungeonsOfDespair.GameLogic.Online;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace DungeonsOfDespair;
 

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using DungeonsOfDespair.GameLogic;
 using DungeonsOfDespair.GameLogic.Online;
 using Godot;
+using Vector2 = Godot.Vector2;
 
 namespace DungeonsOfDespair;
 
@@ -296,7 +297,7 @@ public partial class InteractionPanel : CanvasLayer
     private void ShowSorcerer()
     {
         var world = GameSession.World!;
-        StoryNpcRig.Dialogue(GetTree(), "great-sorcerer", world.SorcererCompleted ? StoryGesture.Ring : StoryGesture.Bow);
+        StoryNpcRig.Dialogue(GetTree(), "great-sorcerer", world.SorcererCompleted ? StoryGesture.Rings : StoryGesture.Bow);
         body.AddChild(Text(world.SorcererDialogue(), 18));
         if (world.SorcererCompleted)
         {
@@ -426,7 +427,7 @@ if (world.CanOpenTrialGate) body.AddChild(Text("Close this panel and press E to 
             if (Economy!.Rules.PurchasePrices.TryGetValue(stack.Definition.Id, out var price))
             {
                 body.AddChild(Text($"{stack.Definition.Name} · owned {stack.Quantity} · receive {price / 2} lead for ONE copy"));
-                AddButton(body, "SellBook_" + stack.Definition.Id, "Review sale of one copy…", () => Quote(new EconomyRequest(EconomyAction.SellItem, stack.Definition.Id, Denomination.Copper, Denomination.Lead, default, 1)));
+                AddButton(body, "SellBook_" + stack.Definition.Id, "Review sale of one copy…", () => Quote(new EconomyRequest(EconomyAction.SellBook, stack.Definition.Id, Denomination.Copper, Denomination.Lead, default, 1)));
             }
         AddButton(body, "LibraryBack", "Back to library", Refresh);
     }
@@ -792,7 +793,7 @@ private void ShowMerchantTabs()
                 }
                 // A bound slot with no summary ends here without saving; the completion result is
                 // shown and the player closes the panel with nothing written.
-                if (SaveCoordinator.IsBoundSlot(world, SaveCoordinator.Slot.Value) && SaveCoordinator.GetSummary(SaveCoordinator.Slot.Value) is null)
+                if (SaveCoordinator.IsBoundSlot(world, SaveCoordinator.Slot.Value) && SaveCoordinator.Store!.Inspect(SaveCoordinator.Slot.Value).Save is null)
                 {
                     Clear();
                     body.AddChild(Text(result.Message));
@@ -801,11 +802,11 @@ private void ShowMerchantTabs()
                 }
                 Clear();
                 body.AddChild(Text(result.Message + "\nSaving start… the King and Heather remain on their thrones."));
-                // The save waits 1.2 seconds and then runs on the captured Godot synchronization
-                // context, so the dispatch and Close happen back on the main thread rather than on
-                // a thread-pool thread.
-                Task.Delay(1_200).ContinueWith(_ => SaveCoordinator.Dispatch(() =>
-                    SaveCoordinator.WriteCurrent(result => { SaveCoordinator.OfferUpload(result, "Save Completion Certificate"); Close(); })),
+                // The reload waits 1.2 seconds and then runs on the captured Godot synchronization
+                // context, so Close and the scene change happen back on the main thread. In the
+                // Ivory Bazaar the arrival save writes the completion, then the Hall name is offered.
+                Task.Delay(1_200).ContinueWith(_ => { world.OfferEndingHallName = true; SaveCoordinator.PendingArrivalSave = true;
+                    Close(); GetTree().ChangeSceneToFile("res://Scenes/Dungeon.tscn"); },
                     TaskScheduler.FromCurrentSynchronizationContext());
             });
         }

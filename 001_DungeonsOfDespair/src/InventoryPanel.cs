@@ -1,4 +1,5 @@
 using Godot;
+using Vector2 = Godot.Vector2;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -183,7 +184,7 @@ public partial class InventoryPanel : CanvasLayer
 		// Only focus inside the carried column is remembered; focus on tabs, ground loot or
 		// dialogs keeps the previous bookmark name, while the scroll offset is always refreshed.
 		var name = focus is not null && carried.IsAncestorOf(focus) ? ((Node)focus).Name.ToString()
-			: browsing.Bookmark.Control;
+			: browsing.Bookmark.Focus;
 		browsing.Remember(name, CarriedScroll.ScrollVertical);
 	}
 
@@ -252,9 +253,8 @@ public partial class InventoryPanel : CanvasLayer
 		Clear(carried); Clear(ground);
 		// Conditions are kept outside inventory sections. Always make that clear.
 		carried.AddChild(Text("Conditions · " + player.AfflictionSummary));
-		// Ring slots are shown on Equipment and Accessories.
-		if (browsing.Section == InventorySection.Equipment
-			|| browsing.Section == InventorySection.Accessories) AddRingSlots();
+		// Ring slots are shown on Rings.
+		if (browsing.Section == InventorySection.Rings) AddRingSlots();
 		var pos = player.State.Position;
 		bool written = false;
 		var filtered = InventoryCategories.Filter(inventory.Stacks, browsing.Section);
@@ -269,8 +269,8 @@ public partial class InventoryPanel : CanvasLayer
 			{
 				// Primary/backup/body actions belong beside weapons and armour; nothing is
 				// injected into an unrelated consumables/miscellaneous/food section.
-				if (player.EquipmentEnabled && browsing.Section is InventorySection.Equipment
-					or InventorySection.Weapons or InventorySection.Armour) AddEquipmentSlots();
+				if (player.EquipmentEnabled && browsing.Section is InventorySection.Weapons
+					or InventorySection.Armor) AddEquipmentSlots();
 				written = true;
 			}
 			var label = Text(Describe(stack)
@@ -318,7 +318,7 @@ public partial class InventoryPanel : CanvasLayer
 			else
 			{
 				var stackActions = new HBoxContainer();
-				if (stack.Definition.Category == ItemCategory.LegacyKeepsake)
+				if (stack.Definition.Category == ItemCategory.TrialPotion)
 				{
 					carried.AddChild(Text("Legacy trial keepsake · retained safely; no longer usable."));
 					carried.AddChild(new HSeparator());
@@ -345,7 +345,7 @@ public partial class InventoryPanel : CanvasLayer
 				stackActions.AddChild(one);
 				stackActions.AddChild(all);
 				carried.AddChild(stackActions);
-				if (stack.Definition.Category == ItemCategory.Coin)
+				if (stack.Definition.Category == ItemCategory.Currency)
 				{
 					var amountRow = new HBoxContainer();
 					var quantity = new LineEdit
@@ -375,7 +375,7 @@ public partial class InventoryPanel : CanvasLayer
 		}
 		// If every stack was equipment, or the list was empty, the summary was never inserted
 		// inside the loop, so it is added at the end.
-		if (!written && player.EquipmentEnabled && browsing.Section is InventorySection.Equipment or InventorySection.Weapons or InventorySection.Armour) AddEquipmentSlots();
+		if (!written && player.EquipmentEnabled && browsing.Section is InventorySection.Weapons or InventorySection.Armor) AddEquipmentSlots();
 
 		var visibleLoot = encounter.LootAtPlayer;
 		ground.AddChild(Text($"Grid {pos.X}, {pos.Y}  ·  Dungeon Level {encounter.Floor}"));
@@ -394,7 +394,7 @@ public partial class InventoryPanel : CanvasLayer
 			one.Pressed += () => Collect(stack.Definition.Id, BigInteger.One);
 			actions.AddChild(one);
 			// For other items without automatic loot, only "Collect 1" is offered.
-			if (stack.Definition.Category == ItemCategory.Coin || encounter.AutomaticLoot)
+			if (stack.Definition.Category == ItemCategory.Currency || encounter.AutomaticLoot)
 			{
 				var fit = MenuUi.Button("TakeFit_" + stack.Definition.Id, encounter.AutomaticLoot ? "Collect all" : "Collect what fits");
 				fit.FocusMode = Control.FocusModeEnum.All;

@@ -10,6 +10,7 @@ using DungeonsOfDespair.GameLogic.Licensing;
 using DungeonsOfDespair.GameLogic.Online;
 using DungeonsOfDespair.GameLogic.Persistence;
 using Godot;
+using HttpClient = System.Net.Http.HttpClient;
 namespace DungeonsOfDespair;
 
 /// <summary>Modal save/load interface. F5 opens; gameplay clock and input pause while open.</summary>
@@ -1178,7 +1179,7 @@ public partial class SaveMenu : CanvasLayer
             }
             submit.Disabled = true;
             consent.Disabled = true;
-            HallSubmit receipt = await HallNetwork.Submit(payload);
+            HallSubmit receipt = await HallNetwork.Submit(payload, consent.ButtonPressed);
             // The network call may outlast this screen; results are written only if the result
             // label is still in the tree.
             if (!GodotObject.IsInstanceValid(result) || !result.IsInsideTree())

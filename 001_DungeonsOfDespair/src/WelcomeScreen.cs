@@ -52,7 +52,7 @@ public partial class WelcomeScreen : Control
         // Cleared before saving so the stored character does not replay the introduction.
         world.Player.IntroductionPending = false;
         var result = await SaveCoordinator.Save(
-            slot, intentional: !recovering, updatePreference: false);
+            slot, overwrite: !recovering);
         // Success is recognized only by this message prefix; any other text is shown as the error.
         if (!result.StartsWith("Saved slot ", System.StringComparison.Ordinal))
         {

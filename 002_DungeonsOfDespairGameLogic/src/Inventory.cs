@@ -15,9 +15,9 @@ public static class InventoryCategories
                 case EquipmentKind.Ring: return InventorySection.Rings;
             }
         }
-        // An explicit section wins. Otherwise a catalogued consumable goes to Consumables, and
-        // everything else goes to Miscellaneous.
-        return item.Definition.Section ?? (ConsumableCatalog.Definitions.ContainsKey(item.Definition.Id) ? InventorySection.Consumables : InventorySection.Miscellaneous);
+        // An explicit section wins. Otherwise a catalogued consumable goes to Books / Scrolls, and
+        // everything else goes to Other.
+        return item.Definition.Section ?? (ConsumableCatalog.Definitions.ContainsKey(item.Definition.Id) ? InventorySection.BooksScrolls : InventorySection.Other);
     }
 
     public static string Label(InventorySection section) => section == InventorySection.BooksScrolls ? "Books / Scrolls" : section.ToString();

@@ -7,15 +7,15 @@ public sealed record MapMarkers(IReadOnlyList<GridPosition> Creatures, IReadOnly
     /// Each list defaults to an empty array, so a marker set built from only creatures and hazards
     /// has no null lists.
     /// </summary>
-    public IReadOnlyList<GridPosition> Questions { get; init; } = Array.Empty<GridPosition>();
-    public IReadOnlyList<GridPosition> RememberedCreatures { get; init; } = Array.Empty<GridPosition>();
-    public IReadOnlyList<GridPosition> Contractors { get; init; } = Array.Empty<GridPosition>();
-    public IReadOnlyList<GridPosition> Elevators { get; init; } = Array.Empty<GridPosition>();
-    public IReadOnlyList<GridPosition> GroundLoot { get; init; } = Array.Empty<GridPosition>();
-    public IReadOnlyList<GridPosition> Stations { get; init; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> Questions { get; set; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> RememberedCreatures { get; set; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> Contractors { get; set; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> Elevators { get; set; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> GroundLoot { get; set; } = Array.Empty<GridPosition>();
+    public IReadOnlyList<GridPosition> Stations { get; set; } = Array.Empty<GridPosition>();
     /// <summary>
     /// Ladders carry a LadderLocation rather than a bare position, unlike every other marker list
     /// here.
     /// </summary>
-    public IReadOnlyList<LadderLocation> Ladders { get; init; } = Array.Empty<LadderLocation>();
+    public IReadOnlyList<LadderLocation> Ladders { get; set; } = Array.Empty<LadderLocation>();
 }

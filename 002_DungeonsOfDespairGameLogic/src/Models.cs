@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 namespace DungeonsOfDespair.GameLogic;
 
 public enum CardinalDirection { North, East, South, West }
-public enum DiscoveredTile { Unknown, Floor, Wall }
+public enum DiscoveredTile { Unknown, Floor, Wall, Unseen = Unknown }
 public enum AfflictionKind { Poison, Venom, Disease, Infection }
 public enum IvoryBet { UnderSeven, OverSeven, ExactlySeven }
 public enum EquipmentSlot { Primary, Backup, Body }
@@ -11,7 +11,10 @@ public enum EquipmentKind { Weapon, BodyArmor, Ring }
 
 public enum AttributeGrowth { Fixed, Rotating }
 
-public enum CreatureAwareness { Idle, Pursuing, Searching, Disengaged }
+/// <summary>
+/// Alerted and Aware name a searching creature, Engaged a pursuing one; the AI only ever sets the first four.
+/// </summary>
+public enum CreatureAwareness { Idle, Pursuing, Searching, Disengaged, Alerted = Searching, Engaged = Pursuing, Aware = Searching }
 
 public enum CombatEventKind { Attack, Hit, Miss, WeaponBroken, CreatureDied }
 
@@ -27,13 +30,17 @@ public enum ConsumableEffect
 {
     CompleteHealing, LearnSpell, CastSpell, Ascend, Descend, Renewal,
     CreatureSight, MapRevelation, CurePoison, CureDisease, UniversalCure, RestoreHealth, RestoreMana,
+    // KnownSpell (the inventory's word for books) and Healing (the Apothecary's complete-healing
+    // scrolls) alias existing values; no catalog item uses None or the five before the aliases.
+    None, Teleport, Scry, RemoveCurse, Reveal, CursedReveal, KnownSpell = LearnSpell, Healing = CompleteHealing,
 }
 
 public enum InventorySection { All, BooksScrolls, Weapons, Armor, Potions, Rings, Other }
 public enum ItemCategory { Currency, Valuable, Equipment, Consumable, TrialPotion }
 public enum Denomination { Lead, Copper, Silver, Gold, Platinum }
 /// <summary>
-/// Values prefixed with Station are separate actions from the plain heal, magic and cure actions.
+/// Values prefixed with Station are separate actions from the plain heal and magic actions. The last
+/// line holds the front end's names for existing values.
 /// </summary>
 public enum EconomyAction
 {
@@ -42,6 +49,8 @@ public enum EconomyAction
     StationMagicPartial, StationMagicFull, StationConsolidate,
     StationCureOne, StationCureAll,
     RestoreElectrical, RestoreStructural, RestoreRehabilitation, RestoreAbyss, SellGem,
+    Heal = HealPartial, StationHeal = StationHealPartial, StationMagic = StationMagicPartial, Cure = StationCureOne,
+    CureAll = StationCureAll, Consolidate = StationConsolidate, SellItem = Sell, SellBooks = SellBook,
 }
 
 /// <summary>

@@ -2,7 +2,7 @@ namespace DungeonsOfDespair.GameLogic;
 
 public sealed record PrismaticSave(PlayerState Entrance,bool Completed=false)
 {
- public string[]?Purchased{get;init;}
+ public string[]?Purchased{get;set;}
  public bool CitadelAdded{get;init;}
 }
 

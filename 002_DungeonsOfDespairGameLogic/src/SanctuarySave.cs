@@ -5,9 +5,9 @@ public sealed record SanctuarySave(int Version, PlayerState[] Entrances, int Ret
     GridPosition Knight, GridPosition ChallengeGate, GridPosition ExitGate, bool ChallengeLocked, bool ExitLocked)
 {
     /// <summary>
-    /// Init-only additions that are not positional, so older constructor calls keep compiling.
+    /// Additions that are not positional, so older constructor calls keep compiling.
     /// </summary>
-    public PrismaticSave? Prismatic { get; init; }
+    public PrismaticSave? Prismatic { get; set; }
     public bool TrialCompleted { get; init; }
     public bool BladePurchased { get; init; }
 }

@@ -74,7 +74,7 @@ public sealed partial class WorldSession
         // every attempt.
         var definition = TrialDefinition(TrialStage); var random = new SeededRandom(3300u + (uint)TrialStage);
         var encounter = new CombatEncounter(new DungeonMap(WizardTrial.CorridorRows()), Player, new[] { new Creature(definition,
-            new GridPosition(Player.State.Position.X + 3, 28), random) }, random, floor: 33, resetEncounters: true);
+            new GridPosition(Player.State.Position.X + 3, 28), random) }, random, dungeonFloor: 33, automaticLoot: true);
         // Exploration is carried over from the current floor 33, and floor 33 is then replaced by
         // the trial corridor.
         encounter.ExploredFloor.Restore(Current.ExploredFloor.Snapshot()); encounter.ExploredFloor.Update(Player.State); floors[33] = encounter;
@@ -241,7 +241,7 @@ public sealed partial class WorldSession
         var level2 = LevelTwoEncounter.Create(player, combatRandom, loot, true, equipmentLoot);
         player.State = SurfaceSettlement.Spawn;
         var surface = new CombatEncounter(SurfaceSettlement.CreateMap(), player, Array.Empty<Creature>(),
-            new SeededRandom(1u), floor: 1, resetEncounters: true);
+            new SeededRandom(1u), dungeonFloor: 1, automaticLoot: true);
         // The Level 2 start frame is the player's initial orientation, not its starting perception.
         level2.ExploredFloor.ClearDiscovery();
         floors = new Dictionary<int, CombatEncounter> { [1] = surface, [2] = level2 };

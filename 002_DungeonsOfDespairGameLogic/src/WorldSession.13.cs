@@ -8,6 +8,8 @@ public sealed partial class WorldSession
 {
     private sealed partial class ag
     {
+        public WorldSession copy;
+        public Dictionary<int, HashSet<GridPosition>> reserved;
         /// <summary>
         /// Collects every tile already taken on floor f: interaction tiles on the floor, the
         /// arrival tiles of interactions that lead to it, and each creature's current and spawn
@@ -297,7 +299,7 @@ public sealed partial class WorldSession
         /// Tiles within distance 3 of the up ladder, or of the down ladder when there is one, are
         /// excluded.
         /// </summary>
-        internal bool bsb(GridPosition t) => WorldSession.ra(t, dungeon.Up) > 3 && (descriptor.Down is not GridPosition g || WorldSession.ra(t, g) > 3);
+        internal bool bsb(GridPosition t) => WorldSession.Steps(t, dungeon.Up) > 3 && (descriptor.Down is not GridPosition g || WorldSession.Steps(t, g) > 3);
         internal int bsc(GridPosition t) => distances[t];
     }
 

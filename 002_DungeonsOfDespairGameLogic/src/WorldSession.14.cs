@@ -206,7 +206,7 @@ public sealed partial class WorldSession
         public WorldSession.LadderPlacementContext placement;
         internal GridPosition? FindSite(int floor)
         {
-            var map = placement.session.floors[floor].Map;
+            var map = placement.session.floors[floor].Map; var entry = placement.session.Depth.Floors.Single(f => f.Floor == floor);
             var reachable = placement.ReachableCells(floor);
             // Mixing the floor seed with the pair count gives each further ladder pair its own
             // repeatable sequence; for the first pair the seed is XORed with 26537, for the second
@@ -214,7 +214,7 @@ public sealed partial class WorldSession
             var random = new SeededRandom(placement.session.Depth.Floors.Single(f => f.Floor == floor).Seed ^ (uint)((placement.pairs.Count + 1) * 26_537));
             // Candidates exclude reserved cells and anything within 3 cells of a sinkhole on this
             // floor, then are ordered by nearness to the entrance and then to the exit.
-            var candidates = reachable.Where(p => !reserved[floor].Contains(p) && !placement.session.Atmosphere.Sinkholes.Any(h => h.Floor == floor && DungeonAtmosphere.Distance(h.Position, p) <= 3)).OrderBy(p => DungeonAtmosphere.Distance(p, map.Entrance)).ThenBy(p => DungeonAtmosphere.Distance(p, map.Exit)).ToList();
+            var candidates = reachable.Where(p => !reserved[floor].Contains(p) && !placement.session.Atmosphere.Sinkholes.Any(h => h.Floor == floor && DungeonAtmosphere.Distance(h.Position, p) <= 3)).OrderBy(p => DungeonAtmosphere.Distance(p, entry.Up)).ThenBy(p => DungeonAtmosphere.Distance(p, entry.Down ?? entry.Up)).ToList();
             var distances = placement.session.interactions.Where(i => i.Floor == floor).Select(i =>
             {
                 var field = new GridPathField(map);

@@ -78,18 +78,18 @@ public sealed partial class WorldSession {
         rules??=new(2,6,100,2);rules.Validate();List<HealingStation> result=[];List<LadderPair> pairs=[];
         dungeonFeatures=new(1,rules,Array.Empty<HealingStation>(),Array.Empty<LadderPair>(),Array.Empty<string>(),Array.Empty<string>());
         if(freshWorld){
-            var reserved=floors.ToDictionary(f=>f.Key,_=>new HashSet<GridPosition>());reserved[CurrentFloor].Add(Player.State.Position);
+            var reserved=floors.ToDictionary(f=>f.Key,_=>new HashSet<GridPosition>());reserved[CurrentFloor].Add(Player.State.Position);var placement=new LadderPlacementContext{session=this,pairs=pairs};var site=new LadderSiteContext{reserved=reserved,placement=placement};
             // The inner loop starts at 1, so each floor gets ConnectionsPerPair-1 ladder pairs. A
             // pair is skipped when either end has no free position.
             for(var lower=rules.MinimumLadderFloor;lower<10;lower++)for(var i=1;i<rules.ConnectionsPerPair;i++){
-                var up=RandomLadderPosition(lower);var down=RandomLadderPosition(lower+1);if(up is null||down is null)continue;
-                pairs.Add(new($"connection-{lower}-{i}",lower,Access(lower,up.Value),Access(lower+1,down.Value)));
+                var up=site.FindSite(lower);var down=site.FindSite(lower+1);if(up is null||down is null)continue;
+                pairs.Add(new($"connection-{lower}-{i}",lower,placement.ArrivalState(lower,up.Value),placement.ArrivalState(lower+1,down.Value)));
                 reserved[lower].Add(up.Value);reserved[lower+1].Add(down.Value);
                 // Interactions are rebuilt after each pair, so positions chosen next see the
                 // ladders already placed.
                 dungeonFeatures=dungeonFeatures with{Ladders=pairs.ToArray()};interactions=FeatureInteractions(Depth,dungeonFeatures,sanctuary);
             }
-            result.AddRange(PlanStations(stationRules??new(1600,3),true).Stations);
+            result.AddRange(PlanStations(stationRules??new(1600,3),true).Plan);
         }
         dungeonFeatures=dungeonFeatures with{Version=freshWorld?3:1,Stations=result.ToArray(),Ladders=pairs.ToArray()};
         interactions=FeatureInteractions(Depth,dungeonFeatures,sanctuary);
@@ -146,5 +146,5 @@ public sealed partial class WorldSession {
     /// A station counts as discovered once its access tile is no longer Unknown on its floor's
     /// explored map.
     /// </summary>
-    void ObserveElevators(){if(elevators is null)return;elevators=elevators with{Visited=elevators.Visited.Append(CurrentFloor).Distinct().Order().ToArray(),Discovered=elevators.Discovered.Concat(elevators.Stations.Where(s=>floors[s.Floor].ExploredFloor.TileAt(s.Access.Position)!=VisibilityState.Unknown).Select(s=>s.Floor)).Distinct().Order().ToArray()};}
+    void ObserveElevators(){if(elevators is null)return;elevators=elevators with{Visited=elevators.Visited.Append(CurrentFloor).Distinct().Order().ToArray(),Discovered=elevators.Discovered.Concat(elevators.Stations.Where(s=>floors[s.Floor].ExploredFloor.TileAt(s.Access.Position)!=DiscoveredTile.Unknown).Select(s=>s.Floor)).Distinct().Order().ToArray()};}
 }

@@ -153,15 +153,15 @@ var copy=SaveSnapshots.Restore(SaveSnapshots.Capture(this,catalog,true),catalog)
 // placed there.
 if(copy.floors[34].GroundLoot.ContainsKey(ForgottenKingdom.BazaarDescent)||(CurrentFloor==34&&Player.State.Position==ForgottenKingdom.BazaarDescent))throw new InvalidOperationException("Clear the future-depths ladder square (17,1) before reviewing the expansion. Nothing changed.");
 copy.AddDepthFloors(copy.Depth.WorldSeed,catalog,null,45,null,35);copy.BindSanctuary();
-var reserved=copy.floors.ToDictionary(f=>f.Key,f=>Add(f.Value.GroundLoot.Keys,f.Value.Map.Gold.Keys));
+var open=new ag{copy=copy};open.reserved=copy.floors.ToDictionary(f=>f.Key,f=>open.bob(f).Concat(f.Value.GroundLoot.Keys).ToHashSet());
 var ladders=copy.dungeonFeatures.Ladders.ToList();
 // Each new floor 35–44 gets two open-tile connections to the floor below.
-for(int floor=35;floor<45;floor++)for(int n=1;n<=2;n++)ladders.Add(new($"connection-{floor}-{n}",floor,Open(floor),Open(floor+1)));
+for(int floor=35;floor<45;floor++)for(int n=1;n<=2;n++)ladders.Add(new($"connection-{floor}-{n}",floor,open.boc(floor),open.boc(floor+1)));
 copy.dungeonFeatures=copy.dungeonFeatures with{Ladders=ladders.ToArray()};copy.BindSanctuary();
 var hazards=EscapeConnectivity.Generate(copy.Depth.WorldSeed,copy.floors.ToDictionary(f=>f.Key,f=>f.Value.Map),copy.interactions,35,2);
 // Only sinkholes on the new floors are added; hazards already on floors 1–34 stay unchanged.
 copy.Atmosphere=copy.Atmosphere with{Sinkholes=[..copy.Atmosphere.Sinkholes,..hazards.Sinkholes.Where(h=>h.Floor>=35)]};
-var stations=copy.PlanStations(new(2500,1),true,35,45).Stations;
+var stations=copy.PlanStations(new(2500,1),true,35,45).Plan;
 copy.dungeonFeatures=copy.dungeonFeatures with{Stations=[..copy.dungeonFeatures.Stations,..stations]};copy.BindSanctuary();copy.AddElevators(35);copy.ObserveLadders();
 var snapshot=SaveSnapshots.Capture(copy,catalog,true);SaveSnapshots.Validate(snapshot,catalog);var token=Guid.NewGuid();
 pendingExpansion=(token,RescueStamp(catalog),snapshot);

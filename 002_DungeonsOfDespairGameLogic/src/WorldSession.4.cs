@@ -184,11 +184,11 @@ public sealed partial class WorldSession
         {
             // Both coin layouts are computed before a token is issued, so an ArgumentException
             // from either leaves no pending wager.
-            var onLoss = WithCoinBalance(balance - stake);
+            var onLoss = BalanceToCarry(balance - stake);
             // The multiplier includes the stake, so the win balance is balance minus stake plus
             // stake times multiplier; with balance 1000, stake 100 and multiplier 5 the win
             // balance is 1400 and the loss balance 900.
-            var onWin = WithCoinBalance(balance - stake + stake * IvoryDice.Multiplier(bet));
+            var onWin = BalanceToCarry(balance - stake + stake * IvoryDice.Multiplier(bet));
             var token = Guid.NewGuid();
             pendingDice = new PendingDice(token, DiceStamp(), bet, stake, onLoss, onWin);
             return new(token, true, $"{IvoryDice.Name(bet)} · Stake: {stake} lead-equivalent\n" +

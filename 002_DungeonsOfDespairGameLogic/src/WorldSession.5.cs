@@ -36,7 +36,7 @@ public sealed partial class WorldSession
             throw new InvalidOperationException("A living character with an unextended Ivory Bazaar is required.");
         SessionSave snapshot = SaveSnapshots.Capture(this, catalog, true);
         // Single throws unless exactly one floor 34 exists in the snapshot.
-        FloorSave original = snapshot.Floors.Single(f => f.Floor == 34);
+        FloorSave original = snapshot.Floors.Single(f => f.Id == 34);
         if (!original.Rows.SequenceEqual(IvoryBazaar.Rows()))
             throw new InvalidOperationException("Unrecognized Bazaar layout; no tiles changed.");
         var expandedMap = new DungeonMap(IvoryResidence.Rows());
@@ -51,10 +51,10 @@ public sealed partial class WorldSession
         snapshot = snapshot with
         {
             Residence = new(1, false, false, System.Array.Empty<ItemSave>(), System.Array.Empty<ItemSave>()),
-            Floors = snapshot.Floors.Select(f => f.Floor != 34 ? f : f with
+            Floors = snapshot.Floors.Select(f => f.Id != 34 ? f : f with
             {
-                Width = expandedMap.Width, Height = expandedMap.Height, Rows = IvoryResidence.Rows(),
-                Exploration = expandedExploration.Capture()
+                Rows = IvoryResidence.Rows(),
+                Exploration = expandedExploration.Snapshot()
             }).ToArray()
         };
         SaveSnapshots.Validate(snapshot, catalog);
@@ -125,15 +125,15 @@ public sealed partial class WorldSession
         // Step limits outside 1–8 are rejected.
         if (!Player.IsAlive || CurrentFloor is < 4 or > 10 || dungeonFeatures is null || maximumSteps is < 1 or > 8)
             throw new InvalidOperationException("This floor/state cannot receive a supplemental pair.");
-        int upper = CurrentFloor - 1; string id = $"rescue-{upper}";
+        int upper = CurrentFloor - 1; string id = $"rescue-{upper}"; var near = new av { id = id, bph = this, maximumSteps = maximumSteps, upper = upper };
         if (dungeonFeatures.Ladders.Any(p => p.Id == id)) throw new InvalidOperationException("This floor already has its supplemental rescue pair.");
         // The upper endpoint is taken near the first interaction on the upper floor, and the lower
         // endpoint near the player's position.
-        var lower = SafeRow(CurrentFloor, Player.State.Position, true); var upperDown = interactions.First(r => r.Floor == upper);
-        var arrival = SafeRow(upper, upperDown.Position, false);
+        var lower = near.bpk(CurrentFloor, Player.State.Position, true); var upperDown = interactions.First(r => r.Floor == upper);
+        var arrival = near.bpk(upper, upperDown.Position, false);
         if (lower is null || arrival is null) throw new InvalidOperationException("No safe nearby endpoint and paired arrival were found. Nothing changed.");
-        var pair = new LadderPair(id, upper, Arrival(upper, arrival.Value), Arrival(CurrentFloor, lower.Value));
-        var route = LadderAccessibility.Route(Current.Map, Player.State.Position, lower.Value, Requests(CurrentFloor));
+        var pair = new LadderPair(id, upper, near.bpm(upper, arrival.Value), near.bpm(CurrentFloor, lower.Value));
+        var route = LadderAccessibility.Route(Current.Map, Player.State.Position, lower.Value, near.bpj(CurrentFloor));
         var proposal = new LadderRescueProposal(Guid.NewGuid(), pair, route);
         // Version is raised to at least 2, never lowered. The features are validated here only on
         // a capture, and this session is not changed until confirmation.
@@ -185,7 +185,7 @@ public sealed partial class WorldSession
             Sinkholes = copy.Atmosphere.Sinkholes.Concat(atmosphere.Sinkholes.Where(h =>
                 !copy.floors[h.Floor].Creatures.Any(c => c.Position == h.Position || c.SpawnPosition == h.Position))).ToArray()
         };
-        var additional = copy.PlanStations(new StationPlacementRules(2500, 1), true, 68, 82).Stations;
+        var additional = copy.PlanStations(new StationPlacementRules(2500, 1), true, 68, 82).Plan;
         copy.dungeonFeatures = copy.dungeonFeatures with
         {
             Stations = copy.dungeonFeatures.Stations.Concat(additional).ToArray()
@@ -250,17 +250,16 @@ public sealed partial class WorldSession
         // Every existing floor starts with an empty reserved set. Only the player's own square is
         // reserved up front.
         var reserved = floors.ToDictionary(f => f.Key, f => new HashSet<GridPosition>());
-        reserved[CurrentFloor].Add(Player.State.Position);
+        reserved[CurrentFloor].Add(Player.State.Position); var placing = new bc { bqf = this, baseFloor = baseFloor, reserved = reserved };
         var baseGenerated = Depth.Floors.Single(f => f.Floor == baseFloor);
-        // The new down ladder is placed on the placeable square farthest by path distance from the
-        // base floor's up ladder. Doors, forges, stations, ladders and similar tiles are excluded.
+        // The new down ladder is placed on the square farthest by path distance from the base
+        // floor's up ladder, more than 3 steps from it and clear of reserved squares and sinkholes.
         // Ties go to the smallest Y, then the smallest X, so the choice is deterministic.
         GridPosition? endpoint = DungeonGenerator.Distances(floors[baseFloor].Map, baseGenerated.Up)
-            .Where(p => Placeable(floors[baseFloor].Map, p.Key) &&
-                floors[baseFloor].Map.Tile(p.Key.X, p.Key.Y) is not (Tile.Door or Tile.LockedDoor or Tile.SecretDoor or Tile.Exotic or Tile.WorkingForge or Tile.AidStation or Tile.Ladder))
+            .Where(placing.bqi)
             .OrderByDescending(p => p.Value).ThenBy(p => p.Key.Y).ThenBy(p => p.Key.X).Select(p => (GridPosition?)p.Key).FirstOrDefault();
         if (endpoint is null) throw new InvalidOperationException("No safe terminal-floor connection is available.");
-        Depth = Depth with { Floors = Depth.Floors.Select(f => f.Floor != baseFloor ? f : f with { Down = endpoint, Generated = true }).ToArray() };
+        Depth = Depth with { Floors = Depth.Floors.Select(f => f.Floor != baseFloor ? f : f with { Down = endpoint }).ToArray() };
         uint seed = Depth.WorldSeed;
         AddDepthFloors(seed, catalog, null, lastFloor, rules);
         interactions = FeatureInteractions(Depth, dungeonFeatures, null, false); BindElevators();
@@ -277,8 +276,8 @@ public sealed partial class WorldSession
         for (int upper = baseFloor; upper < lastFloor; upper++)
             for (int n = 1; n < (baseFloor >= 20 ? 3 : dungeonFeatures.Rules.ConnectionsPerPair); n++)
             {
-                GridPosition a = RandomPlaceable(upper), b = RandomPlaceable(upper + 1);
-                ladders.Add(new($"connection-{upper}-{n}", upper, Destination(upper, a), Destination(upper + 1, b)));
+                GridPosition a = placing.bqk(upper), b = placing.bqk(upper + 1);
+                ladders.Add(new($"connection-{upper}-{n}", upper, placing.bql(upper, a), placing.bql(upper + 1, b)));
                 reserved[upper].Add(a); reserved[upper + 1].Add(b);
             }
         dungeonFeatures = dungeonFeatures with { Version = 3, Ladders = ladders.ToArray() };
@@ -290,7 +289,7 @@ public sealed partial class WorldSession
         const int atmosphereVersion = 2;
         Atmosphere = new(atmosphereVersion, Atmosphere.Sinkholes.Concat(added.Sinkholes.Where(h =>
             !floors[h.Floor].Creatures.Any(c => c.Position == h.Position || c.SpawnPosition == h.Position))).ToArray());
-        HealingStation[] added2 = PlanStations(new StationPlacementRules(2500, 1), true, baseFloor + 1, lastFloor).Stations;
+        HealingStation[] added2 = PlanStations(new StationPlacementRules(2500, 1), true, baseFloor + 1, lastFloor).Plan;
         dungeonFeatures = dungeonFeatures with { Stations = dungeonFeatures.Stations.Concat(added2).ToArray() };
         // Interactions are rebuilt once more so that the added healing stations appear before the
         // AI restrictions are computed.

@@ -4,7 +4,7 @@ public sealed partial class WorldSession{
 /// A ladder becomes pending only once its start tile is explored and it is not already confirmed;
 /// nothing is tracked until ladder tracking has been enabled.
 /// </summary>
-public void ObserveLadders(){ObserveGroundLoot();ObserveStations();ObserveElevators();if(pendingLadders is null)return;foreach(var start in interactions.Where(s=>s.DestinationFloor is not null&&floors[s.Floor].ExploredFloor.TileAt(s.Position)!=TileKind.Unknown)){var actual=new LadderLocation(start.Floor,start.Position,start.DestinationFloor!.Value);if(!confirmedLadders.Contains(actual))pendingLadders.Add(actual);}}
+public void ObserveLadders(){ObserveGroundLoot();ObserveStations();ObserveElevators();if(pendingLadders is null)return;foreach(var start in interactions.Where(s=>s.DestinationFloor is not null&&floors[s.Floor].ExploredFloor.TileAt(s.Position)!=DiscoveredTile.Unknown)){var actual=new LadderLocation(start.Floor,start.Position,start.DestinationFloor!.Value);if(!confirmedLadders.Contains(actual))pendingLadders.Add(actual);}}
 public void EnableDeepFloors(LootCatalog catalog,IReadOnlyDictionary<int,GenerationParameters>? parameters=null){if(Depth is null)throw new InvalidOperationException("Initialize depth first.");
 // Deep floors are added once, while fewer than ten floors exist; generated sinkholes are kept only
 // where no creature stands, and the existing ones stay ahead of them.
@@ -38,17 +38,17 @@ public MapMarkers MarkersFor(int floor){Creature? visibleHeather;ObserveCreature
 var visible=floor==CurrentFloor?encounter.Creatures.Where(c=>c.IsAlive&&encounter.ExploredFloor.IsVisible(c.Position)).Select(c=>c.Position).ToArray():[];
 if(floor==CurrentFloor&&HeatherHostile&&(visibleHeather=HeatherActor)is not null&&encounter.ExploredFloor.IsVisible(visibleHeather.Position))visible=[..visible,visibleHeather.Position];
 var revealed=encounter.ExploredFloor.LayoutRevealed;
-var markers=new MapMarkers(visible,confirmedHazards.Where(h=>h.Floor==floor&&encounter.ExploredFloor.TileAt(h.Position)!=TileKind.Unknown).Select(h=>h.Position).ToArray());
-markers.Questions=floor==95&&Heather is {Escaped:false,Confronted:false} captured&&encounter.ExploredFloor.LayoutTileAt(captured.Position)!=TileKind.Unknown?new[]{captured.Position}:[];
+var markers=new MapMarkers(visible,confirmedHazards.Where(h=>h.Floor==floor&&encounter.ExploredFloor.TileAt(h.Position)!=DiscoveredTile.Unknown).Select(h=>h.Position).ToArray());
+markers.Questions=floor==95&&Heather is {Escaped:false,Confronted:false} captured&&encounter.ExploredFloor.LayoutTileAt(captured.Position)!=DiscoveredTile.Unknown?new[]{captured.Position}:[];
 // Remembered creatures are hidden during a trial.
-markers.RememberedCreatures=floor==CurrentFloor&&!Player.TrialActive?RememberedCreatures.Where(m=>m.Floor==floor&&encounter.ExploredFloor.TileAt(m.Position)!=TileKind.Unknown).Select(m=>m.Position).ToArray():[];
-var contractor=ContractorLocation;markers.Contractors=contractor?.Floor==floor&&encounter.ExploredFloor.TileAt(contractor.Wall)!=TileKind.Unknown?new[]{contractor.Wall}:[];
-markers.Elevators=elevators?.Stations.Where(s=>s.BuildingFloor==floor).Select(s=>s.Access.Position).ToArray()??[];
+markers.RememberedCreatures=floor==CurrentFloor&&!Player.TrialActive?RememberedCreatures.Where(m=>m.Floor==floor&&encounter.ExploredFloor.TileAt(m.Position)!=DiscoveredTile.Unknown).Select(m=>m.Position).ToArray():[];
+var contractor=ContractorLocation;markers.Contractors=contractor?.Floor==floor&&encounter.ExploredFloor.TileAt(contractor.Wall)!=DiscoveredTile.Unknown?new[]{contractor.Wall}:[];
+markers.Elevators=elevators?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Access.Position).ToArray()??[];
 markers.GroundLoot=pendingGround.Concat(confirmedGround).Where(p=>p.Floor==floor).Select(p=>p.Position).ToArray();
 markers.Stations=dungeonFeatures?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Wall).ToArray()??[];
 // A fully revealed layout shows every ladder on the floor; otherwise only pending and confirmed
 // ladders are shown.
-markers.Ladders=revealed?interactions.Where(s=>s.DestinationFloor is not null&&s.Floor==floor).Select(s=>new LadderLocation(floor,s.Position,s.DestinationFloor!.Value)).ToArray():[.. (pendingLadders??[]).Concat(confirmedLadders).Where(l=>l.StartFloor==floor)];
+markers.Ladders=revealed?interactions.Where(s=>s.DestinationFloor is not null&&s.Floor==floor).Select(s=>new LadderLocation(floor,s.Position,s.DestinationFloor!.Value)).ToArray():[.. (pendingLadders??[]).Concat(confirmedLadders).Where(l=>l.Floor==floor)];
 return markers;}
 public bool SorcererCompleted=>sanctuary?.Prismatic?.Completed==true;
 public bool SorcererTrialActive{get;private set;}
@@ -71,7 +71,7 @@ public TrialProposal PrepareSorcererTrial(){trialConfirmation=null;if(!AtSorcere
 /// offer token is single-use and is cleared before any check, and the stamp must still match, so a
 /// stale or changed state refuses with null.
 /// </summary>
-public WorldSession? ConfirmSorcererTrial(Guid token,LootCatalog catalog){var offer=trialConfirmation;trialConfirmation=null;if(offer?.Id!=token||offer.Value.Master!=TrialStamp()||!AtSorcerer||SorcererCompleted||SorcererRequirements().Count>0||Player.Inventory.WeightGrams>Player.Carrying.Capacity(Player.Attributes.Strength,Player.Attributes.Agility))return null;var before=SaveSnapshots.Capture(this,catalog,true);var trialSession=SaveSnapshots.Restore(before,catalog);trialSession.trial=new(before,catalog,Player.GodModeEnabled, this);trialSession.SorcererTrialActive=true;trialSession.Player.TrialActive=true;var rng=new SeededRandom(unchecked((uint)Depth!.WorldSeed^106955162u));var species=PrismaticSanctuary.Species.ToArray();for(int i=species.Length-1;i>0;i--){int j=rng.NextInclusive(0,i);(species[i],species[j])=(species[j],species[i]);}trialSession.sorcererPending=new(species);
+public WorldSession? ConfirmSorcererTrial(Guid token,LootCatalog catalog){var offer=trialConfirmation;trialConfirmation=null;if(offer?.Token!=token||offer.Value.Stamp!=TrialStamp()||!AtSorcerer||SorcererCompleted||SorcererRequirements().Count>0||Player.Inventory.WeightGrams>Player.Carrying.Capacity(Player.Attributes.Strength,Player.Attributes.Agility))return null;var before=SaveSnapshots.Capture(this,catalog,true);var trialSession=SaveSnapshots.Restore(before,catalog);trialSession.trial=new(before,catalog,Player.GodModeEnabled, this);trialSession.SorcererTrialActive=true;trialSession.Player.TrialActive=true;var rng=new SeededRandom(unchecked((uint)Depth!.WorldSeed^106955162u));var species=PrismaticSanctuary.Species.ToArray();for(int i=species.Length-1;i>0;i--){int j=rng.NextInclusive(0,i);(species[i],species[j])=(species[j],species[i]);}trialSession.sorcererPending=new(species);
 trialSession.Player.State=PrismaticSanctuary.Arena;trialSession.floors[66]=new(new(PrismaticSanctuary.Rows()),trialSession.Player,[],rng,null,null,66);trialSession.BindTransportation();
 trialSession.FillSorcererPositions();trialSession.transportationMessage=trialSession.SorcererStatus;return trialSession;}
 /// <summary>

@@ -38,7 +38,7 @@ public sealed partial class WorldSession
         // player state is put back.
         var backup = work.Player.State;
         work.Player.State = PrismaticSanctuary.Arrival;
-        var sanctuaryFloor = new CombatEncounter(new DungeonMap(PrismaticSanctuary.Rows()), work.Player, [], new SeededRandom(66), floor: 66, isDepthFloor: false);
+        var sanctuaryFloor = new CombatEncounter(new DungeonMap(PrismaticSanctuary.Rows()), work.Player, [], new SeededRandom(66), dungeonFloor: 66, automaticLoot: false);
         sanctuaryFloor.ExploredFloor.ClearDiscovery(); work.Player.State = backup;
         work.floors.Add(66, sanctuaryFloor);
         work.BindSanctuary(); work.BindTransportation();
@@ -142,7 +142,7 @@ public sealed partial class WorldSession
             cells = cells.OrderBy(p => distances[p]).ThenBy(p => p.X).ThenBy(p => p.Y).ToList();
             var creatures = new List<Creature>();
             var population = floor >= 83 ? FinalDepths.Population(floor) : floor >= 68 ? LowerAbyss.Population(floor) : floor >= 46 ? ForsakenDepths.Population(floor) : Math.Min(floor + 3, floor >= 21 ? 14 : 12);
-            var creaturePool = floor >= 83 ? FinalDepths.Pool(floor) : floor >= 68 ? LowerAbyss.Pool(floor) : floor >= 46 ? ForsakenDepths.Pool(floor) : floor >= 35 ? CreatureDefinitions.Definitions.Keys.Where(id => !ReturningCreatures.IsEarned20(id)).Where(id => floor < 45 || !ReturningCreatures.RequiresReturnLegend(id)).ToArray() : floor >= 26 ? new[] {
+            var creaturePool = floor >= 83 ? FinalDepths.Pool(floor) : floor >= 68 ? LowerAbyss.Pool(floor) : floor >= 46 ? ForsakenDepths.Pool(floor) : floor >= 35 ? CreatureDefinitions.Definitions.Keys.Where(id => DepthDifficulty.Eligible(id, floor)).ToArray() : floor >= 26 ? new[] {
             "slime_crawler","slime_crawler","slime_crawler","slime_crawler","skeleton_warrior","goblin","cave_troll","fallen_knight"
     }.Concat(floor >= 28 ? new[] { "crypt_wraith", "crypt_wraith" } : []).Concat(floor >= 30 ? new[] { "stone_golem" } : []).ToArray() :
                 floor >= 16 ? ["skeleton_warrior", "goblin", "skeleton_warrior", "cave_troll", "fallen_knight", "fallen_knight", "cave_spider", "giant_rat"] : floor < 6 ? ["giant_rat", "cave_spider", "goblin"] : floor < 8 ? ["giant_rat", "cave_spider", "goblin", "skeleton_warrior"] : ["giant_rat", "cave_spider", "goblin", "skeleton_warrior", "skeleton_warrior", "giant_rat", "goblin", "cave_troll"];
@@ -161,13 +161,13 @@ public sealed partial class WorldSession
                 // existing seeds.
                 var variant = placementRandom.NextInclusive(0, 2);
                 var selected = creaturePool[placementRandom.NextInclusive(0, creaturePool.Length - 1)];
-                if (selected == "abyssal_behemoth" && creatures.Any(c => c.DefinitionId == "abyssal_behemoth")) selected = "infernal_sentinel";
+                if (selected == "abyssal_behemoth" && creatures.Any(c => c.Definition.Id == "abyssal_behemoth")) selected = "infernal_sentinel";
                 if (floor >= 83)
                 {
-                    if (selected == "abyssal_guardian" && creatures.Count(c => c.DefinitionId == "abyssal_guardian") >= 2 ||
-                        selected == "void_archon" && creatures.Any(c => c.DefinitionId == "void_archon")) selected = "infernal_sentinel";
-                    if (i == population - 1 && floor == 88 && !creatures.Any(c => c.DefinitionId == "abyssal_guardian")) selected = "abyssal_guardian";
-                    if (i == population - 1 && floor == 93 && !creatures.Any(c => c.DefinitionId == "void_archon")) selected = "void_archon";
+                    if (selected == "abyssal_guardian" && creatures.Count(c => c.Definition.Id == "abyssal_guardian") >= 2 ||
+                        selected == "void_archon" && creatures.Any(c => c.Definition.Id == "void_archon")) selected = "infernal_sentinel";
+                    if (i == population - 1 && floor == 88 && !creatures.Any(c => c.Definition.Id == "abyssal_guardian")) selected = "abyssal_guardian";
+                    if (i == population - 1 && floor == 93 && !creatures.Any(c => c.Definition.Id == "void_archon")) selected = "void_archon";
                 }
                 if (floor == 60 && i == population - 1) selected = "infernal_sentinel";
                 // Later overrides win, so this earned creature can still be replaced by the fallen
@@ -175,10 +175,10 @@ public sealed partial class WorldSession
                 if (floor >= 35 && ReturningCreatures.AtPopulationIndex(floor, i) is { } earned) selected = earned;
                 // On floors 16 to 32 the last slot forces a fallen knight when none was rolled, so
                 // each of these floors holds at least one when it is populated.
-                if (floor is >= 16 and <= 32 && i == population - 1 && !creatures.Any(c => c.DefinitionId == "fallen_knight")) selected = "fallen_knight";
-                if (selected == "stone_golem" && creatures.Any(c => c.DefinitionId == "stone_golem")) selected = "slime_crawler";
-                if (selected == "cave_troll" && creatures.Any(c => c.DefinitionId == "cave_troll")) selected = "giant_rat";
-                if (selected == "fallen_knight" && creatures.Count(c => c.DefinitionId == "fallen_knight") >= 2) selected = "skeleton_warrior";
+                if (floor is >= 16 and <= 32 && i == population - 1 && !creatures.Any(c => c.Definition.Id == "fallen_knight")) selected = "fallen_knight";
+                if (selected == "stone_golem" && creatures.Any(c => c.Definition.Id == "stone_golem")) selected = "slime_crawler";
+                if (selected == "cave_troll" && creatures.Any(c => c.Definition.Id == "cave_troll")) selected = "giant_rat";
+                if (selected == "fallen_knight" && creatures.Count(c => c.Definition.Id == "fallen_knight") >= 2) selected = "skeleton_warrior";
                 creatures.Add(new Creature(DepthDifficulty.Definition(selected, floor, variant), at, placementRandom) { DepthVariant = variant });
             }
             // The encounter is built while the player stands on the up ladder; the finally block
@@ -186,8 +186,8 @@ public sealed partial class WorldSession
             var playerPosition = generated.Up;
             Player.State = new PlayerState(playerPosition, CardinalDirection.South);
             var encounter = new CombatEncounter(generated.Map, Player, creatures, placementRandom, null,
-                new TableLootGenerator(catalog, new SeededRandom(fseed ^ 0xBADC_0FFE), true, true), floor: floor,
-                isDepthFloor: true, equipmentLootGenerator: new IntroductoryEquipmentLoot(new SeededRandom(fseed ^ 0x0000_E901)));
+                new TableLootGenerator(catalog, new SeededRandom(fseed ^ 0xBADC_0FFE), true, true), dungeonFloor: floor,
+                automaticLoot: true, equipmentLoot: new IntroductoryEquipmentLoot(new SeededRandom(fseed ^ 0x0000_E901)));
             encounter.ExploredFloor.ClearDiscovery(); added.Add(floor, encounter);
         }
         }
@@ -214,11 +214,12 @@ public sealed partial class WorldSession
         var maps = depth.Floors.ToDictionary(f => f.Floor, f => DungeonGenerator.Generate(f.Seed, f.Parameters).Map);
         if (depth.Floors.Any(f => f.Floor == 35)) maps[34] = new DungeonMap(IvoryBazaar.Rows());
         if (depth.Floors.Any(f => f.Floor == 68)) maps[67] = new DungeonMap(WhiteCitadel.Rows());
+        var entry = new FloorEntryContext { maps = maps, depth = depth };
         // Floors 32, 33, 65 and 66 get no generated ladder pair from here to the next floor.
         for (var floor = 2; floor < depth.Floors.Max(f => f.Floor); floor++) if (floor is not (32 or 33 or 65 or 66))
             {
-                items.Add(new($"down-{floor}", floor, maps[floor].Down, $"Down ladder · Level {floor + 1}", "Descend deliberately with E.", floor + 1, new(maps[floor + 1].Up, LadderLink(floor + 1, maps[floor + 1].Up))));
-                items.Add(new($"up-{floor + 1}", floor + 1, maps[floor + 1].Up, $"Up ladder · Level {floor}", "Ascend deliberately with E.", floor, new(maps[floor].Down, LadderLink(floor, maps[floor].Down))));
+                items.Add(new($"down-{floor}", floor, entry.DownLadder(floor), $"Down ladder · Level {floor + 1}", "Descend deliberately with E.", floor + 1, new(entry.UpLadder(floor + 1), entry.FacingOnArrival(floor + 1, entry.UpLadder(floor + 1)))));
+                items.Add(new($"up-{floor + 1}", floor + 1, entry.UpLadder(floor + 1), $"Up ladder · Level {floor}", "Ascend deliberately with E.", floor, new(entry.DownLadder(floor), entry.FacingOnArrival(floor, entry.DownLadder(floor)))));
             }
         return items.AsReadOnly();
     }

@@ -8,20 +8,20 @@ public sealed partial class WorldSession
         // Floor 34 anchors on the bazaar descent. Every other floor uses the first "ivory-exit"
         // interaction, which throws if none exists.
         DungeonMap map=floors[floor].Map; GridPosition anchor=floor==34?ForgottenKingdom.BazaarDescent:interactions.First(n=>n.Id=="ivory-exit").Position;
-        var sinkholes=(Atmosphere?.Sinkholes??Array.Empty<Sinkhole>()).Where(s=>s.Level==floor).Select(s=>s.Position).ToHashSet();
+        var sinkholes=(Atmosphere?.Sinkholes??Array.Empty<Sinkhole>()).Where(s=>s.Floor==floor).Select(s=>s.Position).ToHashSet();
         var escape=EscapeConnectivity.Reachable(map,anchor,sinkholes);
         IEnumerable<GridPosition> clocks=interactions.Where(n=>n.Id=="ivory-clock").Select(n=>n.Position).Concat(interactions.Where(n=>n.Id=="crown-clock").Select(n=>n.Position));
         // Clocks, feature and elevator stations, and every cell covered by a creature's footprint
         // are kept free of the contractor. This stops the alcove from overlapping anything the
         // player must reach.
-        var protectedPositions=clocks.Concat(dungeonFeatures?.Stations.Where(s=>s.Level==floor).Select(s=>s.Position)??Array.Empty<GridPosition>()).Concat(elevators?.Stations.Where(s=>s.Level==floor).Select(s=>s.Position)??Array.Empty<GridPosition>()).Concat(floors[floor].Creatures.SelectMany(c=>CellsOccupiedBy(c.Position,c.Width,c.Height))).ToHashSet();
+        var protectedPositions=clocks.Concat(dungeonFeatures?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Access.Position)??Array.Empty<GridPosition>()).Concat(elevators?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Access.Position)??Array.Empty<GridPosition>()).Concat(floors[floor].Creatures.Select(c=>c.Position)).ToHashSet();
         // Candidates are tried nearest to the anchor first, with Y then X as tie-breakers. The
         // chosen alcove is therefore the same for the same map.
         foreach(var access in escape.OrderBy(p=>DungeonAtmosphere.Distance(p,anchor)).ThenBy(p=>p.Y).ThenBy(p=>p.X))
         {
             // Cells within one step of a sinkhole are skipped so the contractor never stands
             // beside one.
-            if(protectedPositions.Contains(access)||sinkholes.Any(s=>s.DistanceTo(access)<=1))continue;
+            if(protectedPositions.Contains(access)||sinkholes.Any(s=>DungeonAtmosphere.Distance(s,access)<=1))continue;
             // The first in-bounds, non-walkable, unprotected neighbour becomes the wall. The
             // player faces it from the access cell.
             foreach(var direction in Enum.GetValues<CardinalDirection>()){var step=CardinalDirections.Step(direction);var wall=new GridPosition(access.X+step.X,access.Y+step.Y);if(wall.X>=0&&wall.Y>=0&&wall.X<map.Width&&wall.Y<map.Height&&!map.IsWalkable(wall)&&!protectedPositions.Contains(wall))return new ContractorSite(floor,wall,new PlayerState(access,direction));}
@@ -106,6 +106,10 @@ public sealed partial class WorldSession
     {
         Restoration=plan;RestorationRevision++;
     }
+    /// <summary>
+    /// The last floor of the unbroken run of finished floors from Level 2; 1 when Level 2 is unfinished.
+    /// </summary>
+    static int CompletedThrough(int[] work,int kind)=>RestorationRules.FirstFloor-1+work.TakeWhile(m=>m==RestorationRules.Rate(kind)).Count();
     void AdvanceRestorationStep()
     {
         if(TrialActive||!Player.IsAlive||SelectedWork() is not({} work))return;
@@ -116,7 +120,7 @@ public sealed partial class WorldSession
         moves[floor-RestorationRules.First(kind)]++;
         // Moves records progress on the active floor modulo the rate, so a floor that has just
         // finished reports 0 rather than the full rate.
-        r=r with{ElectricalThrough=CompletedThrough(r.ElectricalWork),StructuralThrough=CompletedThrough(r.StructuralWork),Moves=moves[floor-RestorationRules.First(kind)]%rate,Worker=ContractorLocation};
+        r=r with{ElectricalThrough=CompletedThrough(r.ElectricalWork,0),StructuralThrough=CompletedThrough(r.StructuralWork,1),Moves=moves[floor-RestorationRules.First(kind)]%rate,Worker=ContractorLocation};
         Restoration=r;
         // Only non-electrical contracts (kind above 0) apply structural repairs on completion. The
         // revision counter and the completion message change only when a floor reaches its exact
@@ -134,7 +138,7 @@ public sealed partial class WorldSession
         {
             var creatures=floor.Creatures.ToList();var encounter=floors[floor.Id];
             var forbidden=CreatureRestrictions(floor.Id,interactions,Atmosphere);
-            var reserved=interactions.Where(i=>i.Level==floor.Id).Select(i=>i.Position).Concat(dungeonFeatures.Stations.Where(s=>s.Level==floor.Id).Select(s=>s.Access.Position)).Concat(floor.Ground.Select(g=>g.Position)).ToHashSet();
+            var reserved=interactions.Where(i=>i.Floor==floor.Id).Select(i=>i.Position).Concat(dungeonFeatures.Stations.Where(s=>s.Floor==floor.Id).Select(s=>s.Access.Position)).Concat(floor.Ground.Select(g=>g.Position)).ToHashSet();
             // Seeding with the world seed mixed with the floor id gives repeatable creature
             // hitpoints for each floor.
             var rng=new SeededRandom(Depth.WorldSeed^(uint)(floor.Id*400243));
@@ -144,8 +148,8 @@ public sealed partial class WorldSession
                 CreatureSave? old=null;GridPosition? site=null;
                 // Below 14 creatures, a new creature takes the first free reachable cell in
                 // Y-then-X order, skipping reserved and forbidden cells.
-                if(creatures.Count<14)site=DungeonGenerator.Distances(encounter.Map,Depth.Floors.Single(f=>f.Level==floor.Id).Up).Keys.OrderBy(p=>p.Y).ThenBy(p=>p.X).Where(p=>!reserved.Contains(p)&&!forbidden.Contains(p)).Select(p=>(GridPosition?)p).FirstOrDefault();
-                else{old=creatures.LastOrDefault(c=>c.Ai.State==CreatureAwareness.Idle&&c.PriorForm is null&&c.Reward.CopperValue==0&&!c.Lethal&&!c.PinsPlayer&&!c.Statuses.Any()&&c is not HeatherCreatureSave and not BeliaCreatureSave and not AndroidCreatureSave);site=old?.Position;}
+                if(creatures.Count<14)site=DungeonGenerator.Distances(encounter.Map,Depth.Floors.Single(f=>f.Floor==floor.Id).Up).Keys.OrderBy(p=>p.Y).ThenBy(p=>p.X).Where(p=>!reserved.Contains(p)&&!forbidden.Contains(p)).Select(p=>(GridPosition?)p).FirstOrDefault();
+                else{old=creatures.LastOrDefault(new RespawnContext{reserved=reserved,forbidden=forbidden,encounter=encounter,creatures=creatures,refresh=new FloorRefreshContext{floor=floor,session=this}}.IsRenewable);site=old?.Position;}
                 // A species with no placement is reported and skipped; the floor is otherwise left
                 // as saved.
                 if(site is not{}w){report.Add($"Level {floor.Id}: no safe capacity or untouched replacement for {CreatureDefinitions.Definitions[species].Name}; preserved unchanged.");continue;}

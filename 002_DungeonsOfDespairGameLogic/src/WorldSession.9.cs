@@ -170,7 +170,7 @@ public sealed partial class WorldSession {
         var pursuers = Current.Creatures.Where(c => c.IsAlive && c.Awareness == CreatureAwareness.Pursuing).ToArray();
         if (pursuers.Length == 0) return;
         bool Adjacent(GridPosition p) => p != current && Math.Abs(p.X - current.X) <= 1 && Math.Abs(p.Y - current.Y) <= 1;
-        if (!pursuers.Any(c => Adjacent(c.State.Position))) return;
+        if (!pursuers.Any(c => Adjacent(c.Position))) return;
 
         // The counter alternates 1, 0, 1, 0, so only every second qualifying step moves the player
         // an extra square.
@@ -178,10 +178,10 @@ public sealed partial class WorldSession {
         if (Player.EvasionMoves != 0) return;
         // The extra square continues the last move: from (4,5) to (5,5), the next square is (6,5).
         var next = new GridPosition(current.X + current.X - previous.X, current.Y + current.Y - previous.Y);
-        // The extra step is cancelled if the square is blocked, occupied, already visible, across
-        // a sinkhole edge in either direction, an interaction square or refused by the residence.
+        // The extra step is cancelled if the square is blocked, occupied, already visible, a
+        // sinkhole at either end of the step, an interaction square or refused by the residence.
         if (!Current.Map.CanTraverse(current, next) || Current.CreatureAt(next) is not null || Current.ExploredFloor.IsVisible(next)
-            || Atmosphere?.Sinkholes.Any(h => h.From==current&&h.To==next||h.From==next&&h.To==current)==true
+            || Atmosphere?.Sinkholes.Any(h => h.Floor==CurrentFloor&&(h.Position==current||h.Position==next))==true
             || interactions.Any(i=>i.Position==next) || !ResidenceAllows(next)) return;
         Player.State = Player.State with { Position = next };
         Current.ExploredFloor.Update(Player.State);
@@ -201,20 +201,20 @@ public sealed partial class WorldSession {
             if (need == 0) { diagnostics.Add($"Level {floor}: +0 station(s); target already met."); continue; }
             // Mixing the floor seed with a constant keeps the chance roll the same each time a
             // floor is planned.
-            var random=new SeededRandom(Depth.Floors.Single(f=>f.Number==floor).Seed^0x5A71C0u);
+            var descriptor=Depth.Floors.Single(f=>f.Floor==floor);var random=new SeededRandom(descriptor.Seed^0x5A71C0u);
             if(useChance && random.NextInclusive(1,100)>dungeonFeatures.Rules.StationChancePercent)continue;
-            var blocked = interactions.Where(i => i.Kind is InteractionKind.Ladder or InteractionKind.LobbyElevator or InteractionKind.RoomElevator || i.Position == encounter.Ladder).Select(i => i.Position)
-                .Concat(encounter.Creatures.SelectMany(CreatureRestrictions)).Concat(encounter.GroundLoot.Keys).Concat(current.Select(s => s.Access.Position)).ToHashSet();
+            var blocked = interactions.Where(new bk { floor = floor }.bro).Select(i => i.Position)
+                .Concat(CreatureRestrictions(floor, interactions, Atmosphere)).Concat(encounter.GroundLoot.Keys).Concat(current.Select(s => s.Access.Position)).ToHashSet();
             if (CurrentFloor==floor) blocked.Add(Player.State.Position);
-            var occupied = current.Select(s => s.Access.Position).Concat(interactions.Where(i => i.Kind == InteractionKind.Residence).Select(i => i.Position)).ToHashSet();
-            var forbidden = Atmosphere.Sinkholes.Where(h=>OpenLevels.PitViable(encounter.Map,h)).Select(h => h.From).ToHashSet();
-            var start = interactions.First(i => i.Kind == InteractionKind.LobbyElevator).Position;
+            var occupied = current.Select(s => s.Access.Position).Concat(interactions.Where(i => i.Id.StartsWith("residence-")).Select(i => i.Position)).ToHashSet();
+            var forbidden = Atmosphere.Sinkholes.Where(h=>h.Floor==floor).Select(h => h.Position).ToHashSet();
+            var start = interactions.First(i => i.Floor == floor && i.DestinationFloor == floor - 1).Position;
             var region = EscapeConnectivity.Reachable(map, start, forbidden);
             var candidates = new List<HealingStation>();
             foreach (var access in region.OrderBy(p => p.X).ThenBy(p => p.Y)) {
-                // Squares on or next to a viable sinkhole are skipped, and only squares reachable
-                // from the lobby elevator without crossing one count.
-                if (blocked.Contains(access) || forbidden.Any(h => h == access || Neighbors(h).Contains(access))) continue;
+                // Squares on or next to a sinkhole are skipped, and only squares reachable from the
+                // up ladder without crossing one count.
+                if (blocked.Contains(access) || forbidden.Any(h => Steps(h, access) <= 1)) continue;
                 foreach (var direction in Enum.GetValues<CardinalDirection>()) {
                     var step = CardinalDirections.Step(direction); var wall = new GridPosition(access.X + step.X, access.Y + step.Y);
                     // A station goes in a solid in-bounds wall beside a reachable access square,
@@ -222,10 +222,10 @@ public sealed partial class WorldSession {
                     if (wall.X >= 0 && wall.Y >= 0 && wall.X < map.Width && wall.Y < map.Height && !map.IsWalkable(wall) && !occupied.Contains(wall)) candidates.Add(new("", floor, wall, new(access, direction)));
                 }
             }
-            // Candidates farthest from the nearer of the north and west ladder openings come
-            // first; the coordinate tie-breaks fix the order.
-            var selected = candidates.Select(station => (station, score: Math.Min(Distance(station.Access.Position, encounter.LadderOpenings[CardinalDirection.North]), Distance(station.Access.Position, encounter.LadderOpenings[CardinalDirection.West]))))
-                .OrderByDescending(x => x.score).ThenBy(x => x.station.Wall.X).ThenBy(x => x.station.Wall.Y).ThenBy(x => x.station.Access.Position.X).ThenBy(x => x.station.Access.Position.Y).ThenBy(x => x.station.Access.Direction);
+            // Candidates farthest from the nearer of the floor's up and down ladders come first;
+            // the coordinate tie-breaks fix the order.
+            var selected = candidates.Select(station => (station, score: Math.Min(Steps(station.Access.Position, descriptor.Up), Steps(station.Access.Position, descriptor.Down ?? descriptor.Up))))
+                .OrderByDescending(x => x.score).ThenBy(x => x.station.Wall.X).ThenBy(x => x.station.Wall.Y).ThenBy(x => x.station.Access.Position.X).ThenBy(x => x.station.Access.Position.Y).ThenBy(x => x.station.Access.Facing);
             int added = 0;
             foreach (var candidate in selected) {
                 if (added >= need) break;

@@ -141,7 +141,7 @@ public sealed class HallOnlineClient : IDisposable
         var cooldown = manual ? HallWire.ManualCooldown : HallWire.AutomaticCooldown;
         // Fresh data returns before the gate is taken, so the network is skipped while within
         // FreshAge.
-        if (latest.Data is { } fresh && now - fresh.Retrieved < HallWire.FreshAge) return latest;
+        if (latest.Data is not null && now - latest.RetrievedUtc < HallWire.FreshAge) return latest;
         // Zero wait: a concurrent refresh or submit makes this call fall back instead of queuing.
         if (!await gate.WaitAsync(0, ct).ConfigureAwait(false))
             return Fallback("Public rankings are busy.");

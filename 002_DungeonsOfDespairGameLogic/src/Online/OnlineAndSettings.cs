@@ -12,6 +12,13 @@ public static class HallWire
     public static readonly Uri PublicRankings = new("https://hall.example/api/games/dungeons-of-despair/leaderboards");
     public static readonly string[] Categories = ["Fastest Completion", "Greatest Wealth", "Most Generous", "Highest Character Level"];
     public static readonly string[] DisplayTitles = ["Fastest Adventurers", "Wealthiest Adventurers", "Most Generous", "Highest-Level Adventurers"];
+    public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    // Rankings younger than FreshAge are shown without a request; after an attempt, a manual
+    // refresh waits ManualCooldown and an automatic one AutomaticCooldown.
+    public static readonly TimeSpan FreshAge = TimeSpan.FromMinutes(1), ManualCooldown = TimeSpan.FromSeconds(10), AutomaticCooldown = TimeSpan.FromMinutes(1);
+    // Rewrites a parsed payload compactly; Submission's text is ASCII and its dates keep a raw '+'.
+    static readonly JsonSerializerOptions Compact = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    static readonly string[] SubmissionFields = ["version", "characterReference", "submissionKey", "publicName", "completedUtc", "activeMilliseconds", "characterLevel", "experience", "recordedTurns", "creaturesDefeated", "coins", "equipped", "inventory", "residence", "totalWealth", "donations", "forgiven", "repayment", "completedLevel100"];
 
     /// <summary>
     /// Accepts only the bare root of the staging host on the default HTTPS port, with no
@@ -47,6 +54,8 @@ public static class HallWire
         {
             ["version"] = 1,
             ["characterReference"] = CompletionReference(c),
+            // One key per completion, so a retry after an unknown outcome carries the same key.
+            ["submissionKey"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"DOD-HALL-SUBMIT-1:{CompletionReference(c)}:{c.CompletedUtc.UtcTicks}"))),
             ["publicName"] = cleanName,
             ["completedUtc"] = c.CompletedUtc,
             ["activeMilliseconds"] = InvariantText(s?.ActiveMilliseconds is > 0 ? s.ActiveMilliseconds : null),
@@ -64,6 +73,21 @@ public static class HallWire
             ["repayment"] = (s?.Repayment ?? repayment).ToString(),
             ["completedLevel100"] = true
         });
+    }
+
+    /// <summary>
+    /// True only for text in the form Submission writes: the same fields in the same order, in
+    /// compact JSON.
+    /// </summary>
+    public static bool Canonical(string payload)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(payload);
+            var root = document.RootElement;
+            return root.ValueKind == JsonValueKind.Object && root.EnumerateObject().Select(p => p.Name).SequenceEqual(SubmissionFields) && JsonSerializer.Serialize(root, Compact) == payload;
+        }
+        catch (JsonException) { return false; }
     }
 
     internal static string? InvariantText(object? value) => value is null ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -144,4 +168,8 @@ public sealed record HallRow(int Rank, string Name, string Value, string? Donati
 public sealed record HallList(string Category, IReadOnlyList<HallRow> Rows);
 public sealed record HallLists(DateTimeOffset GeneratedUtc, IReadOnlyList<HallList> Lists);
 public sealed record HallFetch(HallLists? Data, DateTimeOffset? RetrievedUtc, string Status);
-public sealed record HallSubmit(bool Accepted, string Status);
+public sealed record HallSubmit(bool Accepted, string Status)
+{
+    public static HallSubmit Ok(string status) => new(true, status);
+    public static HallSubmit Fail(string status) => new(false, status);
+}

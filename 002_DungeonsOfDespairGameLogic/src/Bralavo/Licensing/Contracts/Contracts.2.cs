@@ -12,7 +12,8 @@ namespace Bralavo.Licensing.Contracts
         Lab,
         Organization,
         Gift,
-        Trial
+        Trial,
+        Standard
     }
 
     /// <summary>
@@ -24,7 +25,8 @@ namespace Bralavo.Licensing.Contracts
         Subscription,
         Timed,
         VersionBound,
-        Revoked
+        Revoked,
+        Adventure
     }
 
     /// <summary>
