@@ -40,7 +40,7 @@ public static class CreatureDefinitions
         new("rotting_colossus", "Rotting Colossus", 480, 540, 40, 48, 24, 1100) { Description = "A mountain of diseased flesh." },
         new("infernal_drake", "Infernal Drake", 440, 490, 44, 52, 26, 1250) { Description = "A lesser dragon of the abyss that breathes fire." },
         new("shadow_wraith", "Shadow Wraith", 460, 510, 48, 56, 28, 1400) { Description = "Darkness given hunger." },
-        new("abyssal_guardian", "Abyssal Guardian", 750, 820, 55, 64, 38, 2500) { Description = "A guardian of the final depths with immense hitpoints and armour." },
-        new("void_archon", "Void Archon", 900, 1000, 60, 70, 30, 3500) { Description = "A lord of the void who casts within sight." },
+        new("abyssal_guardian", "Abyssal Guardian", 900, 980, 55, 64, 38, 2500) { Description = "A guardian of the final depths with immense hitpoints and armour." },
+        new("void_archon", "Void Archon", 950, 1050, 60, 70, 30, 3500) { Description = "A lord of the void who casts within sight." },
     }.ToDictionary(d => d.Id);
 }

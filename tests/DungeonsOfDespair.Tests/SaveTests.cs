@@ -7,47 +7,15 @@ namespace DungeonsOfDespair.Tests;
 /// <summary>A new character's world, made as the character creation screen makes it; the tests share one.</summary>
 public sealed class CreatedWorld
 {
-    public LootCatalog Catalog { get; } = SaveTests.LoadCatalog();
-    public WorldSession World { get; }
-
-    public CreatedWorld()
-    {
-        const uint seed = 7;
-        var random = new SeededRandom(seed);
-        var loot = new TableLootGenerator(Catalog, new SeededRandom(seed ^ 0xBADC0FFEu), true, false);
-        var equipmentLoot = new IntroductoryEquipmentLoot(new SeededRandom(seed ^ 0xE901u));
-        var player = new CharacterCreation(random).Accept(TestDungeon.Spawn, null, true);
-        var world = new WorldSession(player, random, loot, equipmentLoot, new EconomyRules(null));
-        world.EnableDepth(random.State, Catalog);
-        world.EnableAtmosphere();
-        world.EnableMapKnowledge();
-        world.EnableAi(null);
-        world.EnableDeepFloors(Catalog);
-        world.EnableAi(null);
-        world.Player.EnableMagic(null, true);
-        world.EnableDungeonFeatures();
-        world.Player.InitializeAdventurer();
-        World = world.ExpandForgottenWorld(Catalog).AddResidenceWorld(Catalog).ExpandForsakenWorld(Catalog);
-        World.ApplyEditionBoundary();
-    }
+    public WorldSession World { get; } = TestWorld.Create();
 }
 
 public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld>, IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("dod-saves-").FullName;
-    private LootCatalog Catalog => created.Catalog;
+    private static LootCatalog Catalog => TestWorld.Catalog;
 
     public void Dispose() => Directory.Delete(folder, true);
-
-    internal static LootCatalog LoadCatalog()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-        {
-            string path = Path.Combine(dir.FullName, "001_DungeonsOfDespair", "GameData", "loot-tables.json");
-            if (File.Exists(path)) return LootCatalog.FromJson(File.ReadAllText(path));
-        }
-        throw new FileNotFoundException("loot-tables.json");
-    }
 
     // As SaveCoordinator.RunSave: inspect, capture, write with a permit for the reviewed token, acknowledge.
     private SessionSave Save(LocalSaveStore store, WorldSession world, int slot, bool overwrite, bool legacyConfirmed = false)
@@ -179,7 +147,7 @@ public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld
     {
         var store = new LocalSaveStore(folder, Catalog);
         var world = SmallWorld(8);
-        var legacy = SaveSnapshots.Capture(world, Catalog) with { Adventurer = null };
+        var legacy = SaveSnapshots.Capture(world, Catalog) with { Adventurer = null! };
         store.Save(1, legacy, false, true, new SavePermit("empty"));
         var next = legacy with { SavedUtc = legacy.SavedUtc.AddSeconds(1) };
 
@@ -199,6 +167,9 @@ public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld
         var archives = Directory.GetFiles(folder, "slot-1.recovery-*.bak");
         Assert.Equal(LocalSaveStore.RecoveryGenerations, archives.Length);
         Assert.All(archives, a => Assert.Null(RecoveryMetadata.Read(a, 1).Issue));
+        // The storage summary finds one character in one slot and nothing left to reclaim.
+        var plan = store.PreviewMaintenance();
+        Assert.Equal((1, 1, 0), (plan.Characters, plan.Slots, plan.Remove.Length));
     }
 
     [Fact]
