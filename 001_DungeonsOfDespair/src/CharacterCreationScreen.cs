@@ -37,7 +37,7 @@ public partial class CharacterCreationScreen : Godot.Control { readonly Label[] 
   if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")&&!arg.StartsWith("--phase3d")&&!arg.StartsWith("--phase3e"))){world.EnableDeepFloors(catalog!);world.EnableAi(null);}
   if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")&&!arg.StartsWith("--phase3e")))world.Player.EnableMagic(null,!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")));
   if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")&&!arg.StartsWith("--phase3e2")))world.EnableDungeonFeatures();
-  if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")&&!arg.StartsWith("--phase3e2b")))world.Player.InitializeAdventurer();
+  if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")&&!arg.StartsWith("--phase3e2b")))world.Player.InitializeAdventurer(true);
   // The expanded world replaces the session, so world is read again from GameSession on the next
   // line.
   if(world!=null&&!System.Array.Exists(LaunchArguments.Read(),arg=>arg.Contains("-smoke")))GameSession.Begin(world.ExpandForgottenWorld(catalog!).AddResidenceWorld(catalog!).ExpandForsakenWorld(catalog!));

@@ -215,7 +215,7 @@ public sealed class CombatEncounter
         if(AfflictionRules.IsCure(definition.Effect))return Player.Afflictions.Any(a=>AfflictionRules.Treats(definition.Effect,a.Kind))?null:"No applicable afflictions. Potion not consumed.";
         if(definition.Effect==ConsumableEffect.MapRevelation)return ExploredFloor.LayoutRevealed?"This floor layout is already revealed. Nothing consumed.":null;
         if(definition.Effect is ConsumableEffect.Renewal or ConsumableEffect.CreatureSight)return UtilityIneligibility(definition.Effect);
-        if(Transportation.IsTransportation(definition.Effect))return TransportationWorld?.TransportationIneligibility(this,definition.Effect,id=="scroll_ascension")??"Transportation requires an active world.";
+        if(Transportation.IsTransportation(definition.Effect))return TransportationWorld is {} world?world.TransportationIneligibility(this,definition.Effect,id=="scroll_ascension"):"Transportation requires an active world.";
         if(definition.Effect==ConsumableEffect.CompleteHealing)return Player.CurrentHitpoints==Player.MaximumHitpoints?"You are already at full HP. The scroll was not consumed.":null;
         // Everything below this check needs the current magic rules; the checks above it do not.
         if(!Player.MagicProgressionEnabled)return "This character needs the current magic rules. Load through the current game menu.";
@@ -494,7 +494,7 @@ public sealed class CombatEncounter
         if(Player.TrialActive)return "Magic is prohibited during the trial.";
         if(IsGameOver)return "You cannot activate magic while dead.";
         if(Floor==100&&spell.Effect is SpellEffect.Bolt or SpellEffect.CreatureCall)return "The royal family is under the sanctuary’s protection. No hostile magic is permitted.";
-        if(Transportation.IsTransportation(spell.Effect))return TransportationWorld?.TransportationIneligibility(this,Transportation.Direction(spell.Effect),false)??"Transportation requires an active world.";
+        if(Transportation.IsTransportation(spell.Effect))return TransportationWorld is {} world?world.TransportationIneligibility(this,Transportation.Direction(spell.Effect),false):"Transportation requires an active world.";
         if(spell.Id=="illuminate"&&Player.SuperIlluminated)return "Super Illuminate is already active. Ordinary Illuminate would weaken it; no MP or item spent.";
         if(spell.Effect==SpellEffect.CreatureCall)
         {

@@ -4,13 +4,7 @@ using Xunit;
 
 namespace DungeonsOfDespair.Tests;
 
-/// <summary>A new character's world, made as the character creation screen makes it; the tests share one.</summary>
-public sealed class CreatedWorld
-{
-    public WorldSession World { get; } = TestWorld.Create();
-}
-
-public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld>, IDisposable
+public sealed class SaveTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("dod-saves-").FullName;
     private static LootCatalog Catalog => TestWorld.Catalog;
@@ -49,7 +43,7 @@ public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld
     public void SavedWorldLoadsBackOnTheSameFloorPositionInventoryAndCreatures()
     {
         var store = new LocalSaveStore(folder, Catalog);
-        var world = created.World;
+        var world = TestWorld.Create();
         var saved = Save(store, world, 1, false);
 
         var loaded = Load(store, 1);
@@ -67,7 +61,7 @@ public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld
     public void DamagedSlotIsRefusedAndItsBackupLoads()
     {
         var store = new LocalSaveStore(folder, Catalog);
-        var world = SaveSnapshots.Restore(SaveSnapshots.Capture(created.World, Catalog), Catalog);
+        var world = TestWorld.Create();
         Save(store, world, 1, false);
         Save(store, world, 1, true, legacyConfirmed: true);
         string primary = Path.Combine(folder, "slot-1.json");
@@ -97,7 +91,7 @@ public sealed class SaveTests(CreatedWorld created) : IClassFixture<CreatedWorld
     public void FreeEditionMovesADeepSaveToLevelTenAndKeepsTheOriginal()
     {
         var store = new LocalSaveStore(folder, Catalog);
-        var snapshot = SaveSnapshots.Capture(created.World, Catalog);
+        var snapshot = SaveSnapshots.Capture(TestWorld.Create(), Catalog);
         var floor = snapshot.Floors.Single(f => f.Id == 12);
         var creatures = floor.Creatures.Select(c => c.Position).ToHashSet();
         var spot = Enumerable.Range(0, floor.Rows.Length).SelectMany(y => Enumerable.Range(0, floor.Rows[y].Length).Select(x => new GridPosition(x, y)))

@@ -29,7 +29,7 @@ internal static class TestWorld
         world.EnableAi(null);
         world.Player.EnableMagic(null, true);
         world.EnableDungeonFeatures();
-        world.Player.InitializeAdventurer();
+        world.Player.InitializeAdventurer(true);
         var expanded = world.ExpandForgottenWorld(Catalog).AddResidenceWorld(Catalog).ExpandForsakenWorld(Catalog);
         expanded.ContinuePlaytimeFrom(world);
         return expanded;
