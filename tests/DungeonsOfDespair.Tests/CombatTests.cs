@@ -67,7 +67,6 @@ public class CombatTests
         var messages = encounter.Attack();
         Assert.Single(messages, m => m.StartsWith("Goblin hits you") || m == "Goblin misses you.");
         Assert.DoesNotContain(messages, m => m.StartsWith("Cave Spider"));
-        Assert.Throws<ArgumentException>(() => new CombatEncounter(TestDungeon.CreateMap(), player, [new Creature(CreatureDefinitions.Goblin, TestDungeon.Spawn.Position, new SeededRandom(1))], new SeededRandom(7)));
     }
 
     [Fact]

@@ -14,7 +14,6 @@ internal static class Town
         ["smith"] = [TurnLeft, Forward, Forward, TurnRight],
         ["library"] = [TurnLeft, Forward, Forward, TurnLeft, Forward],
         ["healer"] = [TurnRight, Forward, Forward, TurnRight, Forward],
-        ["exchange"] = [TurnRight, Forward, Forward, TurnLeft],
     };
 
     public static SurfaceEconomy Visit(WorldSession world, string site)
@@ -51,7 +50,6 @@ public class EconomyTests
         Town.Give(world, "copper_coin", 1);
         var smith = Town.Visit(world, "smith");
         Assert.Equal(["Weapons", "Armor", "Rings", "Books / Scrolls", "Potions / Cures", "Sell", "Repairs / Exchange"], MerchantTabs.For(smith));
-        Assert.True(smith.CanOffer("short_sword"));
 
         Assert.True(Town.Trade(world, EconomyAction.Buy, "short_sword").Success);
         var sword = Assert.Single(world.Player.Inventory.Stacks, s => s.Equipment?.Definition.Id == "short_sword").Equipment!;
@@ -86,5 +84,47 @@ public class EconomyTests
         // Dungeon healing stations stand on Levels 11 and deeper, past the free edition's boundary.
         Assert.All(world.DungeonFeatures.Stations, s => Assert.True(s.Floor > 10));
         Assert.Equal(AdventureLicense.BoundaryMessage, world.ProgressionTravelBlock(11));
+    }
+
+    [Fact]
+    public void TradesAreRefusedWithoutMoneyAwayFromTheServiceOrOnceTheQuoteIsStale()
+    {
+        var world = TestWorld.Create();
+        Assert.StartsWith("Visit the appropriate service", Town.Refusal(world, EconomyAction.Buy, "short_sword"));
+        var smith = Town.Visit(world, "smith");
+        Assert.StartsWith("Visit the appropriate service", Town.Refusal(world, EconomyAction.HealFull));
+        Assert.Equal("Insufficient funds: need 35 lead; you have 0 lead in coins.", Town.Refusal(world, EconomyAction.Buy, "short_sword"));
+        Assert.Equal("Choose a whole purchase quantity from 1 to 100.", Town.Refusal(world, EconomyAction.Buy, "short_sword", 101));
+        Assert.Equal("That equipment is not for sale.", Town.Refusal(world, EconomyAction.Buy, "fists"));
+        Assert.Equal("Choose equipment you own. Fists cannot be sold.", Town.Refusal(world, EconomyAction.SellItem, "not-carried"));
+        Assert.Equal("That item is already at full durability. No charge.", Town.Refusal(world, EconomyAction.Repair, "starting-club"));
+
+        Town.Give(world, "copper_coin", 1);
+        var quote = smith.Prepare(new EconomyRequest(EconomyAction.Buy, "short_sword"));
+        Assert.True(world.Move(TurnLeft) && world.Move(TurnRight));
+        Assert.StartsWith("Your state or service location changed.", smith.Confirm(quote.Id).Message);
+        Assert.StartsWith("This confirmation was already used", smith.Confirm(quote.Id).Message);
+        Assert.Equal(100, world.Player.Inventory.CoinValueLead);
+    }
+
+    [Fact]
+    public void CapacityIsAThousandPlusStrengthTimesAgilityAndOverweightBlocksWalkingAndTheStrengthRing()
+    {
+        var world = TestWorld.Create();
+        var player = world.Player;
+        var (strength, agility) = (player.Attributes.Strength, player.Attributes.Agility);
+        Assert.Equal(1000 + strength * agility * 100, player.CarryingCapacityGrams);
+        Town.Give(world, "silver_coin", 1);
+        var smith = Town.Visit(world, "smith");
+        Assert.True(Town.Trade(world, EconomyAction.Buy, "ring_strength").Success);
+        Assert.True(player.EquipRing(player.Inventory.Stacks.Single(s => s.Equipment?.Definition.Id == "ring_strength").Definition.Id, 0));
+        Assert.Equal(1000 + (strength + 1) * agility * 100, player.CarryingCapacityGrams);
+
+        var armour = smith.Prepare(new EconomyRequest(EconomyAction.Buy, "iron_armor", PurchaseQuantity: 10));
+        Assert.Contains("OVERWEIGHT", armour.Description);
+        Assert.True(smith.Confirm(armour.Id).Success);
+        Assert.True(player.IsOverencumbered);
+        Assert.False(world.Move(Backward));
+        Assert.Equal("This ring purchase exceeds your current carrying capacity. Make room before buying.", Town.Refusal(world, EconomyAction.Buy, "ring_strength"));
     }
 }

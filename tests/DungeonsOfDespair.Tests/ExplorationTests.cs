@@ -135,7 +135,7 @@ public class ExplorationTests
         // Plan Hunt, then Begin Hunt, then one Refresh per turn and Advance per tick.
         var hunt = new CreatureHunt(world);
         Assert.True(hunt.CanBegin);
-        Assert.Same(target.Id, hunt.Target!.Id);
+        Assert.Equal(target.Id, hunt.Target!.Id);
         Assert.True(hunt.Resume());
         Assert.Equal("Walking", hunt.State);
         var observed = -1;

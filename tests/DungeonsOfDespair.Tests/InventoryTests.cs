@@ -110,4 +110,44 @@ public class InventoryTests
         Assert.True(ascent.Transported, ascent.Message);
         Assert.Equal(1, world.CurrentFloor);
     }
+
+    [Fact]
+    public void MagicPointsStopAtTheMaximumAndACastNeedsItsCost()
+    {
+        var world = TestWorld.Create();
+        var encounter = world.Current;
+        var player = world.Player;
+        var attributes = player.EffectiveAttributes;
+        Assert.Equal(5 + attributes.Magica * 3 + attributes.Wisdom, player.MaximumMagicPoints);
+        Town.Give(world, "potion_mana", 1);
+        Assert.Equal("MP already full or unavailable. Potion not consumed.", encounter.ConsumableIneligibility("potion_mana"));
+
+        player.TakeDamage(10);
+        player.SpendMagic(player.CurrentMagicPoints - 2);
+        Assert.Equal("Not enough MP. Walk in the dungeon or visit the surface healer.", encounter.Cast("minor_healing").Message);
+        Assert.Equal((2, player.MaximumHitpoints - 10), (player.CurrentMagicPoints, player.CurrentHitpoints));
+        player.SpendMagic(2);
+        Assert.True(encounter.ConfirmConsumable(encounter.PrepareConsumable("potion_mana")).Success);
+        Assert.Equal(ConsumableCatalog.Definitions["potion_mana"].Amount, player.CurrentMagicPoints);
+    }
+
+    [Fact]
+    public void StaleConfirmationsAndADeadCharacterChangeNothing()
+    {
+        var world = TestWorld.Create();
+        var encounter = world.Current;
+        var player = world.Player;
+        Town.Give(world, "potion_minor_healing", 1);
+        player.TakeDamage(5);
+        var token = encounter.PrepareConsumable("potion_minor_healing");
+        Assert.True(world.Move(MovementCommand.TurnLeft));
+        Assert.Equal("Confirmation expired or already used. Nothing changed.", encounter.ConfirmConsumable(token).Message);
+        Assert.Equal(player.MaximumHitpoints - 5, player.CurrentHitpoints);
+
+        player.TakeDamage(player.CurrentHitpoints);
+        Assert.Equal("You cannot use a scroll while dead.", encounter.ConsumableIneligibility("potion_minor_healing"));
+        Assert.Equal("You cannot cast while dead.", encounter.Cast("minor_healing").Message);
+        Assert.False(encounter.Equip("starting-club", EquipmentSlot.Primary));
+        Assert.Throws<ArgumentOutOfRangeException>(() => player.TakeDamage(-1));
+    }
 }
