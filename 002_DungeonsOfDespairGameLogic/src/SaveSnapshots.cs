@@ -161,28 +161,7 @@ public static class SaveSnapshots
     {
         try
         {
-            byte[] payload;
-            if (data.AsSpan().StartsWith("DODSAVE2"u8))
-            {
-                if (data.Length < 48) throw new SaveValidationException("Truncated save container.");
-                int expandedLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8));
-                int payloadLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(12));
-                if (expandedLength is <= 0 or > 128 * 1024 * 1024 || payloadLength != data.Length - 48)
-                    throw new SaveValidationException("Invalid save container lengths.");
-                using var compressed = new MemoryStream(data, 48, payloadLength);
-                using var gzip = new GZipStream(compressed, CompressionMode.Decompress);
-                payload = new byte[expandedLength];
-                gzip.ReadExactly(payload);
-                if (gzip.ReadByte() != -1 || !SHA256.HashData(payload).AsSpan().SequenceEqual(data.AsSpan(16, 32)))
-                    throw new SaveValidationException("Save checksum mismatch.");
-            }
-            else
-            {
-                var envelope = JsonSerializer.Deserialize<SaveEnvelope>(data) ?? throw new SaveValidationException("Missing save envelope.");
-                payload = Encoding.UTF8.GetBytes(envelope.Payload);
-                if (envelope.FormatVersion != 1 || payload.Length > 128 * 1024 * 1024 || Convert.ToHexString(SHA256.HashData(payload)) != envelope.Sha256)
-                    throw new SaveValidationException("Legacy save checksum mismatch.");
-            }
+            byte[] payload = Persistence.RecoveryMetadata.Payload(data);
             var save = JsonSerializer.Deserialize<SessionSave>(payload, Json) ?? throw new SaveValidationException("Empty save.");
             Validate(save, catalog);
             return save;

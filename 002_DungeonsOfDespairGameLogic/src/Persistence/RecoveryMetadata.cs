@@ -49,33 +49,7 @@ public static class RecoveryMetadata
             if (requireArchiveHash && (!ArchiveName.IsMatch(info.Name) || !string.Equals(ArchiveName.Match(info.Name).Groups[2].Value, digest, StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidDataException("Archive filename/hash mismatch");
             bool modern = data.AsSpan().StartsWith("DODSAVE2"u8);
-            byte[] payload;
-            if (modern)
-            {
-                // Header layout: 8-byte magic, expanded length at 8, compressed length at 12,
-                // SHA-256 at 16–47, gzip data from 48 on.
-                if (data.Length < 48) throw new InvalidDataException("Truncated container");
-                int expandedLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8));
-                int payloadLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(12));
-                if (expandedLength is <= 0 or > 128 * 1024 * 1024 || payloadLength != data.Length - 48)
-                    throw new InvalidDataException("Invalid lengths");
-                using MemoryStream compressed = new(data, 48, payloadLength);
-                using GZipStream compression = new(compressed, CompressionMode.Decompress);
-                payload = new byte[expandedLength];
-                compression.ReadExactly(payload);
-                // The stored hash covers the decompressed payload, not the gzip bytes. Any extra
-                // byte after expandedLength is treated as corruption.
-                if (compression.ReadByte() != -1 || !SHA256.HashData(payload).AsSpan().SequenceEqual(data.AsSpan(16, 32)))
-                    throw new InvalidDataException("Checksum mismatch");
-            }
-            else
-            {
-                SaveEnvelope envelope = JsonSerializer.Deserialize<SaveEnvelope>(data) ?? throw new InvalidDataException("Missing envelope");
-                payload = Encoding.UTF8.GetBytes(envelope.Payload);
-                // Unlike the modern path, the stored hash must match the uppercase hex exactly.
-                if (envelope.FormatVersion != 1 || payload.Length > 128 * 1024 * 1024 || Convert.ToHexString(SHA256.HashData(payload)) != envelope.Sha256)
-                    throw new InvalidDataException("Legacy checksum mismatch");
-            }
+            byte[] payload = Payload(data);
             using JsonDocument document = JsonDocument.Parse(payload, new JsonDocumentOptions { MaxDepth = 32 });
             var root = document.RootElement;
             Guid? character = null;
@@ -92,5 +66,41 @@ public static class RecoveryMetadata
             // before hashing. SavedUtc is default, and Issue holds only the exception type name.
             return new(info.Name, slot, info.Length, digest, null, default, false, ex.GetType().Name);
         }
+    }
+
+    /// <summary>
+    /// The save JSON inside a DODSAVE2 container or the older envelope, with its checksum checked;
+    /// any fault throws InvalidDataException (or what decompression and JSON parsing throw).
+    /// </summary>
+    public static byte[] Payload(byte[] data)
+    {
+        byte[] payload;
+        if (data.AsSpan().StartsWith("DODSAVE2"u8))
+        {
+            // Header layout: 8-byte magic, expanded length at 8, compressed length at 12,
+            // SHA-256 at 16–47, gzip data from 48 on.
+            if (data.Length < 48) throw new InvalidDataException("Truncated container");
+            int expandedLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(8));
+            int payloadLength = BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(12));
+            if (expandedLength is <= 0 or > 128 * 1024 * 1024 || payloadLength != data.Length - 48)
+                throw new InvalidDataException("Invalid lengths");
+            using MemoryStream compressed = new(data, 48, payloadLength);
+            using GZipStream compression = new(compressed, CompressionMode.Decompress);
+            payload = new byte[expandedLength];
+            compression.ReadExactly(payload);
+            // The stored hash covers the decompressed payload, not the gzip bytes. Any extra
+            // byte after expandedLength is treated as corruption.
+            if (compression.ReadByte() != -1 || !SHA256.HashData(payload).AsSpan().SequenceEqual(data.AsSpan(16, 32)))
+                throw new InvalidDataException("Checksum mismatch");
+        }
+        else
+        {
+            SaveEnvelope envelope = JsonSerializer.Deserialize<SaveEnvelope>(data) ?? throw new InvalidDataException("Missing envelope");
+            payload = Encoding.UTF8.GetBytes(envelope.Payload);
+            // Unlike the modern path, the stored hash must match the uppercase hex exactly.
+            if (envelope.FormatVersion != 1 || payload.Length > 128 * 1024 * 1024 || Convert.ToHexString(SHA256.HashData(payload)) != envelope.Sha256)
+                throw new InvalidDataException("Legacy checksum mismatch");
+        }
+        return payload;
     }
 }
