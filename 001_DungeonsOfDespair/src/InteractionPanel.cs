@@ -661,7 +661,15 @@ private void ShowMerchantTabs()
                 ContentsChanged?.Invoke();
             });
         if (site.Id == "prison-hatch" && world.Prison?.HatchUnlocked == true && world.Royal is not null)
-            AddButton(body, "EnterRoyalSanctuary", "Enter the Royal Sanctuary", () => Close());
+            AddButton(body, "EnterRoyalSanctuary", "Enter the Royal Sanctuary", () =>
+            {
+                if (world.TryTravel("royal-down", world.TransitionRevision))
+                {
+                    if (SaveCoordinator.Slot is not null) SaveCoordinator.PendingArrivalSave = true;
+                    GetTree().ChangeSceneToFile("res://Scenes/Dungeon.tscn");
+                }
+                Close();
+            });
         if (site.Id == "prison-warrior")
         {
             ContentsChanged?.Invoke();

@@ -314,7 +314,7 @@ public partial class SaveMenu : CanvasLayer
                 busy = true;
                 try
                 {
-                    status.Text = await SaveCoordinator.Save(slot, overwrite: true);
+                    status.Text = await SaveCoordinator.Save(slot, overwrite: true, fromMenu: true);
                 }
                 finally
                 {
@@ -937,7 +937,7 @@ public partial class SaveMenu : CanvasLayer
         busy = true;
         Clear();
         status.Text = "Saving…";
-        string result = await SaveCoordinator.Save(slot, overwrite, permit: permit);
+        string result = await SaveCoordinator.Save(slot, overwrite, permit: permit, fromMenu: true);
         // busy must be false again, or RefreshSlotsAsync returns at its exclusion check and the
         // result would never be shown.
         busy = false;
@@ -1168,7 +1168,7 @@ public partial class SaveMenu : CanvasLayer
             }
             busy = true;
             string local;
-            try { local = await SaveCoordinator.Save(slot, overwrite: true); }
+            try { local = await SaveCoordinator.Save(slot, overwrite: true, fromMenu: true); }
             finally { busy = false; }
             // Only a save whose result starts with "Saved slot " counts as success; any other text
             // is shown and nothing is transmitted.
