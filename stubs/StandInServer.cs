@@ -1,3 +1,5 @@
+// Base of the stand-in servers (licence, Hall, release): each listens on a local address of this
+// machine in place of the game's real server.
 using System.Net;
 
 namespace DungeonsOfDespair.Stubs;

@@ -11,10 +11,10 @@ public sealed partial class WorldSession
         var sinkholes=(Atmosphere?.Sinkholes??Array.Empty<Sinkhole>()).Where(s=>s.Floor==floor).Select(s=>s.Position).ToHashSet();
         var escape=EscapeConnectivity.Reachable(map,anchor,sinkholes);
         IEnumerable<GridPosition> clocks=interactions.Where(n=>n.Id=="ivory-clock").Select(n=>n.Position).Concat(interactions.Where(n=>n.Id=="crown-clock").Select(n=>n.Position));
-        // Clocks, feature and elevator stations, and every cell covered by a creature's footprint
-        // are kept free of the contractor. This stops the alcove from overlapping anything the
-        // player must reach.
-        var protectedPositions=clocks.Concat(dungeonFeatures?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Access.Position)??Array.Empty<GridPosition>()).Concat(elevators?.Stations.Where(s=>s.Floor==floor).Select(s=>s.Access.Position)??Array.Empty<GridPosition>()).Concat(floors[floor].Creatures.Select(c=>c.Position)).ToHashSet();
+        // Clocks, the wall and access square of every feature and elevator station, and the square
+        // each creature stands on are kept free of the contractor. This stops the alcove from
+        // overlapping anything the player must reach.
+        var protectedPositions=clocks.Concat(dungeonFeatures?.Stations.Where(s=>s.Floor==floor).SelectMany(s=>new[]{s.Wall,s.Access.Position})??Array.Empty<GridPosition>()).Concat(elevators?.Stations.Where(s=>s.Floor==floor).SelectMany(s=>new[]{s.Wall,s.Access.Position})??Array.Empty<GridPosition>()).Concat(floors[floor].Creatures.Select(c=>c.Position)).ToHashSet();
         // Candidates are tried nearest to the anchor first, with Y then X as tie-breakers. The
         // chosen alcove is therefore the same for the same map.
         foreach(var access in escape.OrderBy(p=>DungeonAtmosphere.Distance(p,anchor)).ThenBy(p=>p.Y).ThenBy(p=>p.X))

@@ -10,7 +10,7 @@ if (args.Length != 1)
 }
 var catalog = LootCatalog.FromJson(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "loot-tables.json")));
 
-// Character creation screen: roll, reroll once, accept.
+// Character creation screen: roll, accept.
 const uint seed = 42;
 var random = new SeededRandom(seed);
 var creation = new CharacterCreation(random);

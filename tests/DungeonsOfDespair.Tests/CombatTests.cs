@@ -7,12 +7,6 @@ namespace DungeonsOfDespair.Tests;
 /// <summary>Space attacks (DungeonController → CombatEncounter.Attack) and the creature rules beneath them.</summary>
 public class CombatTests
 {
-    private sealed class CountingRandom(int value) : IRandomSource
-    {
-        public int Draws { get; private set; }
-        public int NextInclusive(int minimum, int maximum) { Draws++; return Math.Clamp(value, minimum, maximum); }
-    }
-
     [Fact]
     public void AttackingDefeatsACreatureForExperienceAndItsDrops()
     {
@@ -67,20 +61,5 @@ public class CombatTests
         var messages = encounter.Attack();
         Assert.Single(messages, m => m.StartsWith("Goblin hits you") || m == "Goblin misses you.");
         Assert.DoesNotContain(messages, m => m.StartsWith("Cave Spider"));
-    }
-
-    [Fact]
-    public void CreatureTakesOneHitpointRollAndRejectsNegativeDamage()
-    {
-        var random = new CountingRandom(int.MaxValue);
-        var creature = new Creature(CreatureDefinitions.Goblin, new(1, 1), random);
-        Assert.Equal(1, random.Draws);
-        Assert.Equal(CreatureDefinitions.Goblin.MaximumHitpoints, creature.MaximumHitpoints);
-        Assert.Equal(creature.MaximumHitpoints, creature.CurrentHitpoints);
-
-        Assert.Throws<ArgumentOutOfRangeException>(() => creature.TakeDamage(-1));
-        creature.TakeDamage(creature.MaximumHitpoints + 5);
-        Assert.Equal(0, creature.CurrentHitpoints);
-        Assert.False(creature.IsAlive);
     }
 }

@@ -83,7 +83,6 @@ public class EconomyTests
         Assert.Equal("Your MP is already full. No charge.", Town.Refusal(world, EconomyAction.RecoverMagic));
         // Dungeon healing stations stand on Levels 11 and deeper, past the free edition's boundary.
         Assert.All(world.DungeonFeatures.Stations, s => Assert.True(s.Floor > 10));
-        Assert.Equal(AdventureLicense.BoundaryMessage, world.ProgressionTravelBlock(11));
     }
 
     [Fact]

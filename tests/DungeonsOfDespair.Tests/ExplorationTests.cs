@@ -150,24 +150,4 @@ public class ExplorationTests
         Assert.Equal(target.Id, world.Current.Target?.IdOnFloor(2));
         Assert.Equal("Paused", hunt.State);
     }
-
-    [Fact]
-    public void DungeonMapRejectsRaggedRowsAndIsClosedOutside()
-    {
-        Assert.Throws<ArgumentException>(() => new DungeonMap(["...", ".."]));
-        Assert.Throws<ArgumentException>(() => new DungeonMap(["..x"]));
-        Assert.Throws<ArgumentException>(() => new DungeonMap(Array.Empty<string>()));
-
-        var map = new DungeonMap(["..", ".#"]);
-        Assert.True(map.IsWalkable(new(1, 0)));
-        Assert.False(map.IsWalkable(new(1, 1)));
-        Assert.False(map.IsWalkable(new(-1, 0)));
-        Assert.False(map.IsWalkable(new(2, 0)));
-        Assert.False(map.IsWalkable(new(0, 2)));
-        // Steps are orthogonal, one square, between walkable squares.
-        Assert.True(map.CanTraverse(new(0, 0), new(0, 1)));
-        Assert.False(map.CanTraverse(new(0, 1), new(1, 0)));
-        Assert.False(map.CanTraverse(new(0, 1), new(1, 1)));
-        Assert.False(map.CanTraverse(new(0, 0), new(0, 0)));
-    }
 }

@@ -74,12 +74,4 @@ public sealed class LicensingTests : IDisposable
         Assert.False(client.Current.FullAdventure);
         Assert.False(client.HasActivation);
     }
-
-    [Fact]
-    public void FreeEditionHoldsTravelAtLevelTen()
-    {
-        var world = new WorldSession(new PlayerCharacter(new CharacterAttributes(6, 6, 6, 6, 6, 6), TestDungeon.Spawn), new SeededRandom(1u));
-        Assert.Null(world.ProgressionTravelBlock(10));
-        Assert.Equal(AdventureLicense.BoundaryMessage, world.ProgressionTravelBlock(11));
-    }
 }

@@ -72,7 +72,7 @@ public static class RecoveryMetadata
     /// The save JSON inside a DODSAVE2 container or the older envelope, with its checksum checked;
     /// any fault throws InvalidDataException (or what decompression and JSON parsing throw).
     /// </summary>
-    public static byte[] Payload(byte[] data)
+    internal static byte[] Payload(byte[] data)
     {
         byte[] payload;
         if (data.AsSpan().StartsWith("DODSAVE2"u8))
