@@ -55,7 +55,7 @@ public partial class DungeonHud : CanvasLayer
         box.AddChild(equipment);
 
         var logPanel = Panel(overlay, new Vector2(20, -204), new Vector2(430, -62), true);
-        ((Control)logPanel.GetParent()).AnchorRight = 0;
+        ((Control)logPanel.GetParent()).SetAnchor(Side.Right, 0, true);
         var logBox = new VBoxContainer();
         logPanel.AddChild(logBox);
         target = Text("", 17, new Color(.92f, .79f, .53f));
