@@ -9,7 +9,7 @@ public partial class DungeonMapPanel : CanvasLayer
 {
     private readonly FloorExploration exploration;
     private readonly Func<MapMarkers> markers;
-    private Control root, overlay; private Label autoWalkStatus;
+    private Control root, overlay; private Label autoWalkStatus; private string autoWalkMessage = "";
     private HBoxContainer huntControls; private Button planHunt, beginHunt;
     public CreatureHunt Hunt { get; set; }
     public event Action<string> HuntRequested;
@@ -44,7 +44,7 @@ public partial class DungeonMapPanel : CanvasLayer
         // 640x640 square.
         float side = Mathf.Min(root.Size.X - 100, root.Size.Y - 80); ExpandedMap.Size = new Vector2(exploration.Floor == 33 ? root.Size.X - 100 : side, side); ExpandedMap.Position = (root.Size - ExpandedMap.Size) / 2;
     }
-    public void SetAutoWalk(IReadOnlyList<GridPosition> route, string message) { Minimap.Route = route; ExpandedMap.Route = route; autoWalkStatus.Text = message; Refresh(); }
+    public void SetAutoWalk(IReadOnlyList<GridPosition> route, string message) { Minimap.Route = route; ExpandedMap.Route = route; autoWalkStatus.Text = autoWalkMessage = message; Refresh(); }
     /// <summary>
     /// The minimap is hidden whenever the overlay shows, so only one map is visible at a time.
     /// </summary>
@@ -56,7 +56,7 @@ public partial class DungeonMapPanel : CanvasLayer
         // While a hunt is neither cancelled nor completed, its walk route and status replace the
         // auto-walk route and message on the expanded map; a hunt with no walk shows an empty
         // route.
-        if (beginHunt != null) { Hunt?.Refresh(); beginHunt.Disabled = Hunt?.CanBegin != true; ExpandedMap.DottedHuntRoute = Hunt is { State: not "Cancelled" and not "Completed" }; if (ExpandedMap.DottedHuntRoute) { ExpandedMap.Route = Hunt.Walk?.Route ?? Array.Empty<GridPosition>(); autoWalkStatus.Text = Hunt.Status; } }
+        if (beginHunt != null) { Hunt?.Refresh(); beginHunt.Disabled = Hunt?.CanBegin != true; ExpandedMap.DottedHuntRoute = Hunt is { State: not "Cancelled" and not "Completed" }; if (ExpandedMap.DottedHuntRoute) { ExpandedMap.Route = Hunt.Walk?.Route ?? Array.Empty<GridPosition>(); autoWalkStatus.Text = Hunt.Status; } else { ExpandedMap.Route = Minimap.Route; autoWalkStatus.Text = autoWalkMessage; } }
         // Repositioned on every refresh so the status stays 30 pixels above the bottom after a
         // resize.
         autoWalkStatus.Position = new Vector2(24, root.Size.Y - 30);
