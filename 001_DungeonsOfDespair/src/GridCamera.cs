@@ -74,7 +74,7 @@ public partial class GridCamera : Node3D
         {
             // Rotates relative to the current angle rather than the facing, so Snap afterwards
             // corrects any drift or wrap.
-            float target = Rotation.Y + (command == MovementCommand.TurnRight ? 1 : -1) * Mathf.Pi / 2;
+            float target = Rotation.Y + (command == MovementCommand.TurnRight ? -1 : 1) * Mathf.Pi / 2;
             animation.TweenProperty(this, "rotation:y", target, 0.15);
         }
         else
