@@ -140,7 +140,7 @@ public sealed partial class WorldSession {
         // duplicate them.
         interactions=interactions.Where(i=>!i.Id.StartsWith("elevator-")).Concat(elevators.Stations.Select(s=>new WorldInteraction(s.Id,s.Floor,s.Access.Position,$"Elevator · Level {s.Floor}","E · select a visited floor; paid travel."))).ToArray();
         // Creature restrictions depend on the interactions, so AI is re-enabled after they change.
-        if(AiRules is not null)foreach(var encounter in floors.Values)encounter.EnableAi(AiRules,CreatureRestrictions(encounter.Floor,interactions,Atmosphere));
+        if(AiRules is not null)foreach(var encounter in floors.Values)encounter.EnableAi(AiRules,CreatureRestrictions(encounter.Floor,interactions,Atmosphere).Concat(PrisonBlocked(encounter.Floor)));
     }
     /// <summary>
     /// A station counts as discovered once its access tile is no longer Unknown on its floor's

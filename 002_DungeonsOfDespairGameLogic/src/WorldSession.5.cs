@@ -161,7 +161,7 @@ public sealed partial class WorldSession
         // Every floor's AI is re-enabled because creature restrictions depend on the new ladder
         // positions.
         if (AiRules is not null) foreach (var floor in floors.Values)
-            floor.EnableAi(AiRules, CreatureRestrictions(floor.Floor, proposedInteractions, Atmosphere));
+            floor.EnableAi(AiRules, CreatureRestrictions(floor.Floor, proposedInteractions, Atmosphere).Concat(PrisonBlocked(floor.Floor)));
         ObserveLadders();
         return true;
     }

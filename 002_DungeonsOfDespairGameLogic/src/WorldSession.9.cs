@@ -262,7 +262,7 @@ public sealed partial class WorldSession {
         var upgraded=dungeonFeatures with { Version=3, Stations=[.. dungeonFeatures.Stations, .. plan] };
         SaveSnapshots.Validate(SaveSnapshots.Capture(this,catalog,true) with { DungeonFeatures=upgraded },catalog);
         dungeonFeatures=upgraded; interactions=FeatureInteractions(Depth,upgraded,sanctuary);
-        if(AiRules is not null)foreach(var encounter in floors.Values)encounter.EnableAi(AiRules,CreatureRestrictions(encounter.Floor,interactions,Atmosphere));
+        if(AiRules is not null)foreach(var encounter in floors.Values)encounter.EnableAi(AiRules,CreatureRestrictions(encounter.Floor,interactions,Atmosphere).Concat(PrisonBlocked(encounter.Floor)));
         return true;
     }
     public string? TakeTransportationMessage(){var message=transportationMessage;transportationMessage=null;return message;}
