@@ -153,10 +153,10 @@ var copy=SaveSnapshots.Restore(SaveSnapshots.Capture(this,catalog,true),catalog)
 // placed there.
 if(copy.floors[34].GroundLoot.ContainsKey(ForgottenKingdom.BazaarDescent)||(CurrentFloor==34&&Player.State.Position==ForgottenKingdom.BazaarDescent))throw new InvalidOperationException("Clear the future-depths ladder square (17,1) before reviewing the expansion. Nothing changed.");
 copy.AddDepthFloors(copy.Depth.WorldSeed,catalog,null,45,null,35);copy.BindSanctuary();
-var open=new ag{copy=copy};open.reserved=copy.floors.ToDictionary(f=>f.Key,f=>open.bob(f).Concat(f.Value.GroundLoot.Keys).ToHashSet());
+var open=new ConnectionPlacementContext{copy=copy};open.reserved=copy.floors.ToDictionary(f=>f.Key,f=>open.OccupiedCells(f).Concat(f.Value.GroundLoot.Keys).ToHashSet());
 var ladders=copy.dungeonFeatures.Ladders.ToList();
 // Each new floor 35–44 gets two open-tile connections to the floor below.
-for(int floor=35;floor<45;floor++)for(int n=1;n<=2;n++)ladders.Add(new($"connection-{floor}-{n}",floor,open.boc(floor),open.boc(floor+1)));
+for(int floor=35;floor<45;floor++)for(int n=1;n<=2;n++)ladders.Add(new($"connection-{floor}-{n}",floor,open.FarthestEndpoint(floor),open.FarthestEndpoint(floor+1)));
 copy.dungeonFeatures=copy.dungeonFeatures with{Ladders=ladders.ToArray()};copy.BindSanctuary();
 var hazards=EscapeConnectivity.Generate(copy.Depth.WorldSeed,copy.floors.ToDictionary(f=>f.Key,f=>f.Value.Map),copy.interactions,35,2);
 // Only sinkholes on the new floors are added; hazards already on floors 1–34 stay unchanged.

@@ -125,15 +125,15 @@ public sealed partial class WorldSession
         // Step limits outside 1–8 are rejected.
         if (!Player.IsAlive || CurrentFloor is < 4 or > 10 || dungeonFeatures is null || maximumSteps is < 1 or > 8)
             throw new InvalidOperationException("This floor/state cannot receive a supplemental pair.");
-        int upper = CurrentFloor - 1; string id = $"rescue-{upper}"; var near = new av { id = id, bph = this, maximumSteps = maximumSteps, upper = upper };
+        int upper = CurrentFloor - 1; string id = $"rescue-{upper}"; var near = new RescuePlacementContext { id = id, session = this, maximumSteps = maximumSteps, upper = upper };
         if (dungeonFeatures.Ladders.Any(p => p.Id == id)) throw new InvalidOperationException("This floor already has its supplemental rescue pair.");
         // The upper endpoint is taken near the first interaction on the upper floor, and the lower
         // endpoint near the player's position.
-        var lower = near.bpk(CurrentFloor, Player.State.Position, true); var upperDown = interactions.First(r => r.Floor == upper);
-        var arrival = near.bpk(upper, upperDown.Position, false);
+        var lower = near.FindEndpoint(CurrentFloor, Player.State.Position, true); var upperDown = interactions.First(r => r.Floor == upper);
+        var arrival = near.FindEndpoint(upper, upperDown.Position, false);
         if (lower is null || arrival is null) throw new InvalidOperationException("No safe nearby endpoint and paired arrival were found. Nothing changed.");
-        var pair = new LadderPair(id, upper, near.bpm(upper, arrival.Value), near.bpm(CurrentFloor, lower.Value));
-        var route = LadderAccessibility.Route(Current.Map, Player.State.Position, lower.Value, near.bpj(CurrentFloor));
+        var pair = new LadderPair(id, upper, near.ArrivalState(upper, arrival.Value), near.ArrivalState(CurrentFloor, lower.Value));
+        var route = LadderAccessibility.Route(Current.Map, Player.State.Position, lower.Value, near.RouteBlockers(CurrentFloor));
         var proposal = new LadderRescueProposal(Guid.NewGuid(), pair, route);
         // Version is raised to at least 2, never lowered. The features are validated here only on
         // a capture, and this session is not changed until confirmation.
@@ -250,13 +250,13 @@ public sealed partial class WorldSession
         // Every existing floor starts with an empty reserved set. Only the player's own square is
         // reserved up front.
         var reserved = floors.ToDictionary(f => f.Key, f => new HashSet<GridPosition>());
-        reserved[CurrentFloor].Add(Player.State.Position); var placing = new bc { bqf = this, baseFloor = baseFloor, reserved = reserved };
+        reserved[CurrentFloor].Add(Player.State.Position); var placing = new DepthConnectionContext { session = this, baseFloor = baseFloor, reserved = reserved };
         var baseGenerated = Depth.Floors.Single(f => f.Floor == baseFloor);
         // The new down ladder is placed on the square farthest by path distance from the base
         // floor's up ladder, more than 3 steps from it and clear of reserved squares and sinkholes.
         // Ties go to the smallest Y, then the smallest X, so the choice is deterministic.
         GridPosition? endpoint = DungeonGenerator.Distances(floors[baseFloor].Map, baseGenerated.Up)
-            .Where(placing.bqi)
+            .Where(placing.IsExitCandidate)
             .OrderByDescending(p => p.Value).ThenBy(p => p.Key.Y).ThenBy(p => p.Key.X).Select(p => (GridPosition?)p.Key).FirstOrDefault();
         if (endpoint is null) throw new InvalidOperationException("No safe terminal-floor connection is available.");
         Depth = Depth with { Floors = Depth.Floors.Select(f => f.Floor != baseFloor ? f : f with { Down = endpoint }).ToArray() };
@@ -276,8 +276,8 @@ public sealed partial class WorldSession
         for (int upper = baseFloor; upper < lastFloor; upper++)
             for (int n = 1; n < (baseFloor >= 20 ? 3 : dungeonFeatures.Rules.ConnectionsPerPair); n++)
             {
-                GridPosition a = placing.bqk(upper), b = placing.bqk(upper + 1);
-                ladders.Add(new($"connection-{upper}-{n}", upper, placing.bql(upper, a), placing.bql(upper + 1, b)));
+                GridPosition a = placing.FarthestConnection(upper), b = placing.FarthestConnection(upper + 1);
+                ladders.Add(new($"connection-{upper}-{n}", upper, placing.ArrivalState(upper, a), placing.ArrivalState(upper + 1, b)));
                 reserved[upper].Add(a); reserved[upper + 1].Add(b);
             }
         dungeonFeatures = dungeonFeatures with { Version = 3, Ladders = ladders.ToArray() };

@@ -203,7 +203,7 @@ public sealed partial class WorldSession {
             // floor is planned.
             var descriptor=Depth.Floors.Single(f=>f.Floor==floor);var random=new SeededRandom(descriptor.Seed^0x5A71C0u);
             if(useChance && random.NextInclusive(1,100)>dungeonFeatures.Rules.StationChancePercent)continue;
-            var blocked = interactions.Where(new bk { floor = floor }.bro).Select(i => i.Position)
+            var blocked = interactions.Where(new TravelSiteContext { floor = floor }.IsTravelSite).Select(i => i.Position)
                 .Concat(encounter.Creatures.SelectMany(c => new[] { c.Position, c.SpawnPosition })).Concat(encounter.GroundLoot.Keys).Concat(current.Select(s => s.Access.Position)).ToHashSet();
             if (CurrentFloor==floor) blocked.Add(Player.State.Position);
             var occupied = current.Select(s => s.Access.Position).Concat(interactions.Where(i => i.Id.StartsWith("residence-")).Select(i => i.Position)).ToHashSet();
