@@ -694,7 +694,7 @@ public partial class DungeonController : Node3D
         // Prison, floor 95 and the sorcerer trial can change interactions when loot changes, so
         // the hint is refreshed.
         if (GameSession.World?.Prison is not null
-            || Encounter.Floor == 95
+            || Encounter.Floor == DeepNetherHeather.Floor
             || GameSession.World?.SorcererTrialActive == true)
             UpdateInteractionHint();
         trialGate?.Refresh();

@@ -39,7 +39,7 @@ var visible=floor==CurrentFloor?encounter.Creatures.Where(c=>c.IsAlive&&encounte
 if(floor==CurrentFloor&&HeatherHostile&&(visibleHeather=HeatherActor)is not null&&encounter.ExploredFloor.IsVisible(visibleHeather.Position))visible=[..visible,visibleHeather.Position];
 var revealed=encounter.ExploredFloor.LayoutRevealed;
 var markers=new MapMarkers(visible,confirmedHazards.Where(h=>h.Floor==floor&&encounter.ExploredFloor.TileAt(h.Position)!=DiscoveredTile.Unknown).Select(h=>h.Position).ToArray());
-markers.Questions=floor==95&&Heather is {Escaped:false,Confronted:false} captured&&encounter.ExploredFloor.LayoutTileAt(captured.Position)!=DiscoveredTile.Unknown?new[]{captured.Position}:[];
+markers.Questions=floor==DeepNetherHeather.Floor&&Heather is {Escaped:false,Confronted:false} captured&&encounter.ExploredFloor.LayoutTileAt(captured.Position)!=DiscoveredTile.Unknown?new[]{captured.Position}:[];
 // Remembered creatures are hidden during a trial.
 markers.RememberedCreatures=floor==CurrentFloor&&!Player.TrialActive?RememberedCreatures.Where(m=>m.Floor==floor&&encounter.ExploredFloor.TileAt(m.Position)!=DiscoveredTile.Unknown).Select(m=>m.Position).ToArray():[];
 var contractor=ContractorLocation;markers.Contractors=contractor?.Floor==floor&&encounter.ExploredFloor.TileAt(contractor.Wall)!=DiscoveredTile.Unknown?new[]{contractor.Wall}:[];

@@ -319,14 +319,14 @@ public sealed partial class WorldSession
         get
         {
             EnsureHeather();
-            return CurrentFloor == 95 && heather?.Escaped == false ? heatherBody : null;
+            return CurrentFloor == DeepNetherHeather.Floor && heather?.Escaped == false ? heatherBody : null;
         }
     }
 
     internal Creature? HeatherOnFloor(int floor)
     {
         EnsureHeather();
-        return floor == 95 && heather?.Escaped == false ? heatherBody : null;
+        return floor == DeepNetherHeather.Floor && heather?.Escaped == false ? heatherBody : null;
     }
 
     public bool HeatherHostile => heather is { Confronted: true, Escaped: false };
@@ -335,22 +335,22 @@ public sealed partial class WorldSession
     {
         // Setup happens lazily and only once, and only when Level 95 exists both in floors and in
         // Depth.
-        if (heather is not null || !floors.TryGetValue(95, out var floor) ||
-            Depth?.Floors.SingleOrDefault(f => f.Floor == 95) is not { } level) return;
+        if (heather is not null || !floors.TryGetValue(DeepNetherHeather.Floor, out var floor) ||
+            Depth?.Floors.SingleOrDefault(f => f.Floor == DeepNetherHeather.Floor) is not { } level) return;
         var entry = level.Up;
-        var holes = Atmosphere?.Sinkholes.Where(h => h.Floor == 95)
+        var holes = Atmosphere?.Sinkholes.Where(h => h.Floor == DeepNetherHeather.Floor)
             .Select(h => h.Position).ToHashSet() ?? [];
         var reachable = EscapeConnectivity.Reachable(floor.Map, entry, holes);
-        var reserved = interactions.Where(i => i.Floor == 95).Select(i => i.Position).ToHashSet();
+        var reserved = interactions.Where(i => i.Floor == DeepNetherHeather.Floor).Select(i => i.Position).ToHashSet();
         reserved.UnionWith(floor.Creatures.SelectMany(c => new[] { c.Position, c.SpawnPosition }));
         reserved.UnionWith(floor.GroundLoot.Keys);
         reserved.UnionWith(dungeonFeatures?.Stations
-            .Where(s => s.Floor == 95)
+            .Where(s => s.Floor == DeepNetherHeather.Floor)
             .Select(s => s.Access.Position) ?? []);
         reserved.UnionWith(elevators?.Stations
-            .Where(s => s.Floor == 95)
+            .Where(s => s.Floor == DeepNetherHeather.Floor)
             .Select(s => s.Access.Position) ?? []);
-        if (CurrentFloor == 95) reserved.Add(Player.State.Position);
+        if (CurrentFloor == DeepNetherHeather.Floor) reserved.Add(Player.State.Position);
         // She is placed on a reachable, unreserved dead end with exactly one walkable neighbour.
         // That neighbour must itself be reachable and unreserved. The tile farthest from the entry
         // wins, with ties broken by row then column.
@@ -384,7 +384,7 @@ public sealed partial class WorldSession
         new GridPosition(Player.State.Position.X + CardinalDirections.Step(Player.State.Facing).X,
             Player.State.Position.Y + CardinalDirections.Step(Player.State.Facing).Y) == h.Position;
     private WorldInteraction? HeatherInteraction => AtHeather
-        ? new WorldInteraction("deep-nether-heather", 95, heather!.Position, "Deep Nether Heather", "E · speak to the frightened young woman")
+        ? new WorldInteraction("deep-nether-heather", DeepNetherHeather.Floor, heather!.Position, "Deep Nether Heather", "E · speak to the frightened young woman")
         : null;
 
     public string MeetHeather()
