@@ -63,7 +63,7 @@ public sealed partial class WorldSession
         public HashSet<GridPosition> forbidden;
         public CombatEncounter encounter;
         public List<CreatureSave> creatures;
-        public WorldSession.FloorRefreshContext refresh;
+        public FloorRefreshContext refresh;
         public Func<GridPosition, bool> isFreeCell;
         public Func<CreatureSave, bool> isRenewable;
         /// <summary>
@@ -118,7 +118,7 @@ public sealed partial class WorldSession
     {
         public GridPosition from;
         public GridPosition to;
-        public WorldSession.PursuitContext pursuit;
+        public PursuitContext pursuit;
         internal bool MovesAway(Creature c)
         {
             var d = new GridPathField(pursuit.session.Current.Map);
@@ -151,8 +151,8 @@ public sealed partial class WorldSession
         /// The random number is drawn once per station as a tie-break key, so stations with equal
         /// exit counts keep a seeded, repeatable order.
         /// </summary>
-        internal System.ValueTuple<HealingStation, int> WithTieBreak(HealingStation s) => (s, random.NextInclusive(0, int.MaxValue - 1));
-        internal int ExitCount(System.ValueTuple<HealingStation, int> s) => StationPlacement.Exits(map, s.Item1.Access.Position);
+        internal (HealingStation, int) WithTieBreak(HealingStation s) => (s, random.NextInclusive(0, int.MaxValue - 1));
+        internal int ExitCount((HealingStation, int) s) => StationPlacement.Exits(map, s.Item1.Access.Position);
     }
 
     private sealed class StationAccessContext
@@ -203,7 +203,7 @@ public sealed partial class WorldSession
     private sealed class LadderSiteContext
     {
         public Dictionary<int, HashSet<GridPosition>> reserved;
-        public WorldSession.LadderPlacementContext placement;
+        public LadderPlacementContext placement;
         internal GridPosition? FindSite(int floor)
         {
             var map = placement.session.floors[floor].Map; var entry = placement.session.Depth.Floors.Single(f => f.Floor == floor);
@@ -243,7 +243,7 @@ public sealed partial class WorldSession
         public int floor;
         public DungeonMap map;
         public GridPathField[] distances;
-        public WorldSession.LadderSiteContext site;
+        public LadderSiteContext site;
         internal bool IsGeneratedFloor(GeneratedFloor f) => f.Floor == floor;
         internal bool IsCandidate(GridPosition p) => !site.reserved[floor].Contains(p) && !site.placement.session.Atmosphere.Sinkholes.Any(h => h.Floor == floor && DungeonAtmosphere.Distance(h.Position, p) <= 3);
         internal GridPathField DistancesFrom(WorldInteraction i)

@@ -299,7 +299,7 @@ public sealed partial class WorldSession
         /// Tiles within distance 3 of the up ladder, or of the down ladder when there is one, are
         /// excluded.
         /// </summary>
-        internal bool IsClearOfLadders(GridPosition t) => WorldSession.Steps(t, dungeon.Up) > 3 && (descriptor.Down is not GridPosition g || WorldSession.Steps(t, g) > 3);
+        internal bool IsClearOfLadders(GridPosition t) => Steps(t, dungeon.Up) > 3 && (descriptor.Down is not GridPosition g || Steps(t, g) > 3);
         internal int DistanceOf(GridPosition t) => distances[t];
     }
 
