@@ -122,20 +122,20 @@ namespace DungeonsOfDespair
                 float r = i==0?.055f:i==1?.1f:i>=7?.18f:.2f;
                 Node3D coil = Pivot(body, "CoilSegment"+i, Vector3.Zero);
                 serpentLinks.Add(coil);
-                CreatureMeshLibrary.Shape(coil, Flesh29, Vector3.Zero, new Vector3(r,r,.5f), hide);
-                CreatureMeshLibrary.Shape(coil, Flesh29, new Vector3(0,-r*.76f,0), new Vector3(r*.76f,r*.26f,.47f), belly);
+                CreatureMeshLibrary.Shape(coil, ForgottenFlesh, Vector3.Zero, new Vector3(r,r,.5f), hide);
+                CreatureMeshLibrary.Shape(coil, ForgottenFlesh, new Vector3(0,-r*.76f,0), new Vector3(r*.76f,r*.26f,.47f), belly);
                 if (i%2==0) CreatureMeshLibrary.Shape(coil, Plate, new Vector3(0,r*.9f,0), new Vector3(r*.52f,.025f,.28f), scute);
             }
             head = Pivot(body, "SnakeHead", new Vector3(0,1.66f,-.29f));
             CreatureMeshLibrary.Shape(head, CreatureMeshLibrary.Loft("serpent-head", new Vector4[]{new Vector4(-.43f,.13f,.075f,-.025f),new Vector4(-.22f,.27f,.14f,.025f),new Vector4(.04f,.28f,.22f,.04f),new Vector4(.22f,.12f,.14f,0)},10), Vector3.Zero, Vector3.One, hide);
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,-.075f,-.23f), new Vector3(.23f,.035f,.2f), mouth);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,-.075f,-.23f), new Vector3(.23f,.035f,.2f), mouth);
             jaw = Pivot(head, "Jaw", new Vector3(0,-.1f,-.01f));
-            CreatureMeshLibrary.Shape(jaw, Flesh29, new Vector3(0,-.025f,-.22f), new Vector3(.21f,.065f,.25f), belly);
+            CreatureMeshLibrary.Shape(jaw, ForgottenFlesh, new Vector3(0,-.025f,-.22f), new Vector3(.21f,.065f,.25f), belly);
             foreach (float side in new float[]{-1,1})
             {
-                CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(side*.215f,.08f,-.14f), new Vector3(.046f,.035f,.035f), eye);
+                CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(side*.215f,.08f,-.14f), new Vector3(.046f,.035f,.035f), eye);
                 CreatureMeshLibrary.Shape(head, Plate, new Vector3(side*.17f,.14f,-.1f), new Vector3(.12f,.04f,.1f), scute);
-                Node3D tooth = (Node3D)CreatureMeshLibrary.Shape(head, Fang29, new Vector3(side*.15f,-.13f,-.3f), new Vector3(.04f,.04f,.12f), fang);
+                Node3D tooth = (Node3D)CreatureMeshLibrary.Shape(head, ForgottenFang, new Vector3(side*.15f,-.13f,-.3f), new Vector3(.04f,.04f,.12f), fang);
                 // Turns the fang's Back axis to point Up so each tooth hangs along the mouth line.
                 tooth.Quaternion = new Quaternion(Vector3.Back, Vector3.Up);
             }
@@ -192,7 +192,7 @@ namespace DungeonsOfDespair
             ornament = CreatureMeshLibrary.Surface("lich-ornaments", new Color(.36f,.3f,.19f)),
             metal = CreatureMeshLibrary.Surface("lich-staff", new Color(.18f,.12f,.085f));
             Material magic = Glow("lich-magic", new Color(.26f,.42f,.63f));
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(0,1.36f,.035f), new Vector3(.27f,.54f,.22f), robe);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(0,1.36f,.035f), new Vector3(.27f,.54f,.22f), robe);
             Mesh panels = CreatureMeshLibrary.Loft("lich-robe", new Vector4[]{new Vector4(-1,.9f,.9f,0),new Vector4(-.8f,1,1,0),new Vector4(.35f,.65f,.7f,0),new Vector4(1,.48f,.58f,0)},10);
             LongPiece(body, panels, new Vector3(0,.17f,.04f), new Vector3(0,1.2f,.04f), .36f,.28f, robe);
             for (int i=0;i<4;i++)
@@ -204,20 +204,20 @@ namespace DungeonsOfDespair
                 CreatureMeshLibrary.Shape(rag, Plate, new Vector3(0,-.34f-i%2*.04f,0), new Vector3(.075f,.4f,.035f), lining);
             }
             head = Pivot(body,"CrownedSkull",new Vector3(0,2.06f,-.045f));
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,.02f,.06f), new Vector3(.25f,.32f,.22f), robe);
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,0,-.09f), new Vector3(.2f,.25f,.18f), bone);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,.02f,.06f), new Vector3(.25f,.32f,.22f), robe);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,0,-.09f), new Vector3(.2f,.25f,.18f), bone);
             jaw = Pivot(head,"Jaw",new Vector3(0,-.18f,-.09f));
-            CreatureMeshLibrary.Shape(jaw, Flesh29, Vector3.Zero, new Vector3(.15f,.085f,.13f), bone);
-            Teeth29(jaw,bone,.045f,-.115f,5,.035f);
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,-.06f,-.264f), new Vector3(.026f,.045f,.017f), socket);
+            CreatureMeshLibrary.Shape(jaw, ForgottenFlesh, Vector3.Zero, new Vector3(.15f,.085f,.13f), bone);
+            Teeth(jaw,bone,.045f,-.115f,5,.035f);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,-.06f,-.264f), new Vector3(.026f,.045f,.017f), socket);
             foreach (float side in new float[]{-1,1})
             {
-                CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(side*.088f,.045f,-.246f), new Vector3(.065f,.06f,.025f), socket);
-                CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(side*.088f,.045f,-.268f), new Vector3(.028f,.026f,.014f), magic);
-                LongPiece(head,Fang29,new Vector3(side*.21f,.4f,.04f),new Vector3(side*.16f,.16f,.03f),.045f,.045f,ornament);
+                CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(side*.088f,.045f,-.246f), new Vector3(.065f,.06f,.025f), socket);
+                CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(side*.088f,.045f,-.268f), new Vector3(.028f,.026f,.014f), magic);
+                LongPiece(head,ForgottenFang,new Vector3(side*.21f,.4f,.04f),new Vector3(side*.16f,.16f,.03f),.045f,.045f,ornament);
                 CreatureMeshLibrary.Shape(body, Plate, new Vector3(side*.25f,1.74f,-.02f), new Vector3(.15f,.15f,.22f), lining);
-                Node3D arm = HeavyLimb(new Vector3(side*.29f,1.7f,.01f),new Vector3(side*.42f,1.34f,-.02f),new Vector3(side*.46f,1.03f,-.12f),.085f,Flesh29,robe,side,true);
-                CreatureMeshLibrary.Shape(arm,Flesh29,Vector3.Zero,new Vector3(.09f,.1f,.06f),bone);
+                Node3D arm = HeavyLimb(new Vector3(side*.29f,1.7f,.01f),new Vector3(side*.42f,1.34f,-.02f),new Vector3(side*.46f,1.03f,-.12f),.085f,ForgottenFlesh,robe,side,true);
+                CreatureMeshLibrary.Shape(arm,ForgottenFlesh,Vector3.Zero,new Vector3(.09f,.1f,.06f),bone);
                 for (int i=0;i<3;i++) CreatureMeshLibrary.Segment(arm,new Vector3((i-1)*.045f,0,-.035f),new Vector3((i-1)*.048f,-.09f,-.09f),.012f,bone);
                 if (side>0)
                 {
@@ -226,11 +226,11 @@ namespace DungeonsOfDespair
                     CreatureMeshLibrary.Segment(arm,new Vector3(.065f,.78f,.025f),new Vector3(0,1.09f,0),.035f,metal);
                     foreach (float branch in new float[]{-1,1}) CreatureMeshLibrary.Segment(arm,new Vector3(.04f,.75f,0),new Vector3(branch*.13f,1.07f,0),.025f,metal);
                     CreatureMeshLibrary.Shape(arm,Plate,new Vector3(0,.99f,0),new Vector3(.12f,.15f,.11f),ornament);
-                    CreatureMeshLibrary.Shape(arm,Flesh29,new Vector3(0,1.04f,-.065f),Vector3.One*.07f,magic);
+                    CreatureMeshLibrary.Shape(arm,ForgottenFlesh,new Vector3(0,1.04f,-.065f),Vector3.One*.07f,magic);
                     // The glow is parented to the staff arm so it follows the cast swing. It stays
                     // hidden until the pose code shows it.
                     lichCastGlow = Pivot(arm,"AuthorizedCast",new Vector3(0,1.04f,-.14f));
-                    CreatureMeshLibrary.Shape(lichCastGlow,Flesh29,Vector3.Zero,Vector3.One*.11f,magic);
+                    CreatureMeshLibrary.Shape(lichCastGlow,ForgottenFlesh,Vector3.Zero,Vector3.One*.11f,magic);
                     lichCastGlow.Visible=false;
                 }
             }

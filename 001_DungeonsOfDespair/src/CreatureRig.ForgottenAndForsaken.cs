@@ -13,39 +13,39 @@ namespace DungeonsOfDespair
             var eye=CreatureMeshLibrary.Surface("lizard-eye", new Color(.65f,.48f,.12f),.88f);
             var mouth=CreatureMeshLibrary.Surface("lizard-mouth", new Color(.045f,.055f,.025f),.88f);
             var leather=CreatureMeshLibrary.Surface("lizard-leather", new Color(.23f,.16f,.08f),.88f);
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(0,1.24f,.06f), new Vector3(.34f,.57f,.28f), scale);
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(0,1.22f,-.14f), new Vector3(.26f,.43f,.14f), belly);
-            LongPiece(body, Flesh29, new Vector3(0,1.63f,.04f), new Vector3(0,1.94f,-.14f), .19f,.21f,scale);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(0,1.24f,.06f), new Vector3(.34f,.57f,.28f), scale);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(0,1.22f,-.14f), new Vector3(.26f,.43f,.14f), belly);
+            LongPiece(body, ForgottenFlesh, new Vector3(0,1.63f,.04f), new Vector3(0,1.94f,-.14f), .19f,.21f,scale);
 
             head=Pivot(body,"ReptileHead",new Vector3(0,2.02f,-.17f));
             CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Loft("lizard-snout",new[]{new Vector4(-.5f,.12f,.09f,-.03f),new Vector4(-.28f,.18f,.11f,.015f),new Vector4(-.04f,.24f,.23f,.04f),new Vector4(.19f,.13f,.15f,0)}),Vector3.Zero,Vector3.One,scale);
             jaw=Pivot(head,"Jaw",new Vector3(0,-.11f,-.03f));
-            CreatureMeshLibrary.Shape(jaw, Flesh29, new Vector3(0,-.015f,-.22f),new Vector3(.16f,.065f,.28f), belly);
-            Teeth29(jaw,claw,.06f,-.36f,4,.043f);
+            CreatureMeshLibrary.Shape(jaw, ForgottenFlesh, new Vector3(0,-.015f,-.22f),new Vector3(.16f,.065f,.28f), belly);
+            Teeth(jaw,claw,.06f,-.36f,4,.043f);
             foreach(float side in new[]{-1f,1f})
             {
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.19f,.11f,-.09f),new Vector3(.045f,.04f,.035f),eye);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.19f,.11f,-.09f),new Vector3(.045f,.04f,.035f),eye);
                 CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Box,new Vector3(side*.195f,.11f,-.122f),new Vector3(.012f,.05f,.009f),mouth);
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.09f,.025f,-.47f),new Vector3(.022f,.015f,.018f),mouth);
-                var foreLimb=HeavyLimb(new Vector3(side*.23f,.9f,.05f),new Vector3(side*.31f,.49f,-.14f),new Vector3(side*.32f,.22f,.05f),.14f,Flesh29,scale,side);
-                LongPiece(foreLimb,Flesh29,Vector3.Zero,new Vector3(0,-.12f,-.25f),.105f,.1f,scale);
-                Claws29(foreLimb,claw,.08f,-.31f);
-                var hindFoot=HeavyLimb(new Vector3(side*.34f,1.6f,0),new Vector3(side*.47f,1.2f,-.03f),new Vector3(side*.5f,.94f,-.18f),.11f,Flesh29,scale,side,true);
-                CreatureMeshLibrary.Shape(hindFoot,Flesh29,Vector3.Zero,new Vector3(.15f,.13f,.13f),scale);
-                Claws29(hindFoot,claw,.07f,-.13f);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.09f,.025f,-.47f),new Vector3(.022f,.015f,.018f),mouth);
+                var foreLimb=HeavyLimb(new Vector3(side*.23f,.9f,.05f),new Vector3(side*.31f,.49f,-.14f),new Vector3(side*.32f,.22f,.05f),.14f,ForgottenFlesh,scale,side);
+                LongPiece(foreLimb,ForgottenFlesh,Vector3.Zero,new Vector3(0,-.12f,-.25f),.105f,.1f,scale);
+                Claws(foreLimb,claw,.08f,-.31f);
+                var hindFoot=HeavyLimb(new Vector3(side*.34f,1.6f,0),new Vector3(side*.47f,1.2f,-.03f),new Vector3(side*.5f,.94f,-.18f),.11f,ForgottenFlesh,scale,side,true);
+                CreatureMeshLibrary.Shape(hindFoot,ForgottenFlesh,Vector3.Zero,new Vector3(.15f,.13f,.13f),scale);
+                Claws(hindFoot,claw,.07f,-.13f);
             }
-            Tail29(new Vector3(0,.78f,.28f),scale,.15f);
+            Tail(new Vector3(0,.78f,.28f),scale,.15f);
             for(int i=0;i<6;i++)
                 CreatureMeshLibrary.Shape(body,Plate,new Vector3(0,1.6f-i*.12f,-.26f),new Vector3(.16f,.055f,.025f),belly);
             for(int i=0;i<5;i++)
-                CreatureMeshLibrary.Shape(body,Fang29,new Vector3(0,1.7f-i*.17f,.3f),new Vector3(.07f,.08f,.12f),ridge);
+                CreatureMeshLibrary.Shape(body,ForgottenFang,new Vector3(0,1.7f-i*.17f,.3f),new Vector3(.07f,.08f,.12f),ridge);
             CreatureMeshLibrary.Segment(body,new Vector3(-.26f,1.6f,-.18f),new Vector3(.25f,.98f,-.22f),.038f,leather);
             CreatureMeshLibrary.Shape(body,CreatureMeshLibrary.Box,new Vector3(0,.94f,.03f),new Vector3(.57f,.07f,.43f),leather);
             acidSpittle=Pivot(head,"CorrosionSpittle",new Vector3(0,-.09f,-.51f));
             var acid=CreatureMeshLibrary.Surface("lizard-acid", new Color(.38f,.68f,.07f),.6f);
             // The droplets alternate left and right by ±0.045 and trail down and forward, forming
             // a falling stream.
-            for(int i=0;i<4;i++)CreatureMeshLibrary.Shape(acidSpittle,Flesh29,new Vector3((i%2-.5f)*.09f,-i*.045f,-i*.075f),new Vector3(.024f,.028f,.045f),acid);
+            for(int i=0;i<4;i++)CreatureMeshLibrary.Shape(acidSpittle,ForgottenFlesh,new Vector3((i%2-.5f)*.09f,-i*.045f,-i*.075f),new Vector3(.024f,.028f,.045f),acid);
             // The spittle is built once and kept hidden; ApplyForgottenPose shows it whenever Acid
             // rises.
             acidSpittle.Visible=false;
@@ -58,25 +58,25 @@ namespace DungeonsOfDespair
             var wing=CreatureMeshLibrary.Surface("dragon-wing", new Color(.19f,.085f,.065f),.88f);
             var horn=CreatureMeshLibrary.Surface("dragon-horns", new Color(.52f,.45f,.3f),.88f);
             var glow=Glow("dragon-eyes",new Color(.58f,.29f,.06f));
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(0,.96f,.05f), new Vector3(.47f,.48f,.6f), scale);
-            LongPiece(body,Flesh29,new Vector3(0,1.05f,-.3f),new Vector3(0,1.55f,-.4f),.25f,.25f,scale);
-            LongPiece(body,Flesh29,new Vector3(0,1.55f,-.4f),new Vector3(0,1.95f,-.31f),.18f,.19f,scale);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(0,.96f,.05f), new Vector3(.47f,.48f,.6f), scale);
+            LongPiece(body,ForgottenFlesh,new Vector3(0,1.05f,-.3f),new Vector3(0,1.55f,-.4f),.25f,.25f,scale);
+            LongPiece(body,ForgottenFlesh,new Vector3(0,1.55f,-.4f),new Vector3(0,1.95f,-.31f),.18f,.19f,scale);
             head=Pivot(body,"HornedHead",new Vector3(0,2.02f,-.4f));
             CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Loft("dragon-head",new[]{new Vector4(-.48f,.12f,.1f,-.025f),new Vector4(-.22f,.22f,.16f,.015f),new Vector4(.02f,.26f,.25f,.04f),new Vector4(.24f,.13f,.17f,.02f)}),Vector3.Zero,Vector3.One,scale);
             jaw=Pivot(head,"DragonJaw",new Vector3(0,-.12f,-.01f));
-            CreatureMeshLibrary.Shape(jaw, Flesh29, new Vector3(0,-.02f,-.21f),new Vector3(.18f,.08f,.27f), plate);
-            Teeth29(jaw,horn,.07f,-.36f,5,.055f);
+            CreatureMeshLibrary.Shape(jaw, ForgottenFlesh, new Vector3(0,-.02f,-.21f),new Vector3(.18f,.08f,.27f), plate);
+            Teeth(jaw,horn,.07f,-.36f,5,.055f);
             foreach(float side in new[]{-1f,1f}){
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.21f,.095f,-.1f),new Vector3(.045f,.036f,.032f),glow);
-                LongPiece(head,Fang29,new Vector3(side*.27f,.43f,.2f),new Vector3(side*.18f,.18f,.06f),.075f,.075f,horn);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.21f,.095f,-.1f),new Vector3(.045f,.036f,.032f),glow);
+                LongPiece(head,ForgottenFang,new Vector3(side*.27f,.43f,.2f),new Vector3(side*.18f,.18f,.06f),.075f,.075f,horn);
                 for(int leg=0;leg<2;leg++){
                     // Front legs sit at z = -0.35 and hind legs at z = 0.43. The leg index stored
                     // with each one drives the diagonal gait phase in the pose code.
                     float z=leg==0?-.35f:.43f;var hip=Pivot(body,"DragonLeg",new Vector3(side*.37f,.91f,z));
-                    LongPiece(hip,Flesh29,Vector3.Zero,new Vector3(side*.16f,-.4f,.06f),.17f,.18f,scale);
-                    var knee=Pivot(hip,"Knee",new Vector3(side*.16f,-.4f,.06f));LongPiece(knee,Flesh29,Vector3.Zero,new Vector3(0,-.35f,-.1f),.12f,.12f,scale);
-                    CreatureMeshLibrary.Shape(knee, Flesh29, new Vector3(0,-.36f,-.13f),new Vector3(.17f,.12f,.22f), scale);
-                    var claws=Pivot(knee,"Claws",new Vector3(0,-.36f,-.3f));Claws29(claws,horn,.08f,0);
+                    LongPiece(hip,ForgottenFlesh,Vector3.Zero,new Vector3(side*.16f,-.4f,.06f),.17f,.18f,scale);
+                    var knee=Pivot(hip,"Knee",new Vector3(side*.16f,-.4f,.06f));LongPiece(knee,ForgottenFlesh,Vector3.Zero,new Vector3(0,-.35f,-.1f),.12f,.12f,scale);
+                    CreatureMeshLibrary.Shape(knee, ForgottenFlesh, new Vector3(0,-.36f,-.13f),new Vector3(.17f,.12f,.22f), scale);
+                    var claws=Pivot(knee,"Claws",new Vector3(0,-.36f,-.3f));Claws(claws,horn,.08f,0);
                     legs.Add((hip,knee,side,leg));
                 }
                 var folded=Pivot(body,"FoldedWing",new Vector3(side*.37f,1.28f,.05f));foldedWings.Add(folded);
@@ -86,7 +86,7 @@ namespace DungeonsOfDespair
                 var membrane=CreatureMeshLibrary.Loft("dragon-folded-membrane",new[]{new Vector4(0,.015f,.04f,0),new Vector4(.26f,.035f,.29f,0),new Vector4(.65f,.015f,.025f,-.17f)},6);
                 CreatureMeshLibrary.Shape(folded,membrane,new Vector3(side*.26f,.14f,0),Vector3.One,wing);
             }
-            Tail29(new Vector3(0,.84f,.53f),scale,.19f);
+            Tail(new Vector3(0,.84f,.53f),scale,.19f);
             for(int i=0;i<5;i++)CreatureMeshLibrary.Shape(body,Plate,new Vector3(0,1.35f,.45f-i*.19f),new Vector3(.14f,.08f,.13f),plate);
             for(int i=0;i<4;i++)CreatureMeshLibrary.Shape(body,Plate,new Vector3(0,1.4f+i*.13f,-.57f+i*.04f),new Vector3(.18f-i*.02f,.07f,.025f),plate);
         }
@@ -160,8 +160,8 @@ namespace DungeonsOfDespair
             }
         }
 
-        private static Mesh Bark30 { get { return CreatureMeshLibrary.Loft("colossus-bark", new[]{new Vector4(-1,.63f,.66f,.04f),new Vector4(-.6f,.86f,.9f,-.04f),new Vector4(.32f,1,.94f,.03f),new Vector4(1,.66f,.7f,0)},9); } }
-        private static Mesh Cap30 { get { return CreatureMeshLibrary.Loft("fungal-cap", new[]{new Vector4(-.12f,.15f,.15f,0),new Vector4(-.035f,.92f,.92f,0),new Vector4(.045f,1,1,0),new Vector4(.2f,.71f,.71f,0),new Vector4(.31f,.13f,.13f,0)},12); } } 
+        private static Mesh ColossusBark { get { return CreatureMeshLibrary.Loft("colossus-bark", new[]{new Vector4(-1,.63f,.66f,.04f),new Vector4(-.6f,.86f,.9f,-.04f),new Vector4(.32f,1,.94f,.03f),new Vector4(1,.66f,.7f,0)},9); } }
+        private static Mesh FungalCap { get { return CreatureMeshLibrary.Loft("fungal-cap", new[]{new Vector4(-.12f,.15f,.15f,0),new Vector4(-.035f,.92f,.92f,0),new Vector4(.045f,1,1,0),new Vector4(.2f,.71f,.71f,0),new Vector4(.31f,.13f,.13f,0)},12); } } 
 
         private void BuildForsaken()
         {
@@ -197,19 +197,19 @@ namespace DungeonsOfDespair
             // The cast to StandardMaterial3D assumes Surface returns that type; alpha transparency
             // has to be enabled here so that the 0.24 alpha in the colour has any visible effect.
             var wisp=(StandardMaterial3D)CreatureMeshLibrary.Surface("wraith-wisp", new Color(.23f,.3f,.44f,.24f),.88f);wisp.Transparency=BaseMaterial3D.TransparencyEnum.Alpha;
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(0,1.47f,.045f), new Vector3(.32f,.49f,.24f), shroud);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(0,1.47f,.045f), new Vector3(.32f,.49f,.24f), shroud);
             head=Pivot(body,"Hood",new Vector3(0,2.02f,-.025f));
             CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Loft("wraith-hood",new[]{new Vector4(-.25f,.21f,.28f,-.015f),new Vector4(-.13f,.3f,.36f,.035f),new Vector4(.12f,.23f,.33f,.055f),new Vector4(.26f,.1f,.2f,0)}),Vector3.Zero,Vector3.One,shroud);
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,-.015f,-.245f), new Vector3(.19f,.235f,.045f), voidFace);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,-.015f,-.245f), new Vector3(.19f,.235f,.045f), voidFace);
             Mesh rag=CreatureMeshLibrary.Loft("wraith-rag",new[]{new Vector4(-1,.04f,.1f,0),new Vector4(-.35f,.52f,.65f,0),new Vector4(.5f,.85f,.85f,0),new Vector4(1,1,1,0)},7);
             foreach(float side in new[]{-1f,1f})
             {
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.085f,.03f,-.287f),new Vector3(.036f,.022f,.015f),gaze);
-                var arm=HeavyLimb(new Vector3(side*.32f,1.75f,0),new Vector3(side*.47f,1.34f,-.02f),new Vector3(side*.54f,1.08f,-.15f),.105f,Flesh29,shroud,side,true);
-                CreatureMeshLibrary.Shape(arm, Flesh29, Vector3.Zero, new Vector3(.1f,.12f,.08f), spectralHem);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.085f,.03f,-.287f),new Vector3(.036f,.022f,.015f),gaze);
+                var arm=HeavyLimb(new Vector3(side*.32f,1.75f,0),new Vector3(side*.47f,1.34f,-.02f),new Vector3(side*.54f,1.08f,-.15f),.105f,ForgottenFlesh,shroud,side,true);
+                CreatureMeshLibrary.Shape(arm, ForgottenFlesh, Vector3.Zero, new Vector3(.1f,.12f,.08f), spectralHem);
                 for(int i=0;i<3;i++)CreatureMeshLibrary.Segment(arm,new Vector3((i-1)*.055f,0,-.015f),new Vector3((i-1)*.065f,-.11f,-.12f),.015f,spectralHem);
                 var wispArm=Pivot(body,"Wisp",new Vector3(side*.4f,.86f,.09f));cloakStrips.Add(wispArm);
-                CreatureMeshLibrary.Shape(wispArm,Flesh29,new Vector3(side*.025f,-.14f,.025f),new Vector3(.09f,.37f,.035f),wisp);
+                CreatureMeshLibrary.Shape(wispArm,ForgottenFlesh,new Vector3(side*.025f,-.14f,.025f),new Vector3(.09f,.37f,.035f),wisp);
             }
             for(int i=0;i<5;i++)
             {
@@ -234,47 +234,47 @@ namespace DungeonsOfDespair
             var inkCloth=CreatureMeshLibrary.Surface("revenant-rags", new Color(.2f,.23f,.14f),.88f);
             var spentArmour=CreatureMeshLibrary.Surface("revenant-armor", new Color(.26f,.27f,.22f),.88f);
             var plague=CreatureMeshLibrary.Surface("revenant-mottling", new Color(.25f,.28f,.14f),.88f);
-            CreatureMeshLibrary.Shape(body, Flesh29, new Vector3(.02f,1.33f,.045f), new Vector3(.27f,.52f,.2f), flesh);
+            CreatureMeshLibrary.Shape(body, ForgottenFlesh, new Vector3(.02f,1.33f,.045f), new Vector3(.27f,.52f,.2f), flesh);
             CreatureMeshLibrary.Shape(body,Plate,new Vector3(-.19f,1.53f,-.04f),new Vector3(.15f,.28f,.19f),spentArmour);
             head=Pivot(body,"SunkenFace",new Vector3(.045f,2.02f,-.08f));
-            CreatureMeshLibrary.Shape(head, Flesh29, Vector3.Zero, new Vector3(.205f,.29f,.19f), flesh);
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(0,-.06f,-.16f), new Vector3(.15f,.17f,.07f), bone);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, Vector3.Zero, new Vector3(.205f,.29f,.19f), flesh);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(0,-.06f,-.16f), new Vector3(.15f,.17f,.07f), bone);
             jaw=Pivot(head,"Jaw",new Vector3(.02f,-.19f,-.04f));
-            CreatureMeshLibrary.Shape(jaw, Flesh29, Vector3.Zero, new Vector3(.14f,.075f,.13f), bone);
-            Teeth29(jaw,bone,.045f,-.11f,4,.032f);
+            CreatureMeshLibrary.Shape(jaw, ForgottenFlesh, Vector3.Zero, new Vector3(.14f,.075f,.13f), bone);
+            Teeth(jaw,bone,.045f,-.11f,4,.032f);
             foreach(float side in new[]{-1f,1f})
             {
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.085f,.035f,-.175f),new Vector3(.06f,.06f,.03f),darkSocket);
-                CreatureMeshLibrary.Shape(head,Flesh29,new Vector3(side*.12f,-.06f,-.17f),new Vector3(.045f,.065f,.025f),plague);
-                var arm=HeavyLimb(new Vector3(side*.17f,.91f,.03f),new Vector3(side*.2f,.47f,.01f),new Vector3(side*.23f,.12f,-.08f),.1f,Flesh29,flesh,side);
-                CreatureMeshLibrary.Shape(arm, Flesh29, new Vector3(0,0,-.07f), new Vector3(.13f,.105f,.23f), bone);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.085f,.035f,-.175f),new Vector3(.06f,.06f,.03f),darkSocket);
+                CreatureMeshLibrary.Shape(head,ForgottenFlesh,new Vector3(side*.12f,-.06f,-.17f),new Vector3(.045f,.065f,.025f),plague);
+                var arm=HeavyLimb(new Vector3(side*.17f,.91f,.03f),new Vector3(side*.2f,.47f,.01f),new Vector3(side*.23f,.12f,-.08f),.1f,ForgottenFlesh,flesh,side);
+                CreatureMeshLibrary.Shape(arm, ForgottenFlesh, new Vector3(0,0,-.07f), new Vector3(.13f,.105f,.23f), bone);
                 // The left foot ends lower (0.82 against 0.93), which gives the revenant an uneven
                 // stance.
-                var leg=HeavyLimb(new Vector3(side*.29f,1.66f,.02f),new Vector3(side*.4f,1.24f,-.01f),new Vector3(side*.43f,side<0?.82f:.93f,-.13f),.083f,Flesh29,flesh,side,true);
-                CreatureMeshLibrary.Shape(leg,Flesh29,Vector3.Zero,new Vector3(.1f,.12f,.07f),bone);Claws29(leg,bone,.045f,-.08f);
+                var leg=HeavyLimb(new Vector3(side*.29f,1.66f,.02f),new Vector3(side*.4f,1.24f,-.01f),new Vector3(side*.43f,side<0?.82f:.93f,-.13f),.083f,ForgottenFlesh,flesh,side,true);
+                CreatureMeshLibrary.Shape(leg,ForgottenFlesh,Vector3.Zero,new Vector3(.1f,.12f,.07f),bone);Claws(leg,bone,.045f,-.08f);
                 // arms[^1] and legs[^1] are the entries just added by the two HeavyLimb calls
                 // above. This relies on HeavyLimb appending to those lists, and on the leg call,
                 // made with the last argument true, adding to legs.
-                CreatureMeshLibrary.Shape(arms[^1].Item2,Flesh29,Vector3.Zero,Vector3.One*.09f,bone);CreatureMeshLibrary.Shape(legs[^1].Item2,Flesh29,Vector3.Zero,Vector3.One*.1f,bone);
+                CreatureMeshLibrary.Shape(arms[^1].Item2,ForgottenFlesh,Vector3.Zero,Vector3.One*.09f,bone);CreatureMeshLibrary.Shape(legs[^1].Item2,ForgottenFlesh,Vector3.Zero,Vector3.One*.1f,bone);
             }
             for(int i=0;i<4;i++)CreatureMeshLibrary.Segment(body,new Vector3(-.06f,1.58f-i*.12f,-.18f),new Vector3(.21f,1.52f-i*.12f,-.16f),.018f,bone);
             CreatureMeshLibrary.Segment(body,new Vector3(.03f,1.7f,-.19f),new Vector3(.03f,1.08f,-.18f),.018f,bone);
             for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(body,CreatureMeshLibrary.Box,new Vector3((i-1)*.145f,.83f,-.13f),new Vector3(.14f,.33f+i%2*.15f,.035f),inkCloth).Rotation=new Vector3(0,0,(i-1)*.06f);
-            for(int i=0;i<5;i++)CreatureMeshLibrary.Shape(body,Flesh29,new Vector3(-.1f+i*.035f,1.77f-i*.08f,-.14f),new Vector3(.035f,.027f,.023f),plague);
+            for(int i=0;i<5;i++)CreatureMeshLibrary.Shape(body,ForgottenFlesh,new Vector3(-.1f+i*.035f,1.77f-i*.08f,-.14f),new Vector3(.035f,.027f,.023f),plague);
         }
 
-        private void Mushroom30(Node3D parent, Vector3 position, Vector3 size, Material cap, Material gill, Material glow, bool animated=false)
+        private void Mushroom(Node3D parent, Vector3 position, Vector3 size, Material cap, Material gill, Material glow, bool animated=false)
         {
             // Only animated caps are added to fungalCaps; static ones are never moved by the pose
             // code.
             var stalk=Pivot(parent,"MushroomCap",position);if(animated)fungalCaps.Add(stalk);
             // The quaternion rotates the lofted cap from the +Z axis onto +Y, so the cap points
             // upward from the stalk.
-            CreatureMeshLibrary.Shape(stalk,Cap30,Vector3.Zero,size,cap).Quaternion=new Quaternion(Vector3.Back,Vector3.Up);
+            CreatureMeshLibrary.Shape(stalk,FungalCap,Vector3.Zero,size,cap).Quaternion=new Quaternion(Vector3.Back,Vector3.Up);
             // The gill copy is flattened to 22 % depth and placed 0.055 lower, so it sits just
             // beneath the cap.
-            CreatureMeshLibrary.Shape(stalk,Cap30,new Vector3(0,-.055f,0),new Vector3(size.X*.9f,size.Y*.9f,size.Z*.22f),gill).Quaternion=new Quaternion(Vector3.Back,Vector3.Up);
-            for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(stalk,Flesh29,new Vector3((i-1)*size.X*.35f,.065f,-size.Y*.55f),new Vector3(.022f,.018f,.025f),glow);
+            CreatureMeshLibrary.Shape(stalk,FungalCap,new Vector3(0,-.055f,0),new Vector3(size.X*.9f,size.Y*.9f,size.Z*.22f),gill).Quaternion=new Quaternion(Vector3.Back,Vector3.Up);
+            for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(stalk,ForgottenFlesh,new Vector3((i-1)*size.X*.35f,.065f,-size.Y*.55f),new Vector3(.022f,.018f,.025f),glow);
         }
     }
 }

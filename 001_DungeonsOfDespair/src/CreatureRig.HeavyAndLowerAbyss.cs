@@ -12,27 +12,27 @@ public partial class CreatureRig : Node3D
         var gills = CreatureMeshLibrary.Surface("fungus-gills", new Color(0.57f, 0.49f, 0.34f), 0.88f);
         var detail = CreatureMeshLibrary.Surface("fungus-face", new Color(0.09f, 0.09f, 0.055f), 0.88f);
         var glow = Glow("fungus-glow", new Color(0.24f, 0.43f, 0.29f));
-        CreatureMeshLibrary.Shape(body, Bark30, new Vector3(0, 1.49f, 0.07f), new Vector3(0.51f, 0.70f, 0.34f), wood);
+        CreatureMeshLibrary.Shape(body, ColossusBark, new Vector3(0, 1.49f, 0.07f), new Vector3(0.51f, 0.70f, 0.34f), wood);
         head = Pivot(body, "FungalCrown", new Vector3(-0.03f, 2.20f, -0.05f));
-        CreatureMeshLibrary.Shape(head, Bark30, Vector3.Zero, new Vector3(0.24f, 0.30f, 0.23f), wood);
-        Mushroom30(head, new Vector3(0, 0.20f, 0.03f), new Vector3(0.48f, 0.39f, 0.70f), cap, gills, glow, false);
+        CreatureMeshLibrary.Shape(head, ColossusBark, Vector3.Zero, new Vector3(0.24f, 0.30f, 0.23f), wood);
+        Mushroom(head, new Vector3(0, 0.20f, 0.03f), new Vector3(0.48f, 0.39f, 0.70f), cap, gills, glow, false);
         CreatureMeshLibrary.Shape(head, CreatureMeshLibrary.Box, new Vector3(0, -0.04f, -0.218f), new Vector3(0.29f, 0.065f, 0.03f), detail);
         foreach (float side in new[] { -1f, 1f })
         {
-            CreatureMeshLibrary.Shape(head, Flesh29, new Vector3(side * 0.085f, 0.035f, -0.235f), new Vector3(0.035f, 0.027f, 0.020f), glow);
-            var arm = HeavyLimb(new Vector3(side * 0.26f, 1.04f, 0.04f), new Vector3(side * 0.32f, 0.54f, 0.03f), new Vector3(side * 0.34f, 0.15f, -0.09f), 0.22f, Bark30, wood, side, false);
-            CreatureMeshLibrary.Shape(arm, Bark30, new Vector3(0, 0, -0.05f), new Vector3(0.26f, 0.16f, 0.32f), wood);
+            CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(side * 0.085f, 0.035f, -0.235f), new Vector3(0.035f, 0.027f, 0.020f), glow);
+            var arm = HeavyLimb(new Vector3(side * 0.26f, 1.04f, 0.04f), new Vector3(side * 0.32f, 0.54f, 0.03f), new Vector3(side * 0.34f, 0.15f, -0.09f), 0.22f, ColossusBark, wood, side, false);
+            CreatureMeshLibrary.Shape(arm, ColossusBark, new Vector3(0, 0, -0.05f), new Vector3(0.26f, 0.16f, 0.32f), wood);
             // Three fiber roots fan out at x offsets of -0.1, 0 and 0.1 under the foot.
             for (int i = 0; i < 3; i++) CreatureMeshLibrary.Segment(arm, new Vector3((i - 1f) * 0.100f, 0, -0.100f), new Vector3((i - 1f) * 0.12f, -0.06f, -0.30f), 0.038f, fiber);
-            var hand = HeavyLimb(new Vector3(side * 0.49f, 1.85f, 0.03f), new Vector3(side * 0.68f, 1.37f, 0.01f), new Vector3(side * 0.73f, 0.92f, -0.08f), 0.22f, Bark30, wood, side, true);
-            CreatureMeshLibrary.Shape(hand, Bark30, Vector3.Zero, new Vector3(0.23f, 0.24f, 0.23f), wood);
+            var hand = HeavyLimb(new Vector3(side * 0.49f, 1.85f, 0.03f), new Vector3(side * 0.68f, 1.37f, 0.01f), new Vector3(side * 0.73f, 0.92f, -0.08f), 0.22f, ColossusBark, wood, side, true);
+            CreatureMeshLibrary.Shape(hand, ColossusBark, Vector3.Zero, new Vector3(0.23f, 0.24f, 0.23f), wood);
             for (int i = 0; i < 3; i++) CreatureMeshLibrary.Segment(hand, new Vector3((i - 1f) * 0.100f, 0.07f, -0.16f), new Vector3((i - 1f) * 0.09f, -0.19f, -0.18f), 0.032f, fiber);
             // The two shoulder caps differ in height and width by side, so the silhouette is not
             // mirrored.
-            Mushroom30(body, new Vector3(side * 0.48f, side < 0 ? 1.99f : 1.88f, 0.06f), new Vector3(side < 0 ? 0.46f : 0.39f, 0.33f, 0.70f), cap, gills, glow, true);
+            Mushroom(body, new Vector3(side * 0.48f, side < 0 ? 1.99f : 1.88f, 0.06f), new Vector3(side < 0 ? 0.46f : 0.39f, 0.33f, 0.70f), cap, gills, glow, true);
         }
-        Mushroom30(body, new Vector3(0.18f, 1.65f, 0.31f), new Vector3(0.33f, 0.30f, 0.54f), cap, gills, glow, true);
-        Mushroom30(body, new Vector3(-0.25f, 1.28f, 0.27f), new Vector3(0.24f, 0.24f, 0.45f), cap, gills, glow, false);
+        Mushroom(body, new Vector3(0.18f, 1.65f, 0.31f), new Vector3(0.33f, 0.30f, 0.54f), cap, gills, glow, true);
+        Mushroom(body, new Vector3(-0.25f, 1.28f, 0.27f), new Vector3(0.24f, 0.24f, 0.45f), cap, gills, glow, false);
         for (int i = 0; i < 7; i++)
         {
             // With i from 0 to 6 this gives x from -0.315 to 0.315 in steps of 0.105, centring the

@@ -13,26 +13,26 @@ public partial class CreatureRig: Node3D{
 		var horn=CreatureMeshLibrary.Surface("behemoth-horns",new(.42f,.37f,.31f),.88f);
 		var eye=Glow("behemoth-eyes",new(.48f,.28f,.16f));
 		var mouth=CreatureMeshLibrary.Surface("behemoth-mouth",new(.035f,.02f,.025f),.88f);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,1.35f,.08f),new(.54f,.65f,.37f),hide);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,1.79f,.13f),new(.63f,.39f,.39f),hide);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,1.29f,-.2f),new(.38f,.43f,.17f),belly);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,1.35f,.08f),new(.54f,.65f,.37f),hide);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,1.79f,.13f),new(.63f,.39f,.39f),hide);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,1.29f,-.2f),new(.38f,.43f,.17f),belly);
 		head=Pivot(body,"HornedBeast",new(0,2.12f,-.2f));
-		CreatureMeshLibrary.Shape(head,Flesh29,Vector3.Zero,new(.32f,.32f,.28f),hide);
-		CreatureMeshLibrary.Shape(head,Flesh29,new(0,-.06f,-.22f),new(.26f,.18f,.21f),hide);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,Vector3.Zero,new(.32f,.32f,.28f),hide);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(0,-.06f,-.22f),new(.26f,.18f,.21f),hide);
 		CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Box,new(0,-.13f,-.38f),new(.35f,.04f,.025f),mouth);
 		jaw=Pivot(head,"CrushingJaw",new(0,-.22f,-.1f));
-		CreatureMeshLibrary.Shape(jaw,Flesh29,new(0,0,-.1f),new(.27f,.12f,.23f),belly);
-		Teeth29(jaw,horn,.075f,-.27f,5,.055f);
+		CreatureMeshLibrary.Shape(jaw,ForgottenFlesh,new(0,0,-.1f),new(.27f,.12f,.23f),belly);
+		Teeth(jaw,horn,.075f,-.27f,5,.055f);
 		foreach(float side in new[]{-1f,1f}){
-			CreatureMeshLibrary.Shape(head,Flesh29,new(side*.205f,.075f,-.225f),new(.044f,.032f,.032f),eye);
+			CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.205f,.075f,-.225f),new(.044f,.032f,.032f),eye);
 			CreatureMeshLibrary.Shape(head,Plate,new(side*.19f,.13f,-.19f),new(.16f,.055f,.105f),ridge);
-			LongPiece(head,Fang29,new(side*.4f,.33f,.13f),new(side*.23f,.17f,.03f),.09f,.09f,horn);
-			var arm=HeavyLimb(new(side*.28f,.91f,.07f),new(side*.34f,.48f,.03f),new(side*.37f,.15f,-.11f),.22f,Flesh29,hide,side,false);
-			CreatureMeshLibrary.Shape(arm,Flesh29,new(0,0,-.035f),new(.25f,.16f,.3f),hide);
-			Claws29(arm,horn,.1f,-.25f);
-			var hammer=HeavyLimb(new(side*.54f,1.78f,.03f),new(side*.72f,1.28f,-.03f),new(side*.75f,.83f,-.12f),.25f,Flesh29,hide,side,true);
-			CreatureMeshLibrary.Shape(hammer,Flesh29,Vector3.Zero,new(.25f,.28f,.23f),hide);
-			for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(hammer,Flesh29,new((i-1)*.12f,-.12f,-.13f),new(.075f,.12f,.09f),belly);
+			LongPiece(head,ForgottenFang,new(side*.4f,.33f,.13f),new(side*.23f,.17f,.03f),.09f,.09f,horn);
+			var arm=HeavyLimb(new(side*.28f,.91f,.07f),new(side*.34f,.48f,.03f),new(side*.37f,.15f,-.11f),.22f,ForgottenFlesh,hide,side,false);
+			CreatureMeshLibrary.Shape(arm,ForgottenFlesh,new(0,0,-.035f),new(.25f,.16f,.3f),hide);
+			Claws(arm,horn,.1f,-.25f);
+			var hammer=HeavyLimb(new(side*.54f,1.78f,.03f),new(side*.72f,1.28f,-.03f),new(side*.75f,.83f,-.12f),.25f,ForgottenFlesh,hide,side,true);
+			CreatureMeshLibrary.Shape(hammer,ForgottenFlesh,Vector3.Zero,new(.25f,.28f,.23f),hide);
+			for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(hammer,ForgottenFlesh,new((i-1)*.12f,-.12f,-.13f),new(.075f,.12f,.09f),belly);
 			var spike=(Node3D)CreatureMeshLibrary.Shape(body,Plate,new(side*.42f,1.97f,.14f),new(.22f,.09f,.25f),ridge);
 			spike.Rotation=new(0,0,side*.18f);
 		}
@@ -47,8 +47,8 @@ public partial class CreatureRig: Node3D{
 		var cloth=CreatureMeshLibrary.Surface("rotting-rags",new(.22f,.19f,.13f),.88f);
 		var bindings=CreatureMeshLibrary.Surface("rotting-restraints",new(.2f,.19f,.16f),.88f);
 		var lantern=Glow("rotting-eyes",new(.3f,.34f,.19f));
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,1.64f,.04f),new(.33f,.64f,.22f),cavity);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(-.23f,1.78f,.03f),new(.2f,.49f,.22f),tissue);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,1.64f,.04f),new(.33f,.64f,.22f),cavity);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(-.23f,1.78f,.03f),new(.2f,.49f,.22f),tissue);
 		CreatureMeshLibrary.Shape(body,Plate,new(0,1.16f,.04f),new(.31f,.19f,.2f),bone);
 		CreatureMeshLibrary.Segment(body,new(0,1.2f,-.18f),new(0,2.13f,-.16f),.039f,bone);
 		// There are six rib rows, .13 apart. Each rib tip pulls in by .013 per row, from .27 down
@@ -60,31 +60,31 @@ public partial class CreatureRig: Node3D{
 			CreatureMeshLibrary.Segment(body,to,new(side*.26f,1.95f-i*.13f,-.05f),.025f,bone);
 		}
 		head=Pivot(body,"GiantSkull",new(.045f,2.49f,-.07f));
-		CreatureMeshLibrary.Shape(head,Flesh29,Vector3.Zero,new(.235f,.32f,.21f),bone);
-		CreatureMeshLibrary.Shape(head,Flesh29,new(-.13f,.015f,.025f),new(.14f,.28f,.2f),tissue);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,Vector3.Zero,new(.235f,.32f,.21f),bone);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(-.13f,.015f,.025f),new(.14f,.28f,.2f),tissue);
 		jaw=Pivot(head,"HangingJaw",new(.02f,-.22f,-.045f));
-		CreatureMeshLibrary.Shape(jaw,Flesh29,Vector3.Zero,new(.18f,.075f,.16f),bone);
-		Teeth29(jaw,bone,.05f,-.135f,5,.035f);
-		CreatureMeshLibrary.Shape(head,Flesh29,new(0,-.07f,-.2f),new(.038f,.055f,.025f),cavity);
+		CreatureMeshLibrary.Shape(jaw,ForgottenFlesh,Vector3.Zero,new(.18f,.075f,.16f),bone);
+		Teeth(jaw,bone,.05f,-.135f,5,.035f);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(0,-.07f,-.2f),new(.038f,.055f,.025f),cavity);
 		foreach(float side in new[]{-1f,1f}){
-			CreatureMeshLibrary.Shape(head,Flesh29,new(side*.1f,.035f,-.195f),new(.073f,.072f,.025f),cavity);
-			CreatureMeshLibrary.Shape(head,Flesh29,new(side*.1f,.03f,-.221f),new(.025f,.025f,.013f),lantern);
+			CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.1f,.035f,-.195f),new(.073f,.072f,.025f),cavity);
+			CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.1f,.03f,-.221f),new(.025f,.025f,.013f),lantern);
 			// The shoulders sit at uneven heights, 2.14 on the left and 2.06 on the right. The
 			// shoulder ball and the limb root share this height so they stay joined.
 			float height=side<0?2.14f:2.06f;
-			CreatureMeshLibrary.Shape(body,Flesh29,new(side*.34f,height,.02f),new(.18f,.18f,.21f),bone);
-			var hand=HeavyLimb(new(side*.36f,height,.02f),new(side*.49f,1.48f,.01f),new(side*.53f,.9f,-.08f),.115f,Flesh29,bone,side,true);
-			CreatureMeshLibrary.Shape(hand,Flesh29,Vector3.Zero,new(.14f,.17f,.085f),bone);
+			CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(side*.34f,height,.02f),new(.18f,.18f,.21f),bone);
+			var hand=HeavyLimb(new(side*.36f,height,.02f),new(side*.49f,1.48f,.01f),new(side*.53f,.9f,-.08f),.115f,ForgottenFlesh,bone,side,true);
+			CreatureMeshLibrary.Shape(hand,ForgottenFlesh,Vector3.Zero,new(.14f,.17f,.085f),bone);
 			for(int i=0;i<3;i++)CreatureMeshLibrary.Segment(hand,new((i-1)*.06f,-.06f,-.035f),new((i-1)*.065f,-.23f,-.08f),.017f,bone);
 			// This reads the arm that the HeavyLimb call just above registered, so it must stay
 			// directly after that call.
-			CreatureMeshLibrary.Shape(arms[^1].hip,Flesh29,new(0,-.26f,0),new(.14f,.27f,.13f),tissue);
+			CreatureMeshLibrary.Shape(arms[^1].hip,ForgottenFlesh,new(0,-.26f,0),new(.14f,.27f,.13f),tissue);
 			CreatureMeshLibrary.Shape(arms[^1].knee,CreatureMeshLibrary.Box,new(0,-.2f,0),new(.23f,.075f,.22f),bindings);
-			var foot=HeavyLimb(new(side*.21f,1.13f,.04f),new(side*.25f,.61f,.015f),new(side*.27f,.14f,-.07f),.135f,Flesh29,bone,side,false);
+			var foot=HeavyLimb(new(side*.21f,1.13f,.04f),new(side*.25f,.61f,.015f),new(side*.27f,.14f,-.07f),.135f,ForgottenFlesh,bone,side,false);
 			// This likewise depends on the leg that was just registered by the HeavyLimb call
 			// above it.
-			CreatureMeshLibrary.Shape(legs[^1].hip,Flesh29,new(0,-.2f,0),new(.16f,.25f,.15f),tissue);
-			CreatureMeshLibrary.Shape(foot,Flesh29,new(0,0,-.065f),new(.18f,.13f,.28f),bone);
+			CreatureMeshLibrary.Shape(legs[^1].hip,ForgottenFlesh,new(0,-.2f,0),new(.16f,.25f,.15f),tissue);
+			CreatureMeshLibrary.Shape(foot,ForgottenFlesh,new(0,0,-.065f),new(.18f,.13f,.28f),bone);
 		}
 		// The i%2 term makes only the middle strip taller (.42 against .32), and the outer strips
 		// tilt ±.06 away from it.
@@ -98,31 +98,31 @@ public partial class CreatureRig: Node3D{
 		var horn=CreatureMeshLibrary.Surface("drake-horns",new(.45f,.39f,.29f),.88f);
 		var ember=Glow("drake-embers",new(.54f,.16f,.035f));
 		var mouth=CreatureMeshLibrary.Surface("drake-mouth",new(.025f,.018f,.015f),.88f);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,.64f,.02f),new(.47f,.34f,.58f),scale);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,.46f,-.015f),new(.36f,.16f,.48f),belly);
-		LongPiece(body,Flesh29,new(0,.73f,-.28f),new(0,.94f,-.43f),.25f,.25f,scale);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,.64f,.02f),new(.47f,.34f,.58f),scale);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,.46f,-.015f),new(.36f,.16f,.48f),belly);
+		LongPiece(body,ForgottenFlesh,new(0,.73f,-.28f),new(0,.94f,-.43f),.25f,.25f,scale);
 		head=Pivot(body,"PredatorHead",new(0,1.02f,-.43f));
 		CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Loft("drake-head",new Vector4[]{new(-.43f,.19f,.09f,-.015f),
 			new(-.21f,.29f,.15f,.02f),new(.035f,.27f,.22f,.04f),new(.23f,.15f,.14f,.01f)},10),Vector3.Zero,Vector3.One,scale);
 		CreatureMeshLibrary.Shape(head,CreatureMeshLibrary.Box,new(0,-.095f,-.31f),new(.37f,.035f,.17f),mouth);
 		jaw=Pivot(head,"BitingJaw",new(0,-.14f,-.01f));
-		CreatureMeshLibrary.Shape(jaw,Flesh29,new(0,-.015f,-.22f),new(.245f,.075f,.25f),belly);
-		Teeth29(jaw,horn,.075f,-.33f,5,.045f);
+		CreatureMeshLibrary.Shape(jaw,ForgottenFlesh,new(0,-.015f,-.22f),new(.245f,.075f,.25f),belly);
+		Teeth(jaw,horn,.075f,-.33f,5,.045f);
 		foreach(float side in new[]{-1f,1f}){
-			CreatureMeshLibrary.Shape(head,Flesh29,new(side*.225f,.085f,-.14f),new(.043f,.033f,.03f),ember);
-			LongPiece(head,Fang29,new(side*.32f,.32f,.17f),new(side*.21f,.15f,.05f),.06f,.06f,horn);
+			CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.225f,.085f,-.14f),new(.043f,.033f,.03f),ember);
+			LongPiece(head,ForgottenFang,new(side*.32f,.32f,.17f),new(side*.21f,.15f,.05f),.06f,.06f,horn);
 			CreatureMeshLibrary.Shape(head,Plate,new(side*.19f,.14f,-.08f),new(.14f,.035f,.13f),ridge);
 			for(int i=0;i<2;i++){
 				// The front legs sit at z -.3 and the rear legs at .35. The index i is stored with
 				// each leg and sets its gait phase.
 				float z=i==0?-.3f:.35f;
 				var thigh=Pivot(body,"StalkingLeg",new(side*.36f,.64f,z));
-				LongPiece(thigh,Flesh29,Vector3.Zero,new(side*.18f,-.28f,.04f),.15f,.16f,scale);
+				LongPiece(thigh,ForgottenFlesh,Vector3.Zero,new(side*.18f,-.28f,.04f),.15f,.16f,scale);
 				var shin=Pivot(thigh,"Knee",new(side*.18f,-.28f,.04f));
-				LongPiece(shin,Flesh29,Vector3.Zero,new(side*.025f,-.22f,-.08f),.1f,.1f,scale);
+				LongPiece(shin,ForgottenFlesh,Vector3.Zero,new(side*.025f,-.22f,-.08f),.1f,.1f,scale);
 				var foot=Pivot(shin,"Foot",new(side*.025f,-.22f,-.1f));
-				CreatureMeshLibrary.Shape(foot,Flesh29,Vector3.Zero,new(.17f,.12f,.2f),scale);
-				Claws29(foot,horn,.075f,-.19f);
+				CreatureMeshLibrary.Shape(foot,ForgottenFlesh,Vector3.Zero,new(.17f,.12f,.2f),scale);
+				Claws(foot,horn,.075f,-.19f);
 				// Drake legs are built by hand rather than through HeavyLimb, so they are added to
 				// the leg list here for the pose loop.
 				legs.Add((thigh,shin,side,i));
@@ -135,7 +135,7 @@ public partial class CreatureRig: Node3D{
 			wing.Rotation=new(0,0,-side*.18f);
 			CreatureMeshLibrary.Segment(body,new(side*.4f,.91f,-.08f),new(side*.46f,.94f,.31f),.018f,ember);
 		}
-		Tail29(new(0,.56f,.46f),scale,.17f);
+		Tail(new(0,.56f,.46f),scale,.17f);
 		for(int i=0;i<5;i++)CreatureMeshLibrary.Shape(body,Plate,new(0,.94f,.42f-i*.15f),new(.14f,.06f,.11f),ridge);
 	}
 	void ApplyLowerAbyssPose(){
@@ -203,27 +203,27 @@ public partial class CreatureRig: Node3D{
 			for(int i=0;i<7;i++){float angle=i*Mathf.Tau/7;
 				var lobe=Pivot(body,"GelLobe",new(Mathf.Cos(angle)*.43f,.24f+i%3*.045f,Mathf.Sin(angle)*.42f));
 				finalOrdinaryParts.Add(lobe);
-				CreatureMeshLibrary.Shape(lobe,Flesh29,Vector3.Zero,new(.34f,.23f+i%2*.09f,.37f),gel);
-				if(i%2==0)CreatureMeshLibrary.Shape(lobe,Flesh29,new(.04f,.17f,-.04f),new(.075f,.035f,.1f),inclusion);}
-			CreatureMeshLibrary.Shape(body,Flesh29,new(0,.37f,0),new(.57f,.35f,.52f),gel);
+				CreatureMeshLibrary.Shape(lobe,ForgottenFlesh,Vector3.Zero,new(.34f,.23f+i%2*.09f,.37f),gel);
+				if(i%2==0)CreatureMeshLibrary.Shape(lobe,ForgottenFlesh,new(.04f,.17f,-.04f),new(.075f,.035f,.1f),inclusion);}
+			CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,.37f,0),new(.57f,.35f,.52f),gel);
 			return;
 		}
-		CreatureMeshLibrary.Shape(head,Flesh29,Vector3.Zero,new(.22f,.27f,.2f),bone);
-		CreatureMeshLibrary.Shape(jaw,Flesh29,Vector3.Zero,new(.16f,.075f,.14f),bone);Teeth29(jaw,bone,.045f,-.12f,5,.035f);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,Vector3.Zero,new(.22f,.27f,.2f),bone);
+		CreatureMeshLibrary.Shape(jaw,ForgottenFlesh,Vector3.Zero,new(.16f,.075f,.14f),bone);Teeth(jaw,bone,.045f,-.12f,5,.035f);
 		foreach(float side in new[]{-1f,1f}){
-			CreatureMeshLibrary.Shape(head,Flesh29,new(side*.09f,.03f,-.18f),new(.065f,.06f,.035f),socket);
-			var hand=HeavyLimb(new(side*.29f,1.61f,0),new(side*.42f,1.22f,-.02f),new(side*.46f,.91f,-.1f),.065f,Flesh29,bone,side,true);
-			Claws29(hand,bone,.04f,-.065f);
+			CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.09f,.03f,-.18f),new(.065f,.06f,.035f),socket);
+			var hand=HeavyLimb(new(side*.29f,1.61f,0),new(side*.42f,1.22f,-.02f),new(side*.46f,.91f,-.1f),.065f,ForgottenFlesh,bone,side,true);
+			Claws(hand,bone,.04f,-.065f);
 			if(Species=="skeleton_warrior"){
-				var prop=HeavyLimb(new(side*.16f,.88f,0),new(side*.2f,.46f,0),new(side*.22f,.11f,-.06f),.075f,Flesh29,bone,side,false);
-				CreatureMeshLibrary.Shape(prop,Flesh29,new(0,0,-.05f),new(.12f,.09f,.22f),bone);
+				var prop=HeavyLimb(new(side*.16f,.88f,0),new(side*.2f,.46f,0),new(side*.22f,.11f,-.06f),.075f,ForgottenFlesh,bone,side,false);
+				CreatureMeshLibrary.Shape(prop,ForgottenFlesh,new(0,0,-.05f),new(.12f,.09f,.22f),bone);
 				// The weapon pieces are built only on the right hand.
 				if(side>0){var rust=CreatureMeshLibrary.Surface("skeleton-rust",new(.29f,.2f,.13f),.88f);
 					CreatureMeshLibrary.Segment(hand,new(0,-.06f,0),new(0,.2f,0),.027f,socket);
 					CreatureMeshLibrary.Segment(hand,new(-.12f,.17f,0),new(.12f,.17f,0),.02f,rust);
 					LongPiece(hand,Plate,new(0,.2f,0),new(0,.91f,0),.055f,.017f,rust);
 					CreatureMeshLibrary.Shape(body,Plate,new(.27f,1.62f,.02f),new(.17f,.13f,.2f),rust);}}
-			else CreatureMeshLibrary.Shape(head,Flesh29,new(side*.09f,.03f,-.213f),new(.025f,.023f,.012f),Glow("crypt-eyes",new(.32f,.5f,.61f)));}
+			else CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(side*.09f,.03f,-.213f),new(.025f,.023f,.012f),Glow("crypt-eyes",new(.32f,.5f,.61f)));}
 		if(Species=="skeleton_warrior"){
 			CreatureMeshLibrary.Segment(body,new(0,.92f,0),new(0,1.71f,0),.045f,bone);CreatureMeshLibrary.Shape(body,Plate,new(0,.91f,0),new(.24f,.15f,.16f),bone);
 			for(int i=0;i<5;i++)foreach(float side in new[]{-1f,1f}){
@@ -231,8 +231,8 @@ public partial class CreatureRig: Node3D{
 				CreatureMeshLibrary.Segment(body,new(side*.23f,1.52f-i*.115f,-.13f),new(side*.2f,1.49f-i*.115f,.06f),.021f,bone);}
 			// The warrior returns here so it gets a spine and ribs but none of the shroud below.
 			return;}
-		CreatureMeshLibrary.Shape(head,Flesh29,new(0,.035f,.09f),new(.29f,.34f,.23f),shroud);
-		CreatureMeshLibrary.Shape(body,Flesh29,new(0,1.36f,.06f),new(.31f,.47f,.23f),shroud);
+		CreatureMeshLibrary.Shape(head,ForgottenFlesh,new(0,.035f,.09f),new(.29f,.34f,.23f),shroud);
+		CreatureMeshLibrary.Shape(body,ForgottenFlesh,new(0,1.36f,.06f),new(.31f,.47f,.23f),shroud);
 		// The tatters are kept as separate pivots and registered alongside the slime lobes so that
 		// they can be posed individually.
 		for(int i=0;i<5;i++){var tatter=Pivot(body,"ShroudTatter",new((i-2)*.13f,1.19f,.08f));finalOrdinaryParts.Add(tatter);
