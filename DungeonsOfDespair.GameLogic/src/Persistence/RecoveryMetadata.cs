@@ -62,8 +62,9 @@ public static class RecoveryMetadata
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or InvalidOperationException or ArgumentException or KeyNotFoundException or FormatException)
         {
-            // Failures still report the on-disk length, or 0 when the file is missing. The digest stays empty if reading stopped
-            // before hashing. SavedUtc is default, and Issue holds only the exception type name.
+            // Failures still report the on-disk length, or 0 when the file is missing. The digest
+            // stays empty if reading stopped before hashing. SavedUtc is default, and Issue holds
+            // only the exception type name.
             return new(info.Name, slot, info.Exists ? info.Length : 0, digest, null, default, false, ex.GetType().Name);
         }
     }
