@@ -45,10 +45,10 @@ public static class SanctuaryValidation
             ok(!p.Completed || s.TrialCompleted, "Sorcerer completion requires prior sanctuary victory.");
             ok(!save.Atmosphere.Sinkholes.Any(h => h.Floor == 66 || h.DestinationFloor == 66) && !save.DungeonFeatures.Stations.Any(st => st.Floor == 66), "Prismatic Sanctuary must be peaceful.");
         }
-        var blades2 = save.Player.Inventory.Concat(save.Residence?.Storage ?? []).Concat(save.Residence?.Books ?? []).Concat(save.Floors.SelectMany(f => f.Ground).SelectMany(g => g.Items)).Where(i => SorcererRings.IsExclusive(i.Definition)).ToArray();
+        var exclusiveRings = save.Player.Inventory.Concat(save.Residence?.Storage ?? []).Concat(save.Residence?.Books ?? []).Concat(save.Floors.SelectMany(f => f.Ground).SelectMany(g => g.Items)).Where(i => SorcererRings.IsExclusive(i.Definition)).ToArray();
         // Every exclusive ring must be a purchased definition with its fixed instance id, a
         // quantity of 1, and no duplicate definition.
-        ok(blades2.All(i => p is not null && p.Purchased?.Contains(i.Definition) == true && i.Id == SorcererRings.Instance(i.Definition) && i.Quantity == 1) && blades2.Select(i => i.Definition).Distinct().Count() == blades2.Length, "Invalid or duplicated exclusive ring.");
+        ok(exclusiveRings.All(i => p is not null && p.Purchased?.Contains(i.Definition) == true && i.Id == SorcererRings.Instance(i.Definition) && i.Quantity == 1) && exclusiveRings.Select(i => i.Definition).Distinct().Count() == exclusiveRings.Length, "Invalid or duplicated exclusive ring.");
         ok(!save.Floors.SelectMany(f => f.Creatures).SelectMany(c => c.GeneratedLoot ?? []).Any(i => SorcererRings.IsExclusive(i.Definition)), "Exclusive rings cannot be creature loot.");
         ok(!save.Atmosphere.Sinkholes.Any(h => h.Floor == 33 || h.DestinationFloor == 33) && !save.DungeonFeatures.Stations.Any(station => station.Floor == 33), "Sanctuary cannot contain hazards or healing stations.");
         if (save.SchemaVersion >= 17)

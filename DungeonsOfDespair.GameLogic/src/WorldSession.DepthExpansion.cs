@@ -289,8 +289,8 @@ public sealed partial class WorldSession
         const int atmosphereVersion = 2;
         Atmosphere = new(atmosphereVersion, Atmosphere.Sinkholes.Concat(added.Sinkholes.Where(h =>
             !floors[h.Floor].Creatures.Any(c => c.Position == h.Position || c.SpawnPosition == h.Position))).ToArray());
-        HealingStation[] added2 = PlanStations(new StationPlacementRules(2500, 1), true, baseFloor + 1, lastFloor).Plan;
-        dungeonFeatures = dungeonFeatures with { Stations = dungeonFeatures.Stations.Concat(added2).ToArray() };
+        HealingStation[] addedStations = PlanStations(new StationPlacementRules(2500, 1), true, baseFloor + 1, lastFloor).Plan;
+        dungeonFeatures = dungeonFeatures with { Stations = dungeonFeatures.Stations.Concat(addedStations).ToArray() };
         // Interactions are rebuilt once more so that the added healing stations appear before the
         // AI restrictions are computed.
         interactions = FeatureInteractions(Depth, dungeonFeatures, null, false);

@@ -20,11 +20,11 @@ public static class DungeonGeometry
         bool restored = RestorationRules.Structural(level, restoration);
         EnvironmentalProfile profile = RestorationRules.Appearance(level, restoration);
         bool restoredLighting = RehabilitationLighting.Enabled(level, restoration);
-        bool section3 = level == 33;
-        bool section4 = level == 34;
+        bool goldenSanctuary = level == 33;
+        bool ivoryBazaar = level == 34;
         bool prismatic = level == 66;
         bool xanadu = level is 67 or 99;
-        bool liminal = section3 || section4 || prismatic || xanadu;
+        bool liminal = goldenSanctuary || ivoryBazaar || prismatic || xanadu;
         Material floorMaterial = MasonryAppearance.Regular(level)
             ? MasonryMaterials.ForFloor(level, restoration)
             : xanadu ? StoneMaterial(new Color(.95f, .96f, .98f), true)
@@ -35,19 +35,19 @@ public static class DungeonGeometry
                 !restored, 4 + (level - 46) / 5, restored)
             : level >= 35 ? StoneMaterial(level <= 38 ? new Color(.43f, .3f, .2f) : level <= 42 ? new Color(.29f, .23f, .19f)
                 : new Color(.18f, .19f, .2f), true)
-            : section4 ? StoneMaterial(new Color(.94f, .92f, .86f), true)
-            : section3 ? StoneMaterial(new Color(.95f, .67f, .2f), true)
+            : ivoryBazaar ? StoneMaterial(new Color(.94f, .92f, .86f), true)
+            : goldenSanctuary ? StoneMaterial(new Color(.95f, .67f, .2f), true)
             : StoneMaterial((level >= 4 ? new Color(.37f, .39f, .37f)
                 : new Color(.42f, .43f, .41f)).Darkened(profile.StoneAge), true, !restored && level >= 4,
                 level >= 16 ? 3 + (level - 16) / 2 : level >= 14 ? 2 : level >= 11 ? 1 : 0,
                 restored);
         var ceilingMaterial = StoneMaterial(xanadu ? new Color(.83f, .86f, .89f) : prismatic ? new Color(.7f, .77f, .82f)
-            : section3 ? new Color(.53f, .43f, .25f) : section4 ? new Color(.78f, .79f, .76f)
+            : goldenSanctuary ? new Color(.53f, .43f, .25f) : ivoryBazaar ? new Color(.78f, .79f, .76f)
             : new Color(.23f, .25f, .26f), false);
-        var nonLuminousCeiling = StoneMaterial(xanadu ? new Color(.83f, .86f, .89f) : prismatic ? new Color(.7f, .77f, .82f) : section4 ? new Color(.87f, .87f, .82f) : section3 ? new Color(.72f, .55f, .28f) : new Color(.19f, .2f, .21f), true);
+        var nonLuminousCeiling = StoneMaterial(xanadu ? new Color(.83f, .86f, .89f) : prismatic ? new Color(.7f, .77f, .82f) : ivoryBazaar ? new Color(.87f, .87f, .82f) : goldenSanctuary ? new Color(.72f, .55f, .28f) : new Color(.19f, .2f, .21f), true);
         var trimMaterial = new StandardMaterial3D
         {
-            AlbedoColor = section4 ? new Color(.57f, .62f, .66f) : section3 ? new Color(.8f, .55f, .15f)
+            AlbedoColor = ivoryBazaar ? new Color(.57f, .62f, .66f) : goldenSanctuary ? new Color(.8f, .55f, .15f)
                 : new Color(.25f, .27f, .27f),
             Roughness = .95f
         };
@@ -119,7 +119,7 @@ public static class DungeonGeometry
                     var delta = CardinalDirections.Step(direction);
                     if (map.IsWalkable(new(x + delta.X, y + delta.Y))) continue;
 
-                    if (section3 && SanctuaryGeometry.IsCageWall(new(x + delta.X, y + delta.Y)))
+                    if (goldenSanctuary && SanctuaryGeometry.IsCageWall(new(x + delta.X, y + delta.Y)))
                         continue;
 
                     var offsetPosition = center + new Vector3(delta.X, 0, delta.Y) * (CellSize / 2);
@@ -203,8 +203,8 @@ public static class DungeonGeometry
 
         if (!restored && !liminal) DeepAtmosphere.Build(parent, map, level);
         DungeonCobwebs.Build(parent, map, level, restoration);
-        if (section3) SanctuaryGeometry.Build(parent);
-        if (section4) IvoryBazaarGeometry.Build(parent);
+        if (goldenSanctuary) SanctuaryGeometry.Build(parent);
+        if (ivoryBazaar) IvoryBazaarGeometry.Build(parent);
         if (prismatic) PrismaticGeometry.Build(parent);
         if (level == 67)
             parent.AddChild(new Label3D { Text = "WHITE CITADEL\nGRAND EMPORIUM · E",
@@ -235,8 +235,8 @@ public static class DungeonGeometry
                 BackgroundColor = new Color(.045f, .055f, .065f),
                 AmbientLightSource = Godot.Environment.AmbientSource.Color,
                     AmbientLightColor = restoredLighting ? new Color(.87f, .9f, .94f)
-                        : xanadu ? Colors.White : prismatic ? Colors.White : section4 ? new Color(1, .98f, .94f)
-                        : section3 ? new Color(1, .87f, .64f) : new Color(.55f, .63f, .72f),
+                        : xanadu ? Colors.White : prismatic ? Colors.White : ivoryBazaar ? new Color(1, .98f, .94f)
+                        : goldenSanctuary ? new Color(1, .87f, .64f) : new Color(.55f, .63f, .72f),
                     AmbientLightEnergy = restoredLighting ? .9f : profile.Ambient,
                 TonemapMode = Godot.Environment.ToneMapper.Filmic,
                 FogEnabled = !liminal,
