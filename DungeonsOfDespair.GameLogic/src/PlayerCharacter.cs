@@ -373,7 +373,7 @@ public sealed class PlayerCharacter
 		CreatureSightSave? s = CreatureSight;
 		if (TrialActive || s == null) return;
 		// Sight ends after its last turn instead of reaching zero.
-		CreatureSight = s.Turns <= 1 ? (CreatureSightSave?)null : s with { Turns = s.Turns - 1 };
+		CreatureSight = s.Turns <= 1 ? null : s with { Turns = s.Turns - 1 };
 	}
 
 }

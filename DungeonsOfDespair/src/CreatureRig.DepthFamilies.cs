@@ -135,7 +135,7 @@ namespace DungeonsOfDespair
             {
                 CreatureMeshLibrary.Shape(head, ForgottenFlesh, new Vector3(side*.215f,.08f,-.14f), new Vector3(.046f,.035f,.035f), eye);
                 CreatureMeshLibrary.Shape(head, Plate, new Vector3(side*.17f,.14f,-.1f), new Vector3(.12f,.04f,.1f), scute);
-                Node3D tooth = (Node3D)CreatureMeshLibrary.Shape(head, ForgottenFang, new Vector3(side*.15f,-.13f,-.3f), new Vector3(.04f,.04f,.12f), fang);
+                Node3D tooth = CreatureMeshLibrary.Shape(head, ForgottenFang, new Vector3(side*.15f,-.13f,-.3f), new Vector3(.04f,.04f,.12f), fang);
                 // Turns the fang's Back axis to point Up so each tooth hangs along the mouth line.
                 tooth.Quaternion = new Quaternion(Vector3.Back, Vector3.Up);
             }

@@ -88,7 +88,7 @@ public partial class CreatureRig: Node3D{
 		}
 		// The i%2 term makes only the middle strip taller (.42 against .32), and the outer strips
 		// tilt ±.06 away from it.
-		for(int i=0;i<3;i++)((Node3D)CreatureMeshLibrary.Shape(body,Plate,new((i-1)*.18f,1.04f,-.2f),new(.1f,.32f+i%2*.1f,.025f),cloth)).Rotation=new(0,0,(i-1)*.06f);
+		for(int i=0;i<3;i++)CreatureMeshLibrary.Shape(body,Plate,new((i-1)*.18f,1.04f,-.2f),new(.1f,.32f+i%2*.1f,.025f),cloth).Rotation=new(0,0,(i-1)*.06f);
 		CreatureMeshLibrary.Segment(body,new(-.28f,1.79f,-.19f),new(-.17f,1.31f,-.23f),.04f,tissue);
 	}
 	void InfernalDrake(){

@@ -47,7 +47,7 @@ public partial class CreatureRig : Node3D {
 		foreach (var leg in legs) {
 			// Leg.Phase times π alternates front and rear pairs, and the extra π for negative
 			// sides puts left and right legs in antiphase, giving a diagonal gait.
-			float phase = ((float)leg.index) * Mathf.Pi + (leg.side < 0 ? Mathf.Pi : 0f);
+			float phase = leg.index * Mathf.Pi + (leg.side < 0 ? Mathf.Pi : 0f);
 			float swing = Mathf.Sin(walk + phase) * step;
 			if (Species == "cave_spider") {
 				// Only the front spider pair (Phase 0) rears up on attack. Death splays every leg

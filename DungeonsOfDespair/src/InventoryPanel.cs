@@ -183,7 +183,7 @@ public partial class InventoryPanel : CanvasLayer
 		var focus = GetViewport().GuiGetFocusOwner();
 		// Only focus inside the carried column is remembered; focus on tabs, ground loot or
 		// dialogs keeps the previous bookmark name, while the scroll offset is always refreshed.
-		var name = focus is not null && carried.IsAncestorOf(focus) ? ((Node)focus).Name.ToString()
+		var name = focus is not null && carried.IsAncestorOf(focus) ? focus.Name.ToString()
 			: browsing.Bookmark.Focus;
 		browsing.Remember(name, CarriedScroll.ScrollVertical);
 	}

@@ -61,8 +61,8 @@ public partial class Startup : Control
         if (Array.Exists(LaunchArguments.Read(), arg => arg == "--phase1-smoke"))
         {
             // Fixed attributes and seed 1 make the smoke run repeatable.
-            var player = new PlayerCharacter(new CharacterAttributes(6, 6, 6, 6, 6, 6), TestDungeon.Spawn, (ProgressionRules?)null, (CarryingRules?)null, false);
-            GameSession.Current = new CombatEncounter(TestDungeon.CreateMap(), player, Array.Empty<Creature>(), new SeededRandom(1), (IRetaliationPolicy?)null, (ILootGenerator?)null, 2, false, (IEquipmentLootGenerator?)null);
+            var player = new PlayerCharacter(new CharacterAttributes(6, 6, 6, 6, 6, 6), TestDungeon.Spawn, null, null, false);
+            GameSession.Current = new CombatEncounter(TestDungeon.CreateMap(), player, Array.Empty<Creature>(), new SeededRandom(1), null, null, 2, false, null);
             GetTree().ChangeSceneToFile("res://Scenes/Dungeon.tscn");
             return;
         }
