@@ -147,8 +147,9 @@ public sealed partial class WorldSession
                 if(creatures.Any(c=>c.Definition==species))continue;
                 CreatureSave? old=null;GridPosition? site=null;
                 // Below 14 creatures, a new creature takes the first free reachable cell in
-                // Y-then-X order, skipping reserved and forbidden cells.
-                if(creatures.Count<14)site=DungeonGenerator.Distances(encounter.Map,Depth.Floors.Single(f=>f.Floor==floor.Id).Up).Keys.OrderBy(p=>p.Y).ThenBy(p=>p.X).Where(p=>!reserved.Contains(p)&&!forbidden.Contains(p)).Select(p=>(GridPosition?)p).FirstOrDefault();
+                // Y-then-X order, skipping reserved and forbidden cells and any cell a creature
+                // stands on or spawns at, including those placed earlier in this preview.
+                if(creatures.Count<14)site=DungeonGenerator.Distances(encounter.Map,Depth.Floors.Single(f=>f.Floor==floor.Id).Up).Keys.OrderBy(p=>p.Y).ThenBy(p=>p.X).Where(p=>!reserved.Contains(p)&&!forbidden.Contains(p)&&!creatures.Any(c=>c.Position==p||c.Spawn==p)).Select(p=>(GridPosition?)p).FirstOrDefault();
                 else{old=creatures.LastOrDefault(new RespawnContext{reserved=reserved,forbidden=forbidden,encounter=encounter,creatures=creatures,refresh=new FloorRefreshContext{floor=floor,session=this}}.IsRenewable);site=old?.Position;}
                 // A species with no placement is reported and skipped; the floor is otherwise left
                 // as saved.

@@ -39,6 +39,16 @@ public sealed class SessionJobTests : IDisposable
         Assert.True(world.ConfirmStationUpgrade(stations.Token, Catalog));
         Assert.All(stations.Additions, s => Assert.Contains(world.Interactions, i => i.Id == s.Id));
         Assert.False(world.CanUpgradeStations);
+
+        // A 45-floor save from before the returning creatures: "Review returning creatures · Levels 35–45".
+        var returning = ReturningCreatures.Eligible(35);
+        var older = TestWorld.Forgotten;
+        older = older with { Floors = [.. older.Floors.Select(f => f.Id != 35 ? f : f with { Creatures = [.. f.Creatures.Where(c => !returning.Contains(c.Definition))] })] };
+        var population = SaveSnapshots.Restore(older, Catalog);
+        var repopulated = population.ConfirmDepthExpansion(population.PreviewReturningCreatures(Catalog).Token, Catalog)!;
+        var level35 = SaveSnapshots.Capture(repopulated, Catalog, true).Floors.Single(f => f.Id == 35).Creatures;
+        Assert.All(returning, species => Assert.Contains(level35, c => c.Definition == species));
+        Assert.Equal(level35.Length, level35.Select(c => c.Position).Distinct().Count());
     }
 
     [Fact]

@@ -14,6 +14,10 @@ internal static class TestWorld
     /// <summary>A fresh copy of one world built once as the creation screen builds it (building takes seconds).</summary>
     public static WorldSession Create() => SaveSnapshots.Restore(template.Value, Catalog);
 
+    private static SessionSave? forgotten;
+    /// <summary>The 45-floor world that <see cref="Create"/>'s world grows from, as a save from before the Residence holds it.</summary>
+    public static SessionSave Forgotten { get { _ = template.Value; return forgotten!; } }
+
     public static WorldSession Build(uint seed)
     {
         var random = new SeededRandom(seed);
@@ -30,7 +34,9 @@ internal static class TestWorld
         world.Player.EnableMagic(null, true);
         world.EnableDungeonFeatures();
         world.Player.InitializeAdventurer(true);
-        var expanded = world.ExpandForgottenWorld(Catalog).AddResidenceWorld(Catalog).ExpandForsakenWorld(Catalog);
+        var forgottenWorld = world.ExpandForgottenWorld(Catalog);
+        forgotten ??= SaveSnapshots.Capture(forgottenWorld, Catalog, true);
+        var expanded = forgottenWorld.AddResidenceWorld(Catalog).ExpandForsakenWorld(Catalog);
         expanded.ContinuePlaytimeFrom(world);
         return expanded;
     }
